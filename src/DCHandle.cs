@@ -5,7 +5,6 @@ using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
 
-using Pritebex.Sophia;
 using Pritebex.DCWlan;
 
 /// <summary>
@@ -21,6 +20,15 @@ class WlanSta : PhysicalAddress
     {
         this._name = "";
         this._type = "";
+    }
+
+    // A station of the supplicant's group: its name comes as UTF-8 octets, its type as the WPS
+    // primary device type.
+    public WlanSta(DCWpaSupplicantLib.tag_sta_info s)
+        : base(s.addr)
+    {
+        this._name = s.device_name == null ? "" : System.Text.Encoding.UTF8.GetString(System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(s.device_name));
+        this._type = s.pri_dev_type ?? "";
     }
 }
 
@@ -52,7 +60,19 @@ unsafe partial class  PritebexDevice : IDisposable
         GC.SuppressFinalize(this);
     }
 
+    protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+    {
+        // The driver device is never opened here, so there is no handle to close.
+        m_handle = (void*)(0xffffffffffffffff);
+    }
 
+    // Sets or queries a driver OID on the vendor device. No such driver is present: the request
+    // is refused with ERROR_NOT_SUPPORTED.
+    public uint AthQueryDeviceOid(uint oid, byte* buffer, uint size, [MarshalAs(UnmanagedType.U1)] bool set)
+    {
+        NativeWifi.traceSrc.TraceEvent(TraceEventType.Warning, 0, "PritebexDevice::AthQueryDeviceOid: no device for oid {0:x}", oid);
+        return 50;
+    }
 
 }
 

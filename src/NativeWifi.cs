@@ -18,6 +18,8 @@ class MyTraceSource : TraceSource
     public MyTraceSource(string s) : base(s) { useseperatedlogfileattribute = ""; }
     public string UseSeperatedLogFileAttribute
     {
+        // The configuration file's attribute on this source, when it has one.
+        get { return Attributes["UseSeperatedLogFileAttribute"] ?? useseperatedlogfileattribute ?? ""; }
         set { useseperatedlogfileattribute = value; }
     }
     protected override string[] GetSupportedAttributes()
@@ -86,6 +88,60 @@ partial class NativeWifi : IDisposable
     private void Release()
     {
         CloseWlanClient();
+    }
+
+    // Opens the wlan client and registers for its notifications; a failure leaves the handle null.
+    private unsafe NativeWifi()
+    {
+        uint version, prev;
+        void* h;
+        uint err = Wlanapi.WlanOpenHandle(2, null, out version, out h);
+        if (err != 0)
+        {
+            NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, "WlanOpenHandle failed {0}", err);
+            return;
+        }
+        m_hWlanClient = h;
+        wlanEventHandler = new NativeWlanEventHandler(OnWlanNotification);
+        err = Wlanapi.WlanRegisterNotification(h, Wlanapi.WLAN_NOTIFICATION_SOURCE_ACM, true, wlanEventHandler, IntPtr.Zero, null, out prev);
+        if (err != 0)
+            NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, "WlanRegisterNotification failed {0}", err);
+    }
+
+    private unsafe void CloseWlanClient()
+    {
+        if (m_hWlanClient != null)
+        {
+            Wlanapi.WlanCloseHandle(m_hWlanClient, null);
+            m_hWlanClient = null;
+        }
+    }
+
+    // Passes the notifications of the wlan service on as DC events of the interface.
+    private void OnWlanNotification(Native._WLAN_NOTIFICATION_DATA data, IntPtr context)
+    {
+        NativeWifi.traceSrc.TraceInformation("NativeWifi::OnWlanNotification: {0} {1}", data.NotificationCode, data.InterfaceGuid);
+        switch (data.NotificationCode)
+        {
+            case Wlanapi.wlan_notification_acm_interface_arrival:
+                RaiseDCEvent(data.InterfaceGuid, DCEventType.DC_Event_AdapterArrival, data.InterfaceGuid.ToString("B"));
+                break;
+            case Wlanapi.wlan_notification_acm_interface_removal:
+                RaiseDCEvent(data.InterfaceGuid, DCEventType.DC_Event_AdapterRemove, data.InterfaceGuid.ToString("B"));
+                break;
+            case Wlanapi.wlan_notification_acm_connection_start:
+                RaiseDCEvent(data.InterfaceGuid, DCEventType.DC_Event_ConnectionStart, data.strProfileName);
+                break;
+            case Wlanapi.wlan_notification_acm_connection_complete:
+                RaiseDCEvent(data.InterfaceGuid, DCEventType.DC_Event_ConnectionComplete, data.strProfileName);
+                break;
+            case Wlanapi.wlan_notification_acm_connection_attempt_fail:
+                RaiseDCEvent(data.InterfaceGuid, DCEventType.DC_Event_ConnectionAttemptFail, new StringWlanError(data.reasonCode).errorMsg);
+                break;
+            case Wlanapi.wlan_notification_acm_scan_fail:
+                RaiseDCEvent(data.InterfaceGuid, DCEventType.DC_Event_Auto_Scan_Fail, "Scan failed");
+                break;
+        }
     }
 
 

@@ -34,6 +34,93 @@ internal class WpaWlanAdapter : WlanAdapter, Pritebex.DCWlan.DCP2PVInterface, Pr
 
     int _pendingServiceDiscReq;
 
+    // The MAC of the OS interface that carries the group the supplicant started last.
+    internal PhysicalAddress groupInterfaceAddress = PhysicalAddress.None;
+
+    public WpaWlanAdapter(WlanAdapter from)
+	: base(from)
+    {
+	// The supplicant objects are shared by adapter name, which is the interface GUID.
+	String name = m_intfGuid.ToString("B");
+	_wpaAdapter = new WpaAdapterClass(name);
+	_wpaCtl = new DCWpaCtlMsgClass(name);
+	_pendingServiceDiscReq = -1;
+	_p2pDeviceProfileNames = new Dictionary<String, String>();
+	_p2pProfiles = new Dictionary<String, Pritebex.DCWlan.P2PProfile>();
+	_eventHandler = new _IDCWpaCtlMsgEvents_WpaCtlEventEventHandler(_WpaCtlMsg);
+	_traceEventHandler = new _IDCWpaCtlMsgEvents_WpaTraceEventEventHandler(_WpaTraceMsg);
+	_wpaCtl.WpaCtlEvent += _eventHandler;
+	_wpaCtl.WpaTraceEvent += _traceEventHandler;
+    }
+
+    // The supplicant names peers and devices in UTF-8, one octet per char.
+    public static String StringToUTF8Octecs(String s)
+    {
+	if (s == null)
+	    return null;
+	return Encoding.GetEncoding("iso-8859-1").GetString(Encoding.UTF8.GetBytes(s));
+    }
+
+    // Control-interface lines of the supplicant become DC events of this adapter.
+    void _WpaCtlMsg(String msg)
+    {
+	NativeWifi.traceSrcSupplicant.TraceEvent(TraceEventType.Verbose, 0, msg);
+	String[] words = msg.Split(' ');
+	String rest = msg.Substring(words[0].Length).Trim();
+	try
+	{
+	    switch (words[0])
+	    {
+		case "P2P-DEVICE-FOUND":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_P2P_Device_Discovered, new Pritebex.DCWlan.DCP2PDeviceImpl(rest));
+		    break;
+		case "P2P-GO-NEG-REQUEST":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_P2P_GO_Negotiation_Request, new Pritebex.DCWlan.DCP2PConnectionRequest(rest));
+		    break;
+		case "P2P-PROV-DISC-PBC-REQ":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_P2P_Provision_Discovery_Request, new Pritebex.DCWlan.DCP2PConnectionRequest(words[1] + " method=PushButton"));
+		    break;
+		case "P2P-PROV-DISC-SHOW-PIN":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_P2P_Provision_Discovery_Request, new Pritebex.DCWlan.DCP2PConnectionRequest(words[1] + " method=RegistrarSpecified"));
+		    break;
+		case "P2P-PROV-DISC-ENTER-PIN":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_P2P_Provision_Discovery_Request, new Pritebex.DCWlan.DCP2PConnectionRequest(words[1] + " method=UserSpecified"));
+		    break;
+		case "P2P-INVITATION-RECEIVED":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_P2P_Invitation_Request, new Pritebex.DCWlan.DCP2PInvitationRequest(rest));
+		    break;
+		case "P2P-GROUP-STARTED":
+		    groupInterfaceAddress = PhysicalAddress.None;
+		    foreach (NetworkInterface ni in NetworkInterface.GetAllNetworkInterfaces())
+			if (ni.Name == words[1])
+			    groupInterfaceAddress = ni.GetPhysicalAddress();
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_P2P_Group_Started, new Pritebex.DCWlan.P2PProfile(msg));
+		    break;
+		case "P2P-GROUP-REMOVED":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_P2P_Group_Removed, rest);
+		    break;
+		case "P2P-SERV-DISC-RESP":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_P2P_Service_Discovered, new Pritebex.DCWlan.DCP2PServiceDiscResp(rest));
+		    break;
+		case "AP-STA-CONNECTED":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_Device_Connected, PhysicalAddress.Parse(words[1].ToUpper().Replace(':', '-')));
+		    break;
+		case "AP-STA-DISCONNECTED":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_Device_Disconnected, PhysicalAddress.Parse(words[1].ToUpper().Replace(':', '-')));
+		    break;
+	    }
+	}
+	catch (Exception exp)
+	{
+	    NativeWifi.traceSrc.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, exp.Message);
+	}
+    }
+
+    void _RaiseEvent(Pritebex.DCWlan.DCEventType type, Object desc)
+    {
+	NativeWifi.RaiseDCEvent(m_intfGuid, type, desc);
+    }
+
     public bool UsingP2PInterface(bool bStartP2P, Pritebex.DCWlan.DCP2PConfig config)
     {
         NativeWifi.traceSrc.TraceInformation("WpaWlanAdapter::UsingP2PInterface:  {0}  {1} ", bStartP2P, config);

@@ -9,6 +9,19 @@ namespace Pritebex.DCWiFiDisplay
 	/// </summary>
 	public class DCWFDSessionInfo:DCWFDInfoSubElement
     	{
+		// The size comes from the descriptors, see FieldSize.
+		internal DCWFDSessionInfo()
+			: base(0)
+		{
+			Reset();
+		}
+
+		internal DCWFDSessionInfo(Byte[] source, int start, int len)
+			: base(0)
+		{
+			InitObjectFromByteArray(source, start, len);
+		}
+
 		public System.Collections.Generic.List<DCWFDDeviceInfoDescriptor> descriptorSet;
         
         	[return:MarshalAs(UnmanagedType.U1)]

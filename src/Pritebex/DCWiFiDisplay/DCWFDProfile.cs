@@ -9,6 +9,18 @@ namespace Pritebex.DCWiFiDisplay
     //WFD 3D Video Formats attribute
     public class DCWFD3DVideoFormats : DCWFDInfoSubElement
     {
+        internal DCWFD3DVideoFormats()
+            : base(13)
+        {
+            Reset();
+        }
+
+        internal DCWFD3DVideoFormats(Byte[] source, int start, int len)
+            : base(13)
+        {
+            InitObjectFromByteArray(source, start, len);
+        }
+
         #region Variables
         // Byte 0~3
         public Boolean D3Cap1920x540p540p24TopBottom = false;
@@ -363,6 +375,18 @@ namespace Pritebex.DCWiFiDisplay
     //WFD Audio Format attribute
     public class DCWFDAudioFormats : DCWFDInfoSubElement
     {
+        internal DCWFDAudioFormats()
+            : base(15)
+        {
+            Reset();
+        }
+
+        internal DCWFDAudioFormats(Byte[] source, int start, int len)
+            : base(15)
+        {
+            InitObjectFromByteArray(source, start, len);
+        }
+
         #region Variables
         // Byte 0~3
         public Boolean LPCMModesSupport2ChannelLPCMAudio = false;
@@ -562,6 +586,18 @@ namespace Pritebex.DCWiFiDisplay
     //WFD Content Protection attribute
     public class DCWFDContentProtection : DCWFDInfoSubElement
     {
+        internal DCWFDContentProtection()
+            : base(1)
+        {
+            Reset();
+        }
+
+        internal DCWFDContentProtection(Byte[] source, int start, int len)
+            : base(1)
+        {
+            InitObjectFromByteArray(source, start, len);
+        }
+
         #region Variables
         public Boolean contentProtectionHDCP20Supported = false;
         public Boolean contentProtectionHDCP21Supported = false;
@@ -636,6 +672,18 @@ namespace Pritebex.DCWiFiDisplay
     /// </summary>
     public class DCWFDExtendedCapability : DCWFDInfoSubElement
     {
+        internal DCWFDExtendedCapability()
+            : base(2)
+        {
+            Reset();
+        }
+
+        internal DCWFDExtendedCapability(Byte[] source, int start, int len)
+            : base(2)
+        {
+            InitObjectFromByteArray(source, start, len);
+        }
+
         #region Variables
         public Boolean extendedCapabilityUIBCSupported = false;
         public Boolean extendedCapabilityI2CReadWriteSupported = false;
@@ -724,6 +772,18 @@ namespace Pritebex.DCWiFiDisplay
     //WFD Local IP Address attribute
     public class DCWFDLocalIPAddress : DCWFDInfoSubElement
     {
+        internal DCWFDLocalIPAddress()
+            : base(5)
+        {
+            Reset();
+        }
+
+        internal DCWFDLocalIPAddress(Byte[] source, int start, int len)
+            : base(5)
+        {
+            InitObjectFromByteArray(source, start, len);
+        }
+
         #region Variables
         public Int32 Version;
         public IPAddress ipAddress;
@@ -823,6 +883,18 @@ namespace Pritebex.DCWiFiDisplay
     //WFD Device Information attribute
     public class DCWFDDeviceInfoDescriptor : DCWFDInfoSubElement
     {
+        internal DCWFDDeviceInfoDescriptor()
+            : base(23)
+        {
+            Reset();
+        }
+
+        internal DCWFDDeviceInfoDescriptor(Byte[] source, int start, int len)
+            : base(23)
+        {
+            InitObjectFromByteArray(source, start, len);
+        }
+
         #region Variable
         public PhysicalAddress deviceAddress;
         public PhysicalAddress associatedBSSID;

@@ -12,6 +12,18 @@ namespace Pritebex.DCWiFiDisplay
     /// </summary>
     public class DCWFDVideoFormats : DCWFDInfoSubElement
     {
+        internal DCWFDVideoFormats()
+            : base(21)
+        {
+            Reset();
+        }
+
+        internal DCWFDVideoFormats(byte[] source, int start, int len)
+            : base(21)
+        {
+            InitObjectFromByteArray(source, start, len);
+        }
+
         #region CEA Supported Resolutions and Refresh Rates
         /// <summary>
         /// Each CEA flag is one bit of the first 32-bit mask, in declaration order from bit 0

@@ -29,6 +29,36 @@ namespace Pritebex.DCWiFiDisplay
             }
         }
 
+        /// <summary>
+        /// Makes the display server and takes its completion events, on the dispatcher of the
+        /// creating thread when it has one.
+        /// </summary>
+        private DDSourceVInterface()
+        {
+            _dispatcher = Dispatcher.FromThread(System.Threading.Thread.CurrentThread);
+            try
+            {
+                _displayServer = new DirectDisplayServerLib.DirectDisplaySourceClass();
+            }
+            catch (Exception exp)
+            {
+                NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exp.Message);
+                _displayServer = null;
+                _serverState = DDServerState.DD_ServerNotFound;
+                return;
+            }
+            try
+            {
+                _displayServer.DirectDisplayEvent += DirectDisplayEventHandler;
+                _serverState = DDServerState.DD_ServerState_ServerInited;
+            }
+            catch (Exception exp)
+            {
+                NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exp.Message);
+                _serverState = DDServerState.DD_ServerState_ErrorOccured;
+            }
+        }
+
         public DDStatus StartSession(DCDisplayConfig config, DDEventHandler hdl, DCDisplayDevice dev)
         {
             bool tempBool = true;

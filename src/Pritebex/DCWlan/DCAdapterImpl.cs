@@ -26,6 +26,14 @@ namespace Pritebex.DCWlan
             _wlanInterface = new DCWlanVInterface(_guid);
         }
 
+        /// <summary>
+        /// Every wireless adapter is supported but the virtual adapter of the hosted network.
+        /// </summary>
+        public static bool IsAdapterSupported(string desc, Guid id)
+        {
+            return id != Guid.Empty && desc != null && !desc.Contains("Microsoft Virtual WiFi Miniport Adapter");
+        }
+
         public virtual bool IsAdapterSupported()
         {
             // Copies the GUID to a local before passing it to the two-argument overload.

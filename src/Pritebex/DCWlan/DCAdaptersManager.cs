@@ -92,6 +92,35 @@ namespace Pritebex.DCWlan
         }
 
         // Summary:
+        //     Opens every supported wireless interface of the system as a DCAdapter; an interface
+        //     that cannot be opened is left out.
+        private unsafe DCAdapter[] FindAllSupportedAdapters()
+        {
+            _WLAN_INTERFACE_INFO[] list;
+            uint err = Wlanapi.WlanEnumInterfaces(NativeWifi.GetWlanHandle(), null, out list);
+            if (err != 0)
+            {
+                throw new DCException(new StringWlanError(err));
+            }
+            List<DCAdapter> adapters = new List<DCAdapter>();
+            foreach (_WLAN_INTERFACE_INFO i in list)
+            {
+                if (DCAdapterImpl.IsAdapterSupported(i.strInterfaceDescription, i.InterfaceGuid))
+                {
+                    try
+                    {
+                        adapters.Add(new DCAdapterImpl(i.strInterfaceDescription, i.InterfaceGuid));
+                    }
+                    catch (DCException e)
+                    {
+                        NativeWifi.traceSrc.TraceEvent(System.Diagnostics.TraceEventType.Warning, 0, "Adapter {0} not opened: {1}", i.strInterfaceDescription, e.Message);
+                    }
+                }
+            }
+            return adapters.ToArray();
+        }
+
+        // Summary:
         //     Performs the work of disposing of the WiFi adapters managed by this class.
         private void FreeComponents()
         {

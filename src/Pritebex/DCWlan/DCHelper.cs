@@ -6,7 +6,6 @@ using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.ExceptionServices;
 using System.ComponentModel;
-using Pritebex.Sophia;
 using System.Security;
 using System.Security.Principal;
 using System.ServiceProcess;
@@ -15,9 +14,6 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Data.OleDb;
 using System.Management;
 using System.Net.Sockets;
-using Pritebex.DDS;
-using Pritebex.Wsupconnector;
-using Pritebex.DChcp;
 
 namespace Pritebex.DCWlan
 {
@@ -87,6 +83,12 @@ namespace Pritebex.DCWlan
 	{
         public UInt32 dwWlanErrorCode;
         public String errorMsg;
+
+        public StringWlanError(UInt32 code)
+        {
+            dwWlanErrorCode = code;
+            errorMsg = new Win32Exception((int)code).Message;
+        }
 
         public void Dispose()
         {
@@ -842,6 +844,12 @@ namespace Pritebex.DCWlan
             }
             catch (Exception)
             { }
+        }
+
+        public DCP2PConfig(int p2pDeviceType)
+            : this()
+        {
+            type = (DCDeviceType)p2pDeviceType;
         }
     }
 

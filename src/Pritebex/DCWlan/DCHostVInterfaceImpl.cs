@@ -1383,6 +1383,89 @@ namespace Pritebex.DCWlan
             }
         }
         /// <summary>
+        /// The host side of a P2P interface: inactive until a group starts on it.
+        /// </summary>
+        internal DCHostVInterfaceImpl(DCP2PVInterface p2pIntf)
+        {
+            NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::DCHostVInterfaceImpl:  {0} ", new object[] { p2pIntf });
+            this._p2pIntf = p2pIntf;
+            this.m_pAdapter = (WpaWlanAdapter)p2pIntf;
+            this._p2pMode = DCMode.DC_P2P_InActive;
+            this.myHostName = "";
+            this._ds = new ObservableCollection<DCDevice>();
+            this._devices = new ReadOnlyObservableCollection<DCDevice>(this._ds);
+            this._deviceHistory = new List<DCDevice>();
+            this.myDhcpClientEventHanlder = new _IDcDhcpEvents_OnDhcpClientInfoEventHandler(this.OnDcDhcpClientInfo);
+            this.myDhcpMessageHandler = new _IDcDhcpEvents_OnDhcpMessageEventHandler(this.OnDcDhcpMessage);
+            this.myIcsMessageHandler = new _IDcDhcpEvents_OnIcsMessageEventHandler(this.OnDcIcsMessage);
+            this.myOSNetworkAddressChangedHandler = new NetworkAddressChangedEventHandler(this.OnOSNetworkAddressChanged);
+            NetworkChange.NetworkAddressChanged += this.myOSNetworkAddressChangedHandler;
+            this.GetServerObjects();
+        }
+        /// <summary>
+        /// A lease the DHCP server gave: the station with that MAC takes its address and host name.
+        /// </summary>
+        public void OnDcDhcpClientInfo(DcDhcpClientInfo info)
+        {
+            NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::OnDcDhcpClientInfo:  {0}  {1} ", new object[] { info.bstrIpAddr, info.bstrHostName });
+            PhysicalAddress mac = new PhysicalAddress(info.arrMacAddress);
+            foreach (DCDevice d in this._ds)
+            {
+                if (d.macAddress.Equals(mac))
+                {
+                    DCDeviceImpl device = (DCDeviceImpl)d;
+                    device.ipAddress = IPAddress.Parse(info.bstrIpAddr);
+                    device.name = info.bstrHostName;
+                }
+            }
+        }
+        /// <summary>
+        /// What function discovery found about a device goes to the neighbour with its MAC or IP
+        /// address: its properties, and a shared folder when it is a computer's.
+        /// </summary>
+        public void ProcessFDEvent(DCFDDevice fdDevice)
+        {
+            NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::ProcessFDEvent:  {0} ", new object[] { fdDevice.name });
+            foreach (DCDevice d in this._ds)
+            {
+                if (d.macAddress.Equals(fdDevice.macAddress) || (fdDevice.ipAddress != null && fdDevice.ipAddress.Equals(d.ipAddress)))
+                {
+                    DCDeviceImpl device = (DCDeviceImpl)d;
+                    if (fdDevice.catergory == "Computers")
+                    {
+                        device.AddSharedResource(fdDevice.deviceUri);
+                    }
+                    device.UpdateMyProperties(fdDevice);
+                }
+            }
+        }
+        /// <summary>
+        /// Stations joined or left the group: the neighbours are listed again.
+        /// </summary>
+        internal void UpdateNeighbors()
+        {
+            DCDevice[] deviceList = this.GetDeviceList();
+            this._ds.Clear();
+            if (deviceList != null)
+            {
+                foreach (DCDevice d in deviceList)
+                {
+                    this._ds.Add(d);
+                }
+            }
+        }
+        /// <summary>
+        /// The OS found the DHCP server of the group this side joined, which is the group owner.
+        /// </summary>
+        internal void OnServerIpFound(IPAddress ip)
+        {
+            this._networkDhcpServerIp = ip;
+            if (this._p2pMode == DCMode.DC_P2P_Client && this._ds.Count > 0)
+            {
+                ((DCDeviceImpl)this._ds[0]).ipAddress = ip;
+            }
+        }
+        /// <summary>
         /// Maps discovery categories and service types to device types. The empty key maps to
         /// unknown.
         /// </summary>

@@ -241,6 +241,14 @@ namespace Pritebex.DCWlan
         	}
 #endregion // DCHostDevice Properties
 
+        	// The supplicant names peers in UTF-8, one octet per char.
+        	internal string UTF8OctecsToString(string s)
+        	{
+        		if (s == null)
+        			return null;
+        		return System.Text.Encoding.UTF8.GetString(System.Text.Encoding.GetEncoding("iso-8859-1").GetBytes(s));
+        	}
+
         	public virtual PhysicalAddress p2pDeviceAddress
         	{
             		get 

@@ -78,6 +78,16 @@ namespace Pritebex.DCWlan
         //     the group owner hosts all group meetings or connections between the devices.
         public Boolean invokePersistent { get { return bPersistentGroup; } }
 
+        /// <summary>
+        /// Built from a supplicant line such as "sa=aa:bb:cc:dd:ee:ff persistent=0": a persistent
+        /// invitation names the stored group it reinvokes.
+        /// </summary>
+        internal DCP2PInvitationRequest(string desc)
+            : base(Utils.SubStringNameValuePair(desc, "sa", '='))
+        {
+            bPersistentGroup = desc.Contains("persistent=");
+        }
+
     }
 ;
     // Summary:

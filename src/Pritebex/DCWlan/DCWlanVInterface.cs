@@ -34,6 +34,7 @@ namespace Pritebex.DCWlan
         internal DCWlanVInterface(IContainer container)
         {
             _mode = DCMode.DC_Client;
+            _dispatcher = Dispatcher.FromThread(System.Threading.Thread.CurrentThread);
             // Set to true only as the last step, so any exception on the way leaves it false and
             // the finally block disposes the half-built component.
             Boolean newObject = false;
@@ -77,6 +78,7 @@ namespace Pritebex.DCWlan
         internal DCWlanVInterface(string wlanInterfaceName)
         {
             _mode = DCMode.DC_Client;
+            _dispatcher = Dispatcher.FromThread(System.Threading.Thread.CurrentThread);
             Boolean newObject = false;
             try
             {
@@ -109,6 +111,7 @@ namespace Pritebex.DCWlan
         internal DCWlanVInterface(System.Guid guidInterface)
         {
             this._mode = DCMode.DC_Client;
+            _dispatcher = Dispatcher.FromThread(System.Threading.Thread.CurrentThread);
             Boolean newObject = false;
             try
             {
@@ -138,6 +141,7 @@ namespace Pritebex.DCWlan
         internal DCWlanVInterface()
         {
             _mode = DCMode.DC_Client;
+            _dispatcher = Dispatcher.FromThread(System.Threading.Thread.CurrentThread);
             Boolean newObject = false;
             try
             {
@@ -311,6 +315,41 @@ namespace Pritebex.DCWlan
         }
 
         /// <summary>
+        /// Reads the extensions of the adapter just opened: the IHV extension runs Wi-Fi Direct
+        /// through the WPA supplicant, so with the supplicant enabled the adapter is wrapped into a
+        /// WpaWlanAdapter; Win7 support is a hosted network on the system.
+        /// </summary>
+        private void CheckIHVExtension()
+        {
+            _ihvExtension = m_pAdapter.IsIHVExtensionPresent();
+            _win7Support = m_pAdapter.GetHostedNetworkInterfaceId() != null;
+            if (_ihvExtension && wpaSupplicantEnabled)
+            {
+                WlanAdapter plain = m_pAdapter;
+                m_pAdapter = new WpaWlanAdapter(plain);
+                plain.Dispose();
+            }
+        }
+
+        /// <summary>
+        /// Stops events to this interface and frees its host interface and adapter.
+        /// </summary>
+        private void ReleaseAdapter()
+        {
+            NativeWifi.UnRegisterAdapterEvents(this);
+            if (_hostInterface != null)
+            {
+                _hostInterface.Dispose();
+                _hostInterface = null;
+            }
+            if (m_pAdapter != null)
+            {
+                m_pAdapter.Dispose();
+                m_pAdapter = null;
+            }
+        }
+
+        /// <summary>
         /// Process-wide switch. When false, EnableP2PMode and EnableDisplay do nothing and return
         /// null.
         /// </summary>
@@ -371,6 +410,8 @@ namespace Pritebex.DCWlan
                             {
                                 DCHostVInterfaceImpl hostVInterface = new DCHostVInterfaceImpl(_p2pInterface);
                                 _hostInterface = hostVInterface;
+                                // The host interface's OS address events come for Guid.Empty.
+                                NativeWifi.RegisterAdapterHostedNetworkEvents(this);
                                 // The mode comes from the host wrapper rather than being fixed, so
                                 // it reflects the role the wrapper reports.
                                 _mode = hostVInterface.p2pMode;
@@ -553,7 +594,7 @@ namespace Pritebex.DCWlan
                 byte[] bssid = m_pAdapter.GetCurrentBssid();
                 string strBssid = "";
                 // When the check fails, the result is an empty string.
-                if ((bssid != null) && (bssid.Length >= 66))
+                if ((bssid != null) && (bssid.Length >= 6))
                 {
                     strBssid = String.Format("{0:x2}", bssid[0]);
                     for (int _numBssidByte = 1; _numBssidByte < 6; _numBssidByte++)
@@ -987,8 +1028,64 @@ namespace Pritebex.DCWlan
             }
             else
             {
-                raise_ProcessEvent(this, temp);
+                _wlanIntfEventHandler(temp);
             }
+        }
+
+        /// <summary>
+        /// The host profile of a group the supplicant started.
+        /// </summary>
+        private static DCHostProfile HostProfile(P2PProfile p)
+        {
+            DCHostProfile profile = new DCHostProfile();
+            profile.ssid = p.ssid;
+            profile.hostMode = p.goMode;
+            profile.bssid = System.Net.NetworkInformation.PhysicalAddress.Parse(p.bssidStr);
+            if (!String.IsNullOrEmpty(p.psk))
+                profile.wpapsk = p.psk;
+            return profile;
+        }
+
+        /// <summary>
+        /// Passes an event on to the P2P interface's peer list and to the host interface, then to
+        /// the caller's ProcessEvent, on the dispatcher's thread when there is one.
+        /// </summary>
+        private void _wlanIntfEventHandler(DCEventArgs arg)
+        {
+            WpaWlanAdapter wpa = _p2pInterface as WpaWlanAdapter;
+            try
+            {
+                switch (arg.type)
+                {
+                    case DCEventType.DC_Event_P2P_Device_Discovered:
+                    case DCEventType.DC_Event_P2P_Service_Discovered:
+                        if (wpa != null)
+                            wpa.UpdateP2PPeerList(arg);
+                        break;
+                    case DCEventType.DC_Event_P2P_Group_Started:
+                        if (wpa != null && _hostInterface != null)
+                            _hostInterface.OnP2PNetworkStart(wpa.groupInterfaceAddress, HostProfile((P2PProfile)arg.eventObj));
+                        break;
+                    case DCEventType.DC_Event_P2P_Group_Removed:
+                        if (_hostInterface != null)
+                            _hostInterface.OnP2PNetworkStop();
+                        break;
+                    case DCEventType.DC_Event_Device_Connected:
+                    case DCEventType.DC_Event_Device_Disconnected:
+                        if (_hostInterface != null)
+                            _hostInterface.UpdateNeighbors();
+                        break;
+                    case DCEventType.DC_Event_Device_Server_IP_Found:
+                        if (_hostInterface != null)
+                            _hostInterface.OnServerIpFound((System.Net.IPAddress)arg.eventObj);
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                NativeWifi.traceSrc.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, "Event {0} not handled: {1}", arg.type, ex.Message);
+            }
+            raise_ProcessEvent(this, arg);
         }
 
         // Destructor
