@@ -148,11 +148,11 @@ unsafe partial class WlanAdapter : PritebexDevice
              System.IO.FileAccess.Read,System.IO.FileShare.ReadWrite);
 
             
-            // At most 5000 bytes are read. The whole 5000-byte buffer, including any unused zero
-            // tail, is passed to Unprotect.
+            // At most 5000 bytes are read, and only the bytes read are passed to Unprotect.
             byte[] encryptedBlob = new byte[5000];
             
             Int32 dwBytesRead=fileStream.Read(encryptedBlob, 0, 5000);
+            Array.Resize(ref encryptedBlob, dwBytesRead);
             // The adapter GUID is the DPAPI entropy, so a blob only decrypts for the same adapter
             // and user.
             byte[] id = m_intfGuid.ToByteArray();

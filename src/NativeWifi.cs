@@ -207,6 +207,21 @@ partial class NativeWifi : IDisposable
         return ret;
     }
 
+    // Gives up the manager's registration; true when the manager held it.
+    [return: MarshalAs(UnmanagedType.I1)]
+    public static bool UnRegisterWlanEvents(DCAdaptersManager manager)
+    {
+        bool ret = false;
+        m_mut.WaitOne();
+        if (m_manager == manager)
+        {
+            m_manager = null;
+            ret = true;
+        }
+        m_mut.ReleaseMutex();
+        return ret;
+    }
+
     // Registers the given adapter interface to receive wlan events
     public static void RegisterAdapterEvents(DCWlanVInterface adapter)
     {

@@ -100,10 +100,10 @@ namespace Native
                 List<Guid> before = Adapters.Select(a => a.guid).ToList();
                 if (p != path)
                     Watch(p);
+                Load(l < 0 ? null : p);
                 path = p;
                 stamp = t;
                 length = l;
-                Load(l < 0 ? null : p);
                 List<Guid> after = Adapters.Select(a => a.guid).ToList();
                 added = after.Except(before).ToList();
                 removed = before.Except(after).ToList();
@@ -165,15 +165,16 @@ namespace Native
 
         static void Load(string p)
         {
-            Adapters = new List<AirAdapter>();
-            Networks = new List<AirNetwork>();
-            Peers = new List<AirPeer>();
-            if (p == null)
-                return;
-            XElement air = XDocument.Load(p).Root;
+            List<AirAdapter> adapters = new List<AirAdapter>();
+            List<AirNetwork> networks = new List<AirNetwork>();
+            List<AirPeer> peers = new List<AirPeer>();
+            XElement air = new XElement("air");
+            if (p != null)
+                using (FileStream f = new FileStream(p, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
+                    air = XDocument.Load(f).Root;
             foreach (XElement a in air.Elements("adapter"))
             {
-                Adapters.Add(new AirAdapter
+                adapters.Add(new AirAdapter
                 {
                     guid = new Guid((string)a.Attribute("guid")),
                     description = (string)a.Attribute("description") ?? "",
@@ -188,7 +189,7 @@ namespace Native
             }
             foreach (XElement n in air.Elements("network"))
             {
-                Networks.Add(new AirNetwork
+                networks.Add(new AirNetwork
                 {
                     ssid = (string)n.Attribute("ssid"),
                     bssid = Mac((string)n.Attribute("bssid")),
@@ -226,8 +227,11 @@ namespace Native
                         uuid = (string)d.Attribute("uuid") ?? "",
                         uri = (string)d.Attribute("uri") ?? ""
                     };
-                Peers.Add(peer);
+                peers.Add(peer);
             }
+            Adapters = adapters;
+            Networks = networks;
+            Peers = peers;
         }
 
         static string[] Words(XElement e, string name)

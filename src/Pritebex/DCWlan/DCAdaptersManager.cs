@@ -124,7 +124,19 @@ namespace Pritebex.DCWlan
         //     Performs the work of disposing of the WiFi adapters managed by this class.
         private void FreeComponents()
         {
-            NativeWifi.ReleaseWlanHandle();
+            if (_adapters != null)
+            {
+                foreach (DCAdapter adapter in _adapters)
+                {
+                    adapter.wlanInterface.Dispose();
+                }
+            }
+            // Only the registered manager owns the wlan client; a manager refused for being the
+            // second one leaves it to the first.
+            if (NativeWifi.UnRegisterWlanEvents(this))
+            {
+                NativeWifi.ReleaseWlanHandle();
+            }
 
             if (this.components != null)
             {
