@@ -170,12 +170,13 @@ namespace DCDhcpServiceLib
                 OnIcsMessage(t, ics, msg);
         }
 
-        // Shares a public interface of this machine with the private one.
+        // Shares a public interface of this machine with the private one; without one sharing
+        // stays off.
         public ics_state EnableMyICS(string publicIntf, string privateIntf, bool wait)
         {
             if (string.IsNullOrEmpty(publicIntf) || !NetworkInterface.GetAllNetworkInterfaces().Any(n => n.Id == publicIntf))
             {
-                ics = ics_state.DCICS_FAILED;
+                ics = ics_state.DCICS_DISABLED;
                 Ics(ics_event_type.DCICS_EVENT_TYPE_ERROR, "No public interface " + publicIntf);
                 return ics;
             }

@@ -101,11 +101,12 @@ namespace DCWpaSupplicantLib
             }
         }
 
-        // The group running on an OS interface, for the DHCP server that serves it.
+        // The group running on an OS interface, for the DHCP server that serves it. An adapter
+        // gone from the air has no group.
         public static Group GroupOn(string ifname)
         {
             lock (all)
-                return all.Values.Select(s => s.group).FirstOrDefault(g => g != null && g.ifname == ifname);
+                return all.Values.Where(s => Air.Adapter(s.guid) != null).Select(s => s.group).FirstOrDefault(g => g != null && g.ifname == ifname);
         }
 
         public Guid guid;

@@ -9,7 +9,10 @@ using Xunit;
 
 namespace DCWlan.Tests
 {
-    public class WiFiDirectTests : IDisposable
+    /// <summary>
+    /// An adapter of a fresh air with Wi-Fi Direct enabled, and the events it raised.
+    /// </summary>
+    public abstract class P2PFixture : IDisposable
     {
         internal DCAdaptersManager manager;
         internal DCWlanVInterface wlan;
@@ -47,7 +50,10 @@ namespace DCWlan.Tests
                 manager.Dispose();
             DCWlanVInterface.wpaSupplicantEnabled = true;
         }
+    }
 
+    public class WiFiDirectTests : P2PFixture
+    {
         [Fact]
         public void P2PModeIsOnlyForSupplicantAdaptersWithP2P()
         {

@@ -112,6 +112,7 @@ namespace Pritebex.DCWlan
                             this.sDHCP.StopServer();
                         }
                         this.sDHCP.ReleaseDhcpServerIp(this.ni.Name);
+                        result = true;
                     }
                     else
                     {
