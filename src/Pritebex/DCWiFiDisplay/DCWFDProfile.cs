@@ -917,12 +917,15 @@ namespace Pritebex.DCWiFiDisplay
                 return false;
             }
 
-            // One 6-byte scratch buffer is refilled for each address and sub-object in turn.
+            // PhysicalAddress keeps the array it is given, so each address gets a 6-byte buffer of
+            // its own; the sub-objects copy what they read.
             tmp = new Byte[6];
             for (i = 0; i < 6; i++) tmp[i] = displayIEs[start++];
             deviceAddress = new PhysicalAddress(tmp);
+            tmp = new Byte[6];
             for (i = 0; i < 6; i++) tmp[i] = displayIEs[start++];
             associatedBSSID = new PhysicalAddress(tmp);
+            tmp = new Byte[6];
             // The device information bytes go into positions 0 and 1 and the throughput bytes into
             // 4 and 5, with 2 and 3 zeroed, forming the 6-byte input given to DCWFDDeviceInfo.
             tmp[0] = displayIEs[start++];
@@ -937,6 +940,7 @@ namespace Pritebex.DCWiFiDisplay
             tmp[0] = displayIEs[start++];
             coupledSinkInfo = new DCWFDCoupledSinkInfo(tmp, 0x00, 0x01);
 
+            tmp = new Byte[6];
             for (i = 0; i < 6; i++) tmp[i] = displayIEs[start++];
             coupledSinkAddress = new PhysicalAddress(tmp);
 

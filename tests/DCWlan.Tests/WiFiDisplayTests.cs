@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Xml.Linq;
+using Pritebex.DCWiFiDisplay;
+using Pritebex.DCWlan;
+using Xunit;
+
+namespace DCWlan.Tests
+{
+    public class WiFiDisplayTests : P2PFixture
+    {
+        [Fact]
+        public void DisplayIEsGoToTheSupplicant()
+        {
+            Enable();
+            DCWFDInterface wfd = wlan.EnableDisplay(true);
+            Assert.Equal(49152, wfd.displayIEs.DCWFDDeviceInfoSub.tcpPortNumber);
+            Assert.Equal(DCDisplayType.Source, wfd.displayIEs.DCWFDDeviceInfoSub.type);
+
+            wfd.displayIEs.DCWFDDeviceInfoSub.tcpPortNumber = 7236;
+            wfd.displayIEs.DCWFDLocalIPAddressSub.ipAddress = IPAddress.Parse("192.168.13.1");
+            wfd.displayIEs.DCWFDVideoFormatsSub.CEAResolutionRefreshRate1920x1080P24 = true;
+            wfd.displayIEs.DCWFDAudioFormatsSub.AC3ModesSupport6Channel = true;
+            Assert.True(wfd.UpdateDisplayIEs());
+
+            byte[] published = DCWpaSupplicantLib.Supplicant.For(wlan.dcAdapterGuid.ToString("B")).publishedIEs;
+            DCWFDInfoElements sent = new DCWFDInfoElements(published);
+            Assert.Equal(7236, sent.DCWFDDeviceInfoSub.tcpPortNumber);
+            Assert.Equal(IPAddress.Parse("192.168.13.1"), sent.DCWFDLocalIPAddressSub.ipAddress);
+            Assert.True(sent.DCWFDVideoFormatsSub.CEAResolutionRefreshRate1920x1080P24);
+            Assert.True(sent.DCWFDAudioFormatsSub.AC3ModesSupport6Channel);
+            Assert.NotNull(sent.DCWFD3DVideoFormatsSub);
+            Assert.NotNull(sent.DCWFDContentProtectionSub);
+            Assert.NotNull(sent.DCWFDCoupledSinkInfoSub);
+            Assert.NotNull(sent.DCWFDExtendedCapabilitySub);
+            Assert.NotNull(sent.DCWFDAssociatedBSSIDSub);
+
+            Assert.Same(wfd, wlan.EnableDisplay(false));
+            Assert.Null(wfd.displayIEs);
+            Assert.False(wfd.UpdateDisplayIEs());
+        }
+
+        [Fact]
+        public void PeersDisplayInfoComesFromTheAir()
+        {
+            Enable();
+            DCWFDDeviceInfo info = Discover().DCWFDInfo.DCWFDDeviceInfoSub;
+
+            Assert.Equal(DCDisplayType.PrimarySink, info.type);
+            Assert.True(info.sessionAvailable);
+            Assert.False(info.supportHDCP);
+            Assert.Equal(7236, info.tcpPortNumber);
+            Assert.Equal(200, info.maxAverageThroughput);
+        }
+
+        [Fact]
+        public void ReconnectableDevicesAreTheDisplaysToConnect()
+        {
+            Enable();
+            DCP2PDevice tv = Discover();
+            p2p.ConnectPeer(tv, true);
+            wlan.hostInterface.SaveDeviceNetworkInfo(wlan.hostInterface.neighbors.Single());
+            wlan.hostInterface.DisconnectNetwork();
+            DCWFDInterface wfd = wlan.EnableDisplay(true);
+
+            DCRawDevice display = wfd.GetDisplayDevices().Single();
+            Assert.Equal(Tv, display.Address);
+            Assert.True(wfd.ConnectDisplay(display));
+            Assert.Equal(DCMode.DC_P2P_GO, wlan.hostInterface.p2pMode);
+            Assert.False(wfd.ConnectDisplay(new DCP2PDeviceImpl(PhysicalAddress.Parse("02-00-00-00-00-99"))));
+        }
+
+        [Fact]
+        public void SessionRunsOnADisplayNeighbour()
+        {
+            Enable();
+            p2p.ConnectPeer(Discover(), false);
+            DCDisplayDevice tv = (DCDisplayDevice)wlan.hostInterface.neighbors.Single();
+            BlockingCollection<DDEventType> seen = new BlockingCollection<DDEventType>();
+            Func<DDEventType> next = () => { DDEventType t; Assert.True(seen.TryTake(out t, 5000)); return t; };
+            DCDisplayConfig config = new DCDisplayConfig("", tv.ipAddress, IPAddress.Parse("192.168.13.1"), null, 7236,
+                DDSessionMgmtType.DD_SessionMgmt_RTSP, DDVideoEncoderType.DD_VideoEncoder_MPEG2, false, false,
+                DDAudioEncoderType.DD_AudioEncoder_AC3, DDTransportType.DD_Transport_UDP, new DCDisplayCapRect(0, 1920, 0, 1080));
+
+            Assert.Equal(DDStatus.DD_Success, tv.StartSession(config, e => seen.Add(e.Type)));
+            Assert.Equal(DDEventType.DD_Event_Open_Complete, next());
+            Assert.Equal(DDState.SessionStarted, tv.CurrentState);
+            DCDisplayDevice other = new DCDisplayDeviceImpl(PhysicalAddress.Parse("02-00-00-00-00-99"));
+            Assert.Equal(DDStatus.DD_ConnectWithOtherDevice, other.StartSession(config, e => { }));
+            Assert.Equal(DDState.NotInited, other.CurrentState);
+
+            Assert.Equal(DDStatus.DD_Success, tv.StartStream());
+            Assert.Equal(DDEventType.DD_Event_Play_Complete, next());
+            Assert.Equal(DDState.StreamStared, tv.CurrentState);
+            Assert.Equal(DDStatus.DD_Success, tv.SetCaptureRect(new DCDisplayCapRect(0, 1280, 0, 720)));
+            Assert.Equal(DDStatus.DD_Success, tv.OpenFilterGraphView());
+            Assert.Equal(DDStatus.DD_Success, tv.CloseFilterGraphView());
+            Assert.Equal(DDStatus.DD_Success, tv.StopStream());
+            Assert.Equal(DDEventType.DD_Event_Stop_Complete, next());
+            Assert.Equal(DDStatus.DD_Success, tv.StopSession());
+            Assert.Equal(DDEventType.DD_Event_Close_Complete, next());
+            Assert.Equal(DDState.NotInited, tv.CurrentState);
+            Assert.Equal(DDStatus.DD_Error, tv.StartStream());
+
+            // The sink ends a session from its side when it goes: here it stops being a display.
+            Assert.Equal(DDStatus.DD_Success, tv.StartSession(config, e => { }));
+            Assert.Equal(DDEventType.DD_Event_Open_Complete, next());
+            XDocument air = TestAir.Current();
+            air.Root.Element("peer").Attribute("wfd").Remove();
+            TestAir.Save(air);
+            Assert.Equal(DDEventType.DD_Event_Closing, next());
+            Assert.Equal(DDState.SessionClosing, tv.CurrentState);
+            tv.StopSession();
+        }
+    }
+}
