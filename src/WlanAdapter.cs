@@ -496,6 +496,8 @@ class WlanXmlProfile : DCProfile
         {
             string hex = v("keyMaterial");
             keyEncryptions[0].key = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+            if (hex.Length == 10 || hex.Length == 26)
+                keyEncryptions[0].len = (uint)hex.Length / 2;
         }
     }
 }
