@@ -136,7 +136,7 @@ partial class NativeWifi : IDisposable
                 RaiseDCEvent(data.InterfaceGuid, DCEventType.DC_Event_ConnectionComplete, data.strProfileName);
                 break;
             case Wlanapi.wlan_notification_acm_connection_attempt_fail:
-                RaiseDCEvent(data.InterfaceGuid, DCEventType.DC_Event_ConnectionAttemptFail, new StringWlanError(data.reasonCode).errorMsg);
+                RaiseDCEvent(data.InterfaceGuid, DCEventType.DC_Event_ConnectionAttemptFail, String.Format("{0} (reason 0x{1:x})", data.strProfileName, data.reasonCode));
                 break;
             case Wlanapi.wlan_notification_acm_scan_fail:
                 RaiseDCEvent(data.InterfaceGuid, DCEventType.DC_Event_Auto_Scan_Fail, "Scan failed");
