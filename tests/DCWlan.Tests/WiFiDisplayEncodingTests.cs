@@ -84,9 +84,12 @@ namespace DCWlan.Tests
             Assert.Equal(IPAddress.None, new DCWFDLocalIPAddress(new byte[] { 1, 10 }, 0, 5).ipAddress);
             Assert.False(new DCWFDVideoFormats(new byte[4], 2, 21).CEAResolutionRefreshRate640x480P60);
 
-            // A sub-element whose length runs past the end is not read.
+            // A sub-element whose length runs past the end is not read, nor a header cut short.
             DCWFDInfoElements e = new DCWFDInfoElements(new byte[] { 0, 0, 6, 0x01, 0x93 });
             Assert.Null(e.DCWFDDeviceInfoSub);
+            e = new DCWFDInfoElements(SubElement(5, 0x01).Concat(new byte[] { 8, 0 }).ToArray());
+            Assert.True(e.DCWFDContentProtectionSub.contentProtectionHDCP20Supported);
+            Assert.Null(e.DCWFDLocalIPAddressSub);
         }
 
         [Fact]

@@ -321,7 +321,8 @@ namespace Pritebex.DCWiFiDisplay
 										break;
 							}
 					fieldByteLen = displayIEs.Length;
-		                        if((offset + len + 2) > fieldByteLen) break;
+		                        // The next three-byte header must fit after the current body.
+		                        if((offset + len + 3) > fieldByteLen) break;
 		                        // Step over the current body, then read the next three-byte
 		                        // header.
 		                        offset = offset + len;
