@@ -136,7 +136,7 @@ namespace DCWlan.Tests
         [Fact]
         public void PeersRequestsReachTheCaller()
         {
-            Enable();
+            Enable(AddGroupOwner);
             DCP2PDevice tv = Discover();
 
             p2p.SendP2PDiscProvRequest(Tv, WPSMethod.WPS_PUSH_BUTTON);
@@ -151,6 +151,14 @@ namespace DCWlan.Tests
             Assert.Equal(Tv, join.deviceAddr);
             Assert.Equal(DCP2PDevicePasswordType.PushButton, join.connMethod);
             Assert.Single(wlan.hostInterface.neighbors);
+
+            // A peer that owned a group stored with us invites us back into it.
+            DCP2PDevice phone = p2p.peers.Single(p => p.name == "Phone");
+            p2p.JoinPeerGroup(phone, true);
+            p2p.SendP2PDiscProvRequest(phone.Address, WPSMethod.WPS_PIN_DISPLAY);
+            DCP2PInvitationRequest invitation = (DCP2PInvitationRequest)events.Last(e => e.type == DCEventType.DC_Event_P2P_Invitation_Request).eventObj;
+            Assert.Equal(phone.Address, invitation.deviceAddr);
+            Assert.True(invitation.invokePersistent);
         }
 
         [Fact]
