@@ -394,8 +394,7 @@ namespace Native
             Interface i = Find(hClientHandle, pInterfaceGuid, out a);
             if (i == null)
                 return ERROR_INVALID_PARAMETER;
-            bool on = i.softwareRadio && a.hardwareRadio;
-            Notify(pInterfaceGuid, on ? wlan_notification_acm_scan_complete : wlan_notification_acm_scan_fail, null, 0);
+            Notify(pInterfaceGuid, RadioOn(i, a) ? wlan_notification_acm_scan_complete : wlan_notification_acm_scan_fail, null, 0);
             return ERROR_SUCCESS;
         }
 
