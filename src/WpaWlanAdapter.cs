@@ -108,6 +108,12 @@ internal class WpaWlanAdapter : WlanAdapter, Pritebex.DCWlan.DCP2PVInterface, Pr
 		case "AP-STA-DISCONNECTED":
 		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_Device_Disconnected, PhysicalAddress.Parse(words[1].ToUpper().Replace(':', '-')));
 		    break;
+		case "CTRL-EVENT-CONNECTED":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_ConnectionComplete, rest);
+		    break;
+		case "CTRL-EVENT-SSID-TEMP-DISABLED":
+		    _RaiseEvent(Pritebex.DCWlan.DCEventType.DC_Event_ConnectionAttemptFail, rest);
+		    break;
 	    }
 	}
 	catch (Exception exp)

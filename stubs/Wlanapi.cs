@@ -168,8 +168,10 @@ namespace Native
         public const uint wlan_notification_acm_interface_removal = 14;
         public const uint wlan_notification_acm_disconnected = 21;
 
-        // The reason code of a connection that failed on its key.
-        public const uint WLAN_REASON_CODE_KEY_MISMATCH = 0x30005;
+        // The reason codes of a connection to a network that is not in sight and of one whose
+        // security settings or key do not match.
+        public const uint WLAN_REASON_CODE_NETWORK_NOT_AVAILABLE = 0x2800B;
+        public const uint WLAN_REASON_CODE_KEY_MISMATCH = 0x2800D;
 
         class Interface
         {
@@ -413,10 +415,10 @@ namespace Native
             ppWlanBssList = Air.Networks.Where(n => RadioOn(i, a)).Select(n => new _WLAN_BSS_ENTRY
             {
                 dot11Ssid = n.ssid,
-                dot11Bssid = n.bssid,
+                dot11Bssid = (byte[])n.bssid.Clone(),
                 uLinkQuality = n.quality,
                 ulChCenterFrequency = n.frequency,
-                rates = n.rates,
+                rates = (double[])n.rates.Clone(),
                 privacy = n.auth != "open" || n.cipher != "none"
             }).ToArray();
             return ERROR_SUCCESS;
@@ -593,7 +595,7 @@ namespace Native
             {
                 lock (sync)
                     i.state = _WLAN_INTERFACE_STATE.wlan_interface_state_disconnected;
-                Notify(pInterfaceGuid, wlan_notification_acm_connection_attempt_fail, strProfile, WLAN_REASON_CODE_KEY_MISMATCH);
+                Notify(pInterfaceGuid, wlan_notification_acm_connection_attempt_fail, strProfile, n == null || !RadioOn(i, a) ? WLAN_REASON_CODE_NETWORK_NOT_AVAILABLE : WLAN_REASON_CODE_KEY_MISMATCH);
             }
             return ERROR_SUCCESS;
         }

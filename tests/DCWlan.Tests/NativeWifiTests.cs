@@ -210,10 +210,16 @@ namespace DCWlan.Tests
             DCWlanVInterface wlan = Open(g);
             wlan.CreateProfile(Profile("Wrong", "wrongkey1"));
             wlan.CreateProfile(Profile("Home", "secret123"));
+            DCProfile away = Profile("Away", "secret123");
+            away.ssid = "Elsewhere";
+            wlan.CreateProfile(away);
 
             wlan.ApplyProfile("Wrong");
             Assert.Equal("DC_Event_ConnectionStart DC_Event_ConnectionAttemptFail", string.Join(" ", events.Select(e => e.type)));
+            Assert.Equal("Wrong (reason 0x2800d)", events.Last().description);
             Assert.Equal(DCConnectionStatus.DC_Disconnected, wlan.connectionStatus);
+            wlan.ApplyProfile("Away");
+            Assert.Equal("Away (reason 0x2800b)", events.Last().description);
 
             events.Clear();
             wlan.ApplyProfile("Home");

@@ -268,8 +268,19 @@ namespace DCWlan.Tests
             cafe.ssid = "Cafe";
             cafe.authentication = DCAuthMethod.DC_Auth_Open;
             wlan.CreateProfile(cafe);
+            DCProfile wrong = new DCProfile();
+            wrong.profileName = "Wrong";
+            wrong.ssid = "HomeNet";
+            wrong.authentication = DCAuthMethod.DC_Auth_WPA2PSK;
+            wrong.wpapsk = "wrongkey1";
+            wlan.CreateProfile(wrong);
+            Assert.Null(wlan.EnableP2PMode(false, new DCP2PConfig()));
 
+            wlan.ApplyProfile("Wrong");
+            Assert.Equal(DCEventType.DC_Event_ConnectionAttemptFail, events.Last().type);
+            Assert.Equal(DCConnectionStatus.DC_Disconnected, wlan.connectionStatus);
             wlan.ApplyProfile("Home");
+            Assert.Equal(DCEventType.DC_Event_ConnectionComplete, events.Last().type);
             Assert.Equal(DCConnectionStatus.DC_Connected, wlan.connectionStatus);
             Assert.Equal("HomeNet", wlan.currentSSID);
             Assert.Equal("00-aa-bb-cc-dd-01", wlan.currentBSSID);
