@@ -71,6 +71,16 @@ namespace DCDhcpServiceLib
 
     public class DcDhcpServerClass : DcDhcpServer, IDisposable
     {
+        static readonly List<DcDhcpServerClass> servers = new List<DcDhcpServerClass>();
+
+        // The MAC of the station that a running server leased ip to, or null.
+        public static byte[] LeasedTo(string ip)
+        {
+            lock (servers)
+                return servers.Where(d => d.state == dhcp_server_state.DCDHCP_SERVER_STATE_RUNNING).SelectMany(d => d.leases)
+                    .Where(l => l.bstrIpAddr == ip).Select(l => l.arrMacAddress).FirstOrDefault();
+        }
+
         DcDhcpServerInfo info;
         bool inited;
         dhcp_server_state state = dhcp_server_state.DCDHCP_SERVER_STATE_STOPPED;
@@ -94,6 +104,9 @@ namespace DCDhcpServiceLib
             IPAddress.Parse(info.m_arrIntfInfo[0].m_psListenOnIp);
             this.info = info;
             inited = true;
+            lock (servers)
+                if (!servers.Contains(this))
+                    servers.Add(this);
             leases.Clear();
             Message(dhcp_event_type.DCDHCP_EVENT_TYPE_INFORMATION, "Configured for " + info.m_arrIntfInfo[0].m_psAdapterName + " on " + info.m_arrIntfInfo[0].m_psListenOnIp);
         }
@@ -200,6 +213,8 @@ namespace DCDhcpServiceLib
         public void Dispose()
         {
             state = dhcp_server_state.DCDHCP_SERVER_STATE_STOPPED;
+            lock (servers)
+                servers.Remove(this);
         }
     }
 }

@@ -1,8 +1,9 @@
 // Stand-in for the Wi-Fi Display RTSP/encoder source server COM server (DirectDisplayServerLib).
 // No video is captured or sent: it keeps the session settings and walks the session through its
-// states, completing each command asynchronously through DirectDisplayEvent. The sink ends the
-// session from its side (DDS_EVENT_SESSION_TERMINATED_IND) when no Wi-Fi Display peer is left in
-// the air.
+// states, completing each command asynchronously through DirectDisplayEvent. The sink, the station
+// that the DHCP stand-in leased the destination address to, ends the session from its side
+// (DDS_EVENT_SESSION_TERMINATED_IND, once) when it leaves the air or stops being a Wi-Fi Display
+// peer; the server keeps that session until its caller stops it.
 using System;
 using System.Linq;
 using System.Net;
@@ -49,6 +50,8 @@ namespace DirectDisplayServerLib
         readonly object sync = new object();
         Task last = Task.FromResult(0);
         string session;
+        byte[] sink;
+        bool closing;
         bool playing;
         bool filterGraphView;
 
@@ -73,8 +76,13 @@ namespace DirectDisplayServerLib
             RtspPort = 7236;
             Air.Changed += () =>
             {
-                if (session != null && !Air.Peers.Any(p => p.wfd != null))
-                    Complete(tag_dds_event.DDS_EVENT_SESSION_TERMINATED_IND, () => session = null);
+                lock (sync)
+                {
+                    if (session == null || closing || sink == null || Air.Peers.Any(p => p.wfd != null && p.iface.SequenceEqual(sink)))
+                        return;
+                    closing = true;
+                    Complete(tag_dds_event.DDS_EVENT_SESSION_TERMINATED_IND, () => { });
+                }
             };
         }
 
@@ -106,6 +114,8 @@ namespace DirectDisplayServerLib
             if (!IPAddress.TryParse(DestIpAddress ?? "", out dest) || RtspPort == 0 || RtspPort > 65535)
                 throw new ArgumentException("Invalid sink address " + DestIpAddress + ":" + RtspPort);
             session = Guid.NewGuid().ToString();
+            sink = DCDhcpServiceLib.DcDhcpServerClass.LeasedTo(dest.ToString());
+            closing = false;
             Complete(tag_dds_event.DDS_EVENT_SESSION_OPEN_COMPLETE, () => { });
         }
 
@@ -127,6 +137,7 @@ namespace DirectDisplayServerLib
         {
             if (session == null)
                 throw new InvalidOperationException("No session");
+            closing = true;
             Complete(tag_dds_event.DDS_EVENT_SESSION_CLOSE_COMPLETE, () => { session = null; playing = false; });
         }
 

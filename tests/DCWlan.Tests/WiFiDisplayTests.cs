@@ -12,6 +12,43 @@ namespace DCWlan.Tests
 {
     public class WiFiDisplayTests : P2PFixture
     {
+        BlockingCollection<DDEventType> seen = new BlockingCollection<DDEventType>();
+
+        DDEventType Next()
+        {
+            DDEventType t;
+            Assert.True(seen.TryTake(out t, 5000));
+            return t;
+        }
+
+        static DCDisplayConfig Config(DCDevice sink)
+        {
+            return new DCDisplayConfig("", sink.ipAddress, IPAddress.Parse("192.168.13.1"), null, 7236,
+                DDSessionMgmtType.DD_SessionMgmt_RTSP, DDVideoEncoderType.DD_VideoEncoder_MPEG2, false, false,
+                DDAudioEncoderType.DD_AudioEncoder_AC3, DDTransportType.DD_Transport_UDP, new DCDisplayCapRect(0, 1920, 0, 1080));
+        }
+
+        // Another display peer, named name, whose addresses end in the byte given.
+        static void AddDisplay(XDocument air, string name, int b)
+        {
+            XElement copy = new XElement(air.Root.Element("peer"));
+            copy.SetAttributeValue("name", name);
+            copy.SetAttributeValue("address", "02-10-20-30-" + b.ToString("X2") + "-50");
+            copy.SetAttributeValue("interface", "02-10-20-30-" + b.ToString("X2") + "-51");
+            air.Root.Add(copy);
+        }
+
+        void Remove(string name)
+        {
+            XDocument air = TestAir.Current();
+            air.Root.Elements("peer").Single(p => (string)p.Attribute("name") == name).Remove();
+            TestAir.Save(air);
+        }
+
+        DCDisplayDevice Neighbour(string name)
+        {
+            return (DCDisplayDevice)wlan.hostInterface.neighbors.Single(d => d.name == name);
+        }
         [Fact]
         public void DisplayIEsGoToTheSupplicant()
         {
@@ -79,41 +116,87 @@ namespace DCWlan.Tests
             Enable();
             p2p.ConnectPeer(Discover(), false);
             DCDisplayDevice tv = (DCDisplayDevice)wlan.hostInterface.neighbors.Single();
-            BlockingCollection<DDEventType> seen = new BlockingCollection<DDEventType>();
-            Func<DDEventType> next = () => { DDEventType t; Assert.True(seen.TryTake(out t, 5000)); return t; };
-            DCDisplayConfig config = new DCDisplayConfig("", tv.ipAddress, IPAddress.Parse("192.168.13.1"), null, 7236,
-                DDSessionMgmtType.DD_SessionMgmt_RTSP, DDVideoEncoderType.DD_VideoEncoder_MPEG2, false, false,
-                DDAudioEncoderType.DD_AudioEncoder_AC3, DDTransportType.DD_Transport_UDP, new DCDisplayCapRect(0, 1920, 0, 1080));
+            DCDisplayConfig config = Config(tv);
 
             Assert.Equal(DDStatus.DD_Success, tv.StartSession(config, e => seen.Add(e.Type)));
-            Assert.Equal(DDEventType.DD_Event_Open_Complete, next());
+            Assert.Equal(DDEventType.DD_Event_Open_Complete, Next());
             Assert.Equal(DDState.SessionStarted, tv.CurrentState);
             DCDisplayDevice other = new DCDisplayDeviceImpl(PhysicalAddress.Parse("02-00-00-00-00-99"));
             Assert.Equal(DDStatus.DD_ConnectWithOtherDevice, other.StartSession(config, e => { }));
             Assert.Equal(DDState.NotInited, other.CurrentState);
 
             Assert.Equal(DDStatus.DD_Success, tv.StartStream());
-            Assert.Equal(DDEventType.DD_Event_Play_Complete, next());
+            Assert.Equal(DDEventType.DD_Event_Play_Complete, Next());
             Assert.Equal(DDState.StreamStared, tv.CurrentState);
             Assert.Equal(DDStatus.DD_Success, tv.SetCaptureRect(new DCDisplayCapRect(0, 1280, 0, 720)));
             Assert.Equal(DDStatus.DD_Success, tv.OpenFilterGraphView());
             Assert.Equal(DDStatus.DD_Success, tv.CloseFilterGraphView());
             Assert.Equal(DDStatus.DD_Success, tv.StopStream());
-            Assert.Equal(DDEventType.DD_Event_Stop_Complete, next());
+            Assert.Equal(DDEventType.DD_Event_Stop_Complete, Next());
             Assert.Equal(DDStatus.DD_Success, tv.StopSession());
-            Assert.Equal(DDEventType.DD_Event_Close_Complete, next());
+            Assert.Equal(DDEventType.DD_Event_Close_Complete, Next());
             Assert.Equal(DDState.NotInited, tv.CurrentState);
             Assert.Equal(DDStatus.DD_Error, tv.StartStream());
 
             // The sink ends a session from its side when it goes: here it stops being a display.
             Assert.Equal(DDStatus.DD_Success, tv.StartSession(config, e => { }));
-            Assert.Equal(DDEventType.DD_Event_Open_Complete, next());
+            Assert.Equal(DDEventType.DD_Event_Open_Complete, Next());
             XDocument air = TestAir.Current();
             air.Root.Element("peer").Attribute("wfd").Remove();
             TestAir.Save(air);
-            Assert.Equal(DDEventType.DD_Event_Closing, next());
+            Assert.Equal(DDEventType.DD_Event_Closing, Next());
             Assert.Equal(DDState.SessionClosing, tv.CurrentState);
             tv.StopSession();
+        }
+
+        [Fact]
+        public void SessionGoesOnWhenAnotherStationJoins()
+        {
+            Enable(air => AddDisplay(air, "KitchenTV", 0x41));
+            p2p.ConnectPeer(Discover(), false);
+            DCDisplayDevice tv = Neighbour("LivingRoomTV");
+            Assert.Equal(DDStatus.DD_Success, tv.StartSession(Config(tv), e => seen.Add(e.Type)));
+            Assert.Equal(DDEventType.DD_Event_Open_Complete, Next());
+
+            p2p.InvitePeer(p2p.peers.Single(p => p.name == "KitchenTV"));
+            Assert.Same(tv, Neighbour("LivingRoomTV"));
+            Assert.Equal(DDStatus.DD_Success, tv.StartStream());
+            Assert.Equal(DDEventType.DD_Event_Play_Complete, Next());
+            Assert.Equal(DDState.StreamStared, Neighbour("LivingRoomTV").CurrentState);
+            Assert.Equal(DDStatus.DD_Success, tv.StopSession());
+            Assert.Equal(DDEventType.DD_Event_Close_Complete, Next());
+        }
+
+        [Fact]
+        public void OnlyTheSessionsSinkClosesItOnceAndTheCallerStopsIt()
+        {
+            Enable(air => { AddDisplay(air, "KitchenTV", 0x41); AddDisplay(air, "Projector", 0x42); });
+            p2p.ConnectPeer(Discover(), false);
+            p2p.InvitePeer(p2p.peers.Single(p => p.name == "KitchenTV"));
+            DDEventType t;
+            // The display server keeps each session's handler: the first one serves both.
+            DDEventHandler handler = e => seen.Add(e.Type);
+            foreach (string name in new[] { "LivingRoomTV", "KitchenTV" })
+            {
+                DCDisplayDevice sink = Neighbour(name);
+                Assert.Equal(DDStatus.DD_Success, sink.StartSession(Config(sink), handler));
+                handler = e => { };
+                Assert.Equal(DDEventType.DD_Event_Open_Complete, Next());
+                if (name == "LivingRoomTV")
+                {
+                    // A display that is not in the session leaves.
+                    Remove("Projector");
+                    Assert.False(seen.TryTake(out t, 300));
+                }
+
+                Remove(name);
+                Assert.Equal(DDEventType.DD_Event_Closing, Next());
+                Assert.False(seen.TryTake(out t, 300));
+                Assert.Equal(DDState.SessionClosing, sink.CurrentState);
+                Assert.Equal(DDStatus.DD_Success, sink.StopSession());
+                Assert.Equal(DDEventType.DD_Event_Close_Complete, Next());
+                Assert.Equal(DDState.NotInited, sink.CurrentState);
+            }
         }
     }
 }

@@ -1441,19 +1441,42 @@ namespace Pritebex.DCWlan
             }
         }
         /// <summary>
-        /// Stations joined or left the group: the neighbours are listed again.
+        /// Stations joined or left the group. A station that left is removed and a new one added;
+        /// one still in the group keeps its object, which GetDeviceList has refreshed in place.
         /// </summary>
         internal void UpdateNeighbors()
         {
+            NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::UpdateNeighbors: ");
             DCDevice[] deviceList = this.GetDeviceList();
-            this._ds.Clear();
-            if (deviceList != null)
+            if (deviceList == null)
             {
-                foreach (DCDevice d in deviceList)
+                deviceList = new DCDevice[0];
+            }
+            for (int i = this._ds.Count - 1; i >= 0; i--)
+            {
+                if (!HasDevice(deviceList, this._ds[i].macAddress))
+                {
+                    this._ds.RemoveAt(i);
+                }
+            }
+            foreach (DCDevice d in deviceList)
+            {
+                if (!HasDevice(this._ds, d.macAddress))
                 {
                     this._ds.Add(d);
                 }
             }
+        }
+        private static bool HasDevice(IEnumerable<DCDevice> devices, PhysicalAddress mac)
+        {
+            foreach (DCDevice d in devices)
+            {
+                if (d.macAddress.Equals(mac))
+                {
+                    return true;
+                }
+            }
+            return false;
         }
         /// <summary>
         /// The OS found the DHCP server of the group this side joined, which is the group owner.
