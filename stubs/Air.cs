@@ -74,6 +74,8 @@ namespace Native
         public static List<AirAdapter> Adapters = new List<AirAdapter>();
         public static List<AirNetwork> Networks = new List<AirNetwork>();
         public static List<AirPeer> Peers = new List<AirPeer>();
+        // <computer manufacturer="…" model="…"/>: this machine, as WMI describes it.
+        public static XElement Computer;
 
         // An adapter that appeared (true) or went (false) when the file was read again.
         public static event Action<Guid, bool> AdapterChanged;
@@ -232,6 +234,7 @@ namespace Native
             Adapters = adapters;
             Networks = networks;
             Peers = peers;
+            Computer = air.Element("computer");
         }
 
         static string[] Words(XElement e, string name)

@@ -127,8 +127,11 @@ namespace DCDhcpServiceLib
             Message(dhcp_event_type.DCDHCP_EVENT_TYPE_INFORMATION, "Server stopped");
         }
 
+        // A group's interface goes with the group, and a server on it stops.
         public dhcp_server_state GetServerState()
         {
+            if (state == dhcp_server_state.DCDHCP_SERVER_STATE_RUNNING && Supplicant.GroupOn(info.m_arrIntfInfo[0].m_psAdapterName) == null)
+                StopServer();
             return state;
         }
 

@@ -96,7 +96,10 @@ namespace DCWpaSupplicantLib
             {
                 Supplicant s;
                 if (!all.TryGetValue(name, out s))
+                {
                     all[name] = s = new Supplicant { guid = new Guid(name) };
+                    Air.Changed += s.StationsLeave;
+                }
                 return s;
             }
         }
@@ -223,10 +226,10 @@ namespace DCWpaSupplicantLib
         string Carrier()
         {
             string name = Adapter.groupInterface;
-            if (!string.IsNullOrEmpty(name))
+            NetworkInterface[] all = NetworkInterface.GetAllNetworkInterfaces();
+            if (all.Any(n => n.Name == name))
                 return name;
-            return NetworkInterface.GetAllNetworkInterfaces()
-                .Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.GetPhysicalAddress().GetAddressBytes().Length == 6)
+            return all.Where(n => n.NetworkInterfaceType != NetworkInterfaceType.Loopback && n.GetPhysicalAddress().GetAddressBytes().Length == 6)
                 .Select(n => n.Name).FirstOrDefault() ?? "";
         }
 
@@ -263,6 +266,22 @@ namespace DCWpaSupplicantLib
             if (!group.stations.Contains(peer))
                 group.stations.Add(peer);
             Ctl("AP-STA-CONNECTED " + Addr(peer.iface) + " p2p_dev_addr=" + Addr(peer.address));
+        }
+
+        // The stations of the group we own that are gone from the air leave it.
+        void StationsLeave()
+        {
+            Group g = group;
+            if (g == null || !g.go)
+                return;
+            List<AirPeer> gone;
+            lock (g)
+            {
+                gone = g.stations.Where(p => !Air.Peers.Any(a => a.iface.SequenceEqual(p.iface))).ToList();
+                g.stations = g.stations.Except(gone).ToList();
+            }
+            foreach (AirPeer p in gone)
+                Ctl("AP-STA-DISCONNECTED " + Addr(p.iface) + " p2p_dev_addr=" + Addr(p.address));
         }
 
         public void RemoveGroup()
@@ -338,7 +357,7 @@ namespace DCWpaSupplicantLib
         {
             AirAdapter a = s.Adapter;
             s.level = level;
-            s.group = null;
+            s.RemoveGroup();
             s.found.Clear();
             s.services.Clear();
             s.persisted.Clear();
@@ -374,10 +393,10 @@ namespace DCWpaSupplicantLib
         {
             s.P2PRequired();
             s.Trace(tag_wpa_trace_level.WPA_TRACE_LEVEL_INFO, "p2p_find " + type);
-            foreach (AirPeer p in Air.Peers.ToList())
+            // The peers found are those in the air now, one entry for each device address.
+            s.found = Air.Peers.ToList();
+            foreach (AirPeer p in s.found)
             {
-                if (!s.found.Contains(p))
-                    s.found.Add(p);
                 s.Ctl(string.Format("P2P-DEVICE-FOUND {0} p2p_dev_addr={1} pri_dev_type={2} name='{3}' config_methods=0x{4:x} dev_capab=0x25 group_capab=0x{5:x}",
                     Supplicant.Addr(p.iface), Supplicant.Addr(p.address), p.type, p.name, p.configMethods, p.groupOwner ? 1 : 0));
             }

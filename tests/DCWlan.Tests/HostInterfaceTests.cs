@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.Threading;
 using System.Xml.Linq;
 using Pritebex.DCWlan;
 using Xunit;
@@ -50,6 +51,20 @@ namespace DCWlan.Tests
             Assert.True(neighbour.browsable);
             host.RefreshDeviceListProperties(DCDevicePropertyMethod.DC_AllFDDiscovery);
             Assert.Equal("My Laptop", neighbour.properties.First().friendlyName);
+        }
+
+        [Fact]
+        public void StationGoneFromTheAirLeavesTheGroup()
+        {
+            DCHostVInterface host = OwnGroup(AddLaptop);
+            p2p.InvitePeer(p2p.peers.Single(p => p.name == "Laptop"));
+            XDocument air = TestAir.Current();
+            air.Root.Element("peer").Remove();
+            TestAir.Save(air);
+
+            Assert.True(SpinWait.SpinUntil(() => host.neighbors.Count == 1, 5000));
+            Assert.Equal("Laptop", host.neighbors.Single().name);
+            Assert.Equal(PhysicalAddress.Parse("02-10-20-30-40-51"), events.Last(e => e.type == DCEventType.DC_Event_Device_Disconnected).eventObj);
         }
 
         [Fact]

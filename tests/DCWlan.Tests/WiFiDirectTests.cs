@@ -21,13 +21,13 @@ namespace DCWlan.Tests
         internal static readonly PhysicalAddress Tv = PhysicalAddress.Parse("02-10-20-30-40-50");
 
         // Opens the adapter of a fresh air and enables Wi-Fi Direct on it.
-        internal DCP2PVInterface Enable(Action<XDocument> change = null)
+        internal DCP2PVInterface Enable(Action<XDocument> change = null, DCP2PConfig config = null)
         {
             Guid g = TestAir.Write(change);
             manager = new DCAdaptersManager();
             wlan = manager.wlanAdapters.Single(a => a.guid == g).wlanInterface;
             wlan.ProcessEvent += (s, e) => events.Add(e);
-            p2p = wlan.EnableP2PMode(true, new DCP2PConfig());
+            p2p = wlan.EnableP2PMode(true, config ?? new DCP2PConfig());
             return p2p;
         }
 
@@ -60,7 +60,13 @@ namespace DCWlan.Tests
             Assert.NotNull(Enable());
             Assert.NotNull(wlan.hostInterface);
             Assert.Equal(DCMode.DC_P2P_InActive, wlan.hostInterface.p2pMode);
+            // Turning P2P off ends the group this side owns.
+            p2p.ConnectPeer(Discover(), false);
             Assert.Null(wlan.EnableP2PMode(false, new DCP2PConfig()));
+            Assert.Contains(events, e => e.type == DCEventType.DC_Event_P2P_Group_Removed);
+            Assert.Equal(DCMode.DC_P2P_InActive, wlan.hostInterface.p2pMode);
+            Assert.Empty(wlan.hostInterface.neighbors);
+            Assert.Equal(DHCPServerState.Stopped, wlan.hostInterface.DhcpState());
             manager.Dispose();
 
             Assert.Null(Enable(air => air.Root.Element("adapter").SetAttributeValue("p2p", "false")));
@@ -100,6 +106,22 @@ namespace DCWlan.Tests
             Assert.Null(p2p.GetPeerInfo(Tv));
         }
     
+        [Fact]
+        public void RediscoveryFollowsTheAir()
+        {
+            Enable(AddGroupOwner);
+            Discover();
+            XDocument air = TestAir.Current();
+            air.Root.Element("peer").SetAttributeValue("name", "BedroomTV");
+            air.Root.Elements("peer").Last().Remove();
+            TestAir.Save(air);
+
+            Assert.Equal("BedroomTV", Discover().name);
+            Assert.Single(p2p.peers);
+            Assert.Equal("BedroomTV", p2p.GetPeerInfo(Tv).name);
+            Assert.Null(p2p.GetPeerInfo(PhysicalAddress.Parse("02-60-70-80-90-A0")));
+        }
+
         [Fact]
         public void ConnectingToAPeerFormsAGroup()
         {
@@ -164,13 +186,16 @@ namespace DCWlan.Tests
         [Fact]
         public void GroupsStartAsOwnerAndEnd()
         {
-            Enable();
+            // The caller's device name names the group; an OS interface that is not there falls back.
+            DCP2PConfig config = new DCP2PConfig();
+            config.devName = "BenchBox";
+            Enable(air => air.Root.Element("adapter").SetAttributeValue("groupInterface", "nosuch0"), config);
             DCHostVInterface host = wlan.hostInterface;
 
             p2p.StartNewGroup(true);
             Assert.Equal(DCMode.DC_P2P_GO, host.p2pMode);
             string ssid = host.hostSSID;
-            Assert.StartsWith("DIRECT-", ssid);
+            Assert.Matches("^DIRECT-[a-z]{2}-BenchBox$", ssid);
             Assert.Equal(((WpaWlanAdapter)p2p).groupInterfaceAddress.ToString(), host.hostBSSID);
             Assert.Equal(ssid, host.p2pProfile.ssid);
             Assert.True(host.p2pProfile.hostMode);
