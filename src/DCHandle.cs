@@ -66,14 +66,6 @@ unsafe partial class  PritebexDevice : IDisposable
         m_handle = (void*)(0xffffffffffffffff);
     }
 
-    // Sets or queries a driver OID on the vendor device. No such driver is present: the request
-    // is refused with ERROR_NOT_SUPPORTED.
-    public uint AthQueryDeviceOid(uint oid, byte* buffer, uint size, [MarshalAs(UnmanagedType.U1)] bool set)
-    {
-        NativeWifi.traceSrc.TraceEvent(TraceEventType.Warning, 0, "PritebexDevice::AthQueryDeviceOid: no device for oid {0:x}", oid);
-        return 50;
-    }
-
 }
 
 unsafe partial class WlanAdapter : PritebexDevice

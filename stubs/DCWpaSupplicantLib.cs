@@ -13,11 +13,7 @@ using System.Threading;
 
 namespace DCWpaSupplicantLib
 {
-    public enum tag_wpa_states
-    {
-        WPA_DISCONNECTED, WPA_INTERFACE_DISABLED, WPA_INACTIVE, WPA_SCANNING, WPA_AUTHENTICATING,
-        WPA_ASSOCIATING, WPA_ASSOCIATED, WPA_4WAY_HANDSHAKE, WPA_GROUP_HANDSHAKE, WPA_COMPLETED
-    }
+    public enum tag_wpa_states { WPA_DISCONNECTED, WPA_COMPLETED }
 
     // wpa_supplicant's message levels, least severe first.
     public enum tag_wpa_trace_level
@@ -124,7 +120,7 @@ namespace DCWpaSupplicantLib
         public string net0ssid, net0psk;
 
         public string devName = "", postfix = "";
-        public int goIntent, opChannel;
+        public int opChannel;
         public List<AirPeer> found = new List<AirPeer>();
         public Group group;
         public Dictionary<string, Persisted> persisted = new Dictionary<string, Persisted>();
@@ -385,7 +381,6 @@ namespace DCWpaSupplicantLib
         public void P2PConfigOperation(int goIntent, int listenChannel, int opChannel, int listenClass, int opClass)
         {
             s.P2PRequired();
-            s.goIntent = goIntent;
             s.opChannel = opChannel;
         }
 
@@ -661,8 +656,6 @@ namespace DCWpaSupplicantLib
         public void Disconnect()
         {
             s.RemoveGroup();
-            if (s.state != tag_wpa_states.WPA_DISCONNECTED)
-                s.Ctl("CTRL-EVENT-DISCONNECTED bssid=" + Supplicant.Addr(s.bss.bssid) + " reason=3");
             s.state = tag_wpa_states.WPA_DISCONNECTED;
             s.bss = default(tag_WPA_BSS);
         }

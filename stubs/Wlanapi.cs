@@ -131,17 +131,13 @@ namespace Native
 
     public struct _WLAN_AVAILABLE_NETWORK
     {
-        public string strProfileName;
         public string dot11Ssid;
-        public uint wlanSignalQuality;
-        public bool bSecurityEnabled;
         public string dot11DefaultAuthAlgorithm;
         public string dot11DefaultCipherAlgorithm;
     }
 
     public struct _WLAN_NOTIFICATION_DATA
     {
-        public uint NotificationSource;
         public uint NotificationCode;
         public Guid InterfaceGuid;
         public string strProfileName;
@@ -159,14 +155,12 @@ namespace Native
         public const uint ERROR_INVALID_STATE = 5023;
 
         public const uint WLAN_NOTIFICATION_SOURCE_ACM = 0x08;
-        public const uint wlan_notification_acm_scan_complete = 7;
         public const uint wlan_notification_acm_scan_fail = 8;
         public const uint wlan_notification_acm_connection_start = 9;
         public const uint wlan_notification_acm_connection_complete = 10;
         public const uint wlan_notification_acm_connection_attempt_fail = 11;
         public const uint wlan_notification_acm_interface_arrival = 13;
         public const uint wlan_notification_acm_interface_removal = 14;
-        public const uint wlan_notification_acm_disconnected = 21;
 
         // The reason codes of a connection to a network that is not in sight and of one whose
         // security settings or key do not match.
@@ -212,7 +206,6 @@ namespace Native
         {
             _WLAN_NOTIFICATION_DATA data = new _WLAN_NOTIFICATION_DATA
             {
-                NotificationSource = WLAN_NOTIFICATION_SOURCE_ACM,
                 NotificationCode = code,
                 InterfaceGuid = g,
                 strProfileName = profile,
@@ -271,7 +264,7 @@ namespace Native
             return ERROR_SUCCESS;
         }
 
-        public static void* WlanAllocateMemory(uint dwMemorySize)
+        static void* WlanAllocateMemory(uint dwMemorySize)
         {
             return Module1.@new(dwMemorySize);
         }
@@ -384,7 +377,7 @@ namespace Native
                         return ERROR_INVALID_PARAMETER;
                     i.softwareRadio = v[1] == (uint)_DOT11_RADIO_STATE.dot11_radio_state_on;
                     if (!i.softwareRadio && i.state == _WLAN_INTERFACE_STATE.wlan_interface_state_connected)
-                        Disconnect(pInterfaceGuid, i);
+                        Disconnect(i);
                     return ERROR_SUCCESS;
             }
             return ERROR_INVALID_PARAMETER;
@@ -396,7 +389,8 @@ namespace Native
             Interface i = Find(hClientHandle, pInterfaceGuid, out a);
             if (i == null)
                 return ERROR_INVALID_PARAMETER;
-            Notify(pInterfaceGuid, RadioOn(i, a) ? wlan_notification_acm_scan_complete : wlan_notification_acm_scan_fail, null, 0);
+            if (!RadioOn(i, a))
+                Notify(pInterfaceGuid, wlan_notification_acm_scan_fail, null, 0);
             return ERROR_SUCCESS;
         }
 
@@ -433,10 +427,7 @@ namespace Native
                 return ERROR_INVALID_PARAMETER;
             ppAvailableNetworkList = Air.Networks.Where(n => RadioOn(i, a)).GroupBy(n => n.ssid).Select(g => new _WLAN_AVAILABLE_NETWORK
             {
-                strProfileName = i.profiles.Select(x => XDocument.Parse(x)).Where(x => Value(x, "SSID", "name") == g.Key).Select(x => Value(x, "name")).FirstOrDefault() ?? "",
                 dot11Ssid = g.Key,
-                wlanSignalQuality = g.Max(n => n.quality),
-                bSecurityEnabled = g.First().auth != "open" || g.First().cipher != "none",
                 dot11DefaultAuthAlgorithm = g.First().auth,
                 dot11DefaultCipherAlgorithm = g.First().cipher
             }).ToArray();
@@ -607,20 +598,18 @@ namespace Native
             if (i == null)
                 return ERROR_INVALID_PARAMETER;
             if (i.state == _WLAN_INTERFACE_STATE.wlan_interface_state_connected)
-                Disconnect(pInterfaceGuid, i);
+                Disconnect(i);
             return ERROR_SUCCESS;
         }
 
-        static void Disconnect(Guid g, Interface i)
+        static void Disconnect(Interface i)
         {
-            string profile = i.profileName;
             lock (sync)
             {
                 i.state = _WLAN_INTERFACE_STATE.wlan_interface_state_disconnected;
                 i.network = null;
                 i.profileName = null;
             }
-            Notify(g, wlan_notification_acm_disconnected, profile, 0);
         }
 
         // No dialog here: a known profile "edits" successfully.
