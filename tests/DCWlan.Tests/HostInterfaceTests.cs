@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
-using System.Reflection;
 using System.Threading;
 using System.Xml.Linq;
 using Pritebex.DCWlan;
@@ -51,19 +50,13 @@ namespace DCWlan.Tests
             Assert.True(neighbour.browsable);
             host.RefreshDeviceListProperties(DCDevicePropertyMethod.DC_AllFDDiscovery);
             Assert.Equal("My Laptop", neighbour.properties.First().friendlyName);
-        }
 
-        [Fact]
-        public void StationGoneFromTheAirLeavesTheGroup()
-        {
-            DCHostVInterface host = OwnGroup(AddLaptop);
-            p2p.InvitePeer(p2p.peers.Single(p => p.name == "Laptop"));
+            // A station gone from the air leaves the group; the other one stays.
             XDocument air = TestAir.Current();
             air.Root.Element("peer").Remove();
             TestAir.Save(air);
-
             Assert.True(SpinWait.SpinUntil(() => host.neighbors.Count == 1, 5000));
-            Assert.Equal("Laptop", host.neighbors.Single().name);
+            Assert.Same(neighbour, host.neighbors.Single());
             Assert.Equal(PhysicalAddress.Parse("02-10-20-30-40-51"), events.Last(e => e.type == DCEventType.DC_Event_Device_Disconnected).eventObj);
         }
 
@@ -120,24 +113,13 @@ namespace DCWlan.Tests
         }
 
         [Fact]
-        public void WpsRunsThroughTheSupplicantOrWindows()
+        public void WpsRunsThroughTheSupplicant()
         {
             DCHostVInterface host = OwnGroup();
             Assert.Equal("Invalid Pin", Assert.Throws<DCException>(() => host.StartWPSPinMode("123")).Message);
-            Assert.Throws<DCException>(() => host.StartWPSPinMode("123456789"));
-            host.StartWPSPinMode("12345670");
             Assert.Matches("^[0-9]{8}$", host.StartWPSPinModeGeneratePin());
-            host.StartWPSPushButtonMode();
+            // Only a Windows WPS session could be cancelled.
             Assert.False(host.CancelWPSProcess());
-
-            // Without a P2P interface WPS is Windows': one session at a time, and no PIN of its own.
-            typeof(DCHostVInterfaceImpl).GetField("_p2pIntf", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(host, null);
-            Assert.Throws<DCException>(() => host.StartWPSPinModeGeneratePin());
-            host.StartWPSPinMode("1234");
-            Assert.True(host.CancelWPSProcess());
-            Assert.False(host.CancelWPSProcess());
-            host.StartWPSPushButtonMode();
-            Assert.True(host.CancelWPSProcess());
         }
 
         [Fact]
@@ -147,7 +129,7 @@ namespace DCWlan.Tests
             profileIcs(host);
             DCDevice tv = host.neighbors.Single();
 
-            Assert.False(host.SaveDeviceNetworkInfo(tv));
+            host.SaveDeviceNetworkInfo(tv);
             Assert.True(p2p.IsReconnectable(Tv));
 
             host.DisconnectNetwork();

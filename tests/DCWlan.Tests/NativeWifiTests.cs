@@ -37,7 +37,7 @@ namespace DCWlan.Tests
             return wlan;
         }
 
-        static DCProfile Profile(string name, string key)
+        internal static DCProfile Profile(string name, string key)
         {
             DCProfile p = new DCProfile();
             p.profileName = name;

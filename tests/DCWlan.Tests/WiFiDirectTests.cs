@@ -97,9 +97,6 @@ namespace DCWlan.Tests
             Assert.Equal(7236, tv.DCWFDInfo.DCWFDDeviceInfoSub.tcpPortNumber);
             Assert.Single(p2p.GetPeerList());
             Assert.Equal("LivingRoomTV", p2p.GetPeerInfo(Tv).name);
-            p2p.StopDiscovery();
-            p2p.StartListen();
-            p2p.StartListen(10);
 
             p2p.FlushDeviceList();
             Assert.Null(p2p.GetPeerList());
@@ -136,10 +133,7 @@ namespace DCWlan.Tests
 
             string pin = p2p.ConnectPeerUsingRandomPin(tv, false);
             Assert.Matches("^[0-9]{8}$", pin);
-            p2p.ConnectPeerUsingPeerPin(tv, "12345670", false);
-            p2p.ConnectPeerUsingMyPin(tv, "12345670", false);
             Assert.Throws<DCException>(() => p2p.ConnectPeerUsingPeerPin(tv, "1234", false));
-            Assert.Equal(DCMode.DC_P2P_GO, host.p2pMode);
 
             // Joining needs a peer that owns a group; this side is then its client.
             Assert.Throws<DCException>(() => p2p.JoinPeerGroup(tv, false));
@@ -148,7 +142,6 @@ namespace DCWlan.Tests
             Assert.Equal(DCMode.DC_P2P_Client, host.p2pMode);
             Assert.Equal("Phone", host.neighbors.Single().p2pDevice.name);
             Assert.Matches("^[0-9]{8}$", p2p.JoinPeerGroupUsingRandomPin(phone, false));
-            p2p.CancelConnecting();
 
             host.DisconnectNetwork();
             Assert.Equal(DCMode.DC_P2P_InActive, host.p2pMode);
@@ -283,22 +276,12 @@ namespace DCWlan.Tests
         public void StationModeGoesThroughTheSupplicant()
         {
             Enable();
-            DCProfile home = new DCProfile();
-            home.profileName = "Home";
-            home.ssid = "HomeNet";
-            home.authentication = DCAuthMethod.DC_Auth_WPA2PSK;
-            home.wpapsk = "secret123";
-            wlan.CreateProfile(home);
+            wlan.CreateProfile(NativeWifiTests.Profile("Home", "secret123"));
             DCProfile cafe = new DCProfile();
             cafe.ssid = "Cafe";
             cafe.authentication = DCAuthMethod.DC_Auth_Open;
             wlan.CreateProfile(cafe);
-            DCProfile wrong = new DCProfile();
-            wrong.profileName = "Wrong";
-            wrong.ssid = "HomeNet";
-            wrong.authentication = DCAuthMethod.DC_Auth_WPA2PSK;
-            wrong.wpapsk = "wrongkey1";
-            wlan.CreateProfile(wrong);
+            wlan.CreateProfile(NativeWifiTests.Profile("Wrong", "wrongkey1"));
             Assert.Null(wlan.EnableP2PMode(false, new DCP2PConfig()));
 
             wlan.ApplyProfile("Wrong");

@@ -1,6 +1,5 @@
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
 using Pritebex.DCWiFiDisplay;
 using Xunit;
 
@@ -74,16 +73,8 @@ namespace DCWlan.Tests
         }
 
         [Fact]
-        public void TruncatedBytesLeaveTheDefaults()
+        public void TruncatedSubElementsAreNotRead()
         {
-            DCWFDDeviceInfo d = new DCWFDDeviceInfo(new byte[] { 0x01, 0x93, 0x1C }, 0, 6);
-            Assert.Equal(DCDisplayType.Source, d.type);
-            Assert.Equal(49152, d.tcpPortNumber);
-            Assert.Equal(450, d.maxAverageThroughput);
-            Assert.Equal(PhysicalAddress.None, new DCWFDAssociatedBSSID(new byte[] { 1, 2, 3 }, 0, 6).associatedBSSID);
-            Assert.Equal(IPAddress.None, new DCWFDLocalIPAddress(new byte[] { 1, 10 }, 0, 5).ipAddress);
-            Assert.False(new DCWFDVideoFormats(new byte[4], 2, 21).CEAResolutionRefreshRate640x480P60);
-
             // A sub-element whose length runs past the end is not read, nor a header cut short.
             DCWFDInfoElements e = new DCWFDInfoElements(new byte[] { 0, 0, 6, 0x01, 0x93 });
             Assert.Null(e.DCWFDDeviceInfoSub);

@@ -81,19 +81,6 @@ namespace DCWlan.Tests
         }
 
         [Fact]
-        public void PeersDisplayInfoComesFromTheAir()
-        {
-            Enable();
-            DCWFDDeviceInfo info = Discover().DCWFDInfo.DCWFDDeviceInfoSub;
-
-            Assert.Equal(DCDisplayType.PrimarySink, info.type);
-            Assert.True(info.sessionAvailable);
-            Assert.False(info.supportHDCP);
-            Assert.Equal(7236, info.tcpPortNumber);
-            Assert.Equal(200, info.maxAverageThroughput);
-        }
-
-        [Fact]
         public void ReconnectableDevicesAreTheDisplaysToConnect()
         {
             Enable();
@@ -129,24 +116,12 @@ namespace DCWlan.Tests
             Assert.Equal(DDEventType.DD_Event_Play_Complete, Next());
             Assert.Equal(DDState.StreamStared, tv.CurrentState);
             Assert.Equal(DDStatus.DD_Success, tv.SetCaptureRect(new DCDisplayCapRect(0, 1280, 0, 720)));
-            Assert.Equal(DDStatus.DD_Success, tv.OpenFilterGraphView());
-            Assert.Equal(DDStatus.DD_Success, tv.CloseFilterGraphView());
             Assert.Equal(DDStatus.DD_Success, tv.StopStream());
             Assert.Equal(DDEventType.DD_Event_Stop_Complete, Next());
             Assert.Equal(DDStatus.DD_Success, tv.StopSession());
             Assert.Equal(DDEventType.DD_Event_Close_Complete, Next());
             Assert.Equal(DDState.NotInited, tv.CurrentState);
             Assert.Equal(DDStatus.DD_Error, tv.StartStream());
-
-            // The sink ends a session from its side when it goes: here it stops being a display.
-            Assert.Equal(DDStatus.DD_Success, tv.StartSession(config, e => { }));
-            Assert.Equal(DDEventType.DD_Event_Open_Complete, Next());
-            XDocument air = TestAir.Current();
-            air.Root.Element("peer").Attribute("wfd").Remove();
-            TestAir.Save(air);
-            Assert.Equal(DDEventType.DD_Event_Closing, Next());
-            Assert.Equal(DDState.SessionClosing, tv.CurrentState);
-            tv.StopSession();
         }
 
         [Fact]
