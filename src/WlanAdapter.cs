@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Security;
@@ -13,23 +11,26 @@ unsafe partial class WlanAdapter
 {
     public WlanAdapter()
     {
-        Open(i => true);
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::WlanAdapter: ");
+        Open(null, Guid.Empty);
     }
 
     public WlanAdapter(string name)
     {
-        Open(i => i.strInterfaceDescription == name);
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::WlanAdapter:  {0} ", name);
+        Open(name, Guid.Empty);
     }
 
     public WlanAdapter(Guid id)
     {
-        Open(i => i.InterfaceGuid == id);
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::WlanAdapter:  {0} ", id);
+        Open(null, id);
     }
 
-    // Opens the client, takes the first interface that matches and allocates the native buffers
-    // as the copy constructor does. The error, ERROR_NOT_FOUND when nothing matches, stays in
-    // m_dwWlanError.
-    void Open(Func<_WLAN_INTERFACE_INFO, bool> match)
+    // Opens the client, takes the first interface with that description or GUID (with neither,
+    // the first interface) and allocates the native buffers as the copy constructor does. The
+    // error, ERROR_NOT_FOUND when nothing matches, stays in m_dwWlanError.
+    void Open(string name, Guid id)
     {
         m_connection = (_WLAN_CONNECTION_ATTRIBUTES*)Module1.@new(604);
         m_radios = (_WLAN_RADIO_STATE*)Module1.@new(772);
@@ -45,7 +46,7 @@ unsafe partial class WlanAdapter
         m_dwWlanError = Wlanapi.ERROR_NOT_FOUND;
         foreach (_WLAN_INTERFACE_INFO i in list)
         {
-            if (match(i))
+            if ((name == null && id == Guid.Empty) || i.strInterfaceDescription == name || i.InterfaceGuid == id)
             {
                 m_intfGuid = i.InterfaceGuid;
                 m_deviceId = i.InterfaceGuid;
@@ -100,6 +101,7 @@ unsafe partial class WlanAdapter
 
     public virtual uint GetState()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetState: ");
         uint state;
         uint err = QueryDword(_WLAN_INTF_OPCODE.wlan_intf_opcode_interface_state, out state);
         if (err == 0)
@@ -109,6 +111,7 @@ unsafe partial class WlanAdapter
 
     public virtual string GetCurrentSsid()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetCurrentSsid: ");
         if (QueryConnection() != 0)
             return "";
         byte[] ssid = new byte[m_connection->uSSIDLength];
@@ -118,6 +121,7 @@ unsafe partial class WlanAdapter
 
     public virtual byte[] GetCurrentBssid()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetCurrentBssid: ");
         if (QueryConnection() != 0)
             return null;
         byte[] bssid = new byte[6];
@@ -128,6 +132,7 @@ unsafe partial class WlanAdapter
     // The channel of the BSS the interface is associated with.
     public virtual uint GetCurrentChannel()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetCurrentChannel: ");
         byte[] bssid = GetCurrentBssid();
         _WLAN_BSS_ENTRY[] list;
         Guid g = m_intfGuid;
@@ -135,7 +140,7 @@ unsafe partial class WlanAdapter
             return 0;
         foreach (_WLAN_BSS_ENTRY e in list)
         {
-            if (e.dot11Bssid.SequenceEqual(bssid))
+            if (new PhysicalAddress(e.dot11Bssid).Equals(new PhysicalAddress(bssid)))
                 return ConvertGHztoCh(e.ulChCenterFrequency / 1000, FromFrequencyToBand(e.ulChCenterFrequency, e.rates));
         }
         return 0;
@@ -143,6 +148,7 @@ unsafe partial class WlanAdapter
 
     public virtual uint GetCurrentSignal()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetCurrentSignal: ");
         if (QueryConnection() != 0)
             return 0;
         return m_connection->wlanSignalQuality;
@@ -150,6 +156,7 @@ unsafe partial class WlanAdapter
 
     public virtual string GetCurrentProfileName()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetCurrentProfileName: ");
         if (QueryConnection() != 0)
             return null;
         return new string(m_connection->strProfileName);
@@ -157,6 +164,7 @@ unsafe partial class WlanAdapter
 
     public _DOT11_PHY_TYPE GetCurrentPhyType()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetCurrentPhyType: ");
         if (QueryConnection() != 0)
             return _DOT11_PHY_TYPE.dot11_phy_type_unknown;
         return m_connection->dot11PhyType;
@@ -166,11 +174,13 @@ unsafe partial class WlanAdapter
 
     public virtual uint CreateNewProfile(DCProfile profile)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::CreateNewProfile:  {0} ", profile.profileName);
         return ImportProfile(WlanXmlProfile.ToXml(profile), true);
     }
 
     public virtual uint EditProfileUI(string name, HWND__* hWnd)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::EditProfileUI:  {0} ", name);
         uint reason;
         Guid g = m_intfGuid;
         return Wlanapi.WlanUIEditProfile(2, name, ref g, hWnd, 0, null, out reason);
@@ -178,24 +188,28 @@ unsafe partial class WlanAdapter
 
     public virtual uint DeleteProfile(String name)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::DeleteProfile:  {0} ", name);
         Guid g = m_intfGuid;
         return Wlanapi.WlanDeleteProfile(m_hWlanClient, ref g, name, null);
     }
 
     public virtual uint ConnectProfile(String name)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::ConnectProfile:  {0} ", name);
         Guid g = m_intfGuid;
         return Wlanapi.WlanConnect(m_hWlanClient, ref g, name, null);
     }
 
     public virtual uint RenameProfile(String oldname, String newname)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::RenameProfile:  {0}  {1} ", oldname, newname);
         Guid g = m_intfGuid;
         return Wlanapi.WlanRenameProfile(m_hWlanClient, ref g, oldname, newname, null);
     }
 
     public virtual uint SetProfilePosition(String profileName, uint pos)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::SetProfilePosition:  {0}  {1} ", profileName, pos);
         Guid g = m_intfGuid;
         return Wlanapi.WlanSetProfilePosition(m_hWlanClient, ref g, profileName, pos, null);
     }
@@ -203,6 +217,7 @@ unsafe partial class WlanAdapter
     // The profile's WLAN XML, or null when there is no such profile.
     public virtual String ExportProfile(String name)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::ExportProfile:  {0} ", name);
         string xml;
         uint flags = 0, access;
         Guid g = m_intfGuid;
@@ -212,6 +227,7 @@ unsafe partial class WlanAdapter
 
     public virtual uint ImportProfile(String xmlProfile, bool overWrite)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::ImportProfile:  {0} ", overWrite);
         uint reason;
         Guid g = m_intfGuid;
         return Wlanapi.WlanSetProfile(m_hWlanClient, ref g, 0, xmlProfile, null, overWrite, null, out reason);
@@ -219,6 +235,7 @@ unsafe partial class WlanAdapter
 
     public virtual DCProfile GetProfile(String profileName)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetProfile:  {0} ", profileName);
         string xml = ExportProfile(profileName);
         if (xml == null)
             throw new DCException(new StringWlanError(m_dwWlanError));
@@ -227,6 +244,7 @@ unsafe partial class WlanAdapter
 
     public virtual String[] GetProfiles()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetProfiles: ");
         string[] names;
         Guid g = m_intfGuid;
         m_dwWlanError = Wlanapi.WlanGetProfileList(m_hWlanClient, ref g, null, out names);
@@ -237,12 +255,14 @@ unsafe partial class WlanAdapter
 
     public virtual uint DisconnectNetwork()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::DisconnectNetwork: ");
         Guid g = m_intfGuid;
         return Wlanapi.WlanDisconnect(m_hWlanClient, ref g, null);
     }
 
     public virtual uint Scan()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::Scan: ");
         Guid g = m_intfGuid;
         return Wlanapi.WlanScan(m_hWlanClient, ref g, null, null, null);
     }
@@ -250,31 +270,56 @@ unsafe partial class WlanAdapter
     // One network per visible SSID.
     public virtual DCNetwork[] GetNetworkList()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetNetworkList: ");
         _WLAN_AVAILABLE_NETWORK[] list;
         _WLAN_BSS_ENTRY[] bss;
         Guid g = m_intfGuid;
         m_dwWlanError = Wlanapi.WlanGetAvailableNetworkList(m_hWlanClient, ref g, 0, null, out list);
         if (m_dwWlanError != 0 || Wlanapi.WlanGetNetworkBssList(m_hWlanClient, ref g, null, 0, false, null, out bss) != 0)
             return null;
-        return list.Select(n => ToNetwork(bss.Where(b => b.dot11Ssid == n.dot11Ssid).OrderByDescending(b => b.uLinkQuality).First(), list)).ToArray();
+        DCNetwork[] networks = new DCNetwork[list.Length];
+        for (int i = 0; i < list.Length; i++)
+        {
+            // The first of the SSID's strongest BSSs stands for the network.
+            int best = -1;
+            for (int j = 0; j < bss.Length; j++)
+            {
+                if (bss[j].dot11Ssid == list[i].dot11Ssid && (best < 0 || bss[j].uLinkQuality > bss[best].uLinkQuality))
+                    best = j;
+            }
+            networks[i] = ToNetwork(bss[best], list);
+        }
+        return networks;
     }
 
     // One network per BSS seen by the last scan.
     public DCNetwork[] GetBSSScanList()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetBSSScanList: ");
         _WLAN_AVAILABLE_NETWORK[] list;
         _WLAN_BSS_ENTRY[] bss;
         Guid g = m_intfGuid;
         m_dwWlanError = Wlanapi.WlanGetNetworkBssList(m_hWlanClient, ref g, null, 0, false, null, out bss);
         if (m_dwWlanError != 0 || Wlanapi.WlanGetAvailableNetworkList(m_hWlanClient, ref g, 0, null, out list) != 0)
             return null;
-        return bss.Select(b => ToNetwork(b, list)).ToArray();
+        DCNetwork[] networks = new DCNetwork[bss.Length];
+        for (int i = 0; i < bss.Length; i++)
+            networks[i] = ToNetwork(bss[i], list);
+        return networks;
     }
 
     static DCNetwork ToNetwork(_WLAN_BSS_ENTRY b, _WLAN_AVAILABLE_NETWORK[] list)
     {
         DCNetworkImpl n = new DCNetworkImpl();
-        _WLAN_AVAILABLE_NETWORK a = list.FirstOrDefault(x => x.dot11Ssid == b.dot11Ssid);
+        _WLAN_AVAILABLE_NETWORK a = default(_WLAN_AVAILABLE_NETWORK);
+        foreach (_WLAN_AVAILABLE_NETWORK x in list)
+        {
+            if (x.dot11Ssid == b.dot11Ssid)
+            {
+                a = x;
+                break;
+            }
+        }
         n._ssid = new DCSsid(b.dot11Ssid);
         n._bssid = b.dot11Bssid;
         n._signal = new DCSignal(b.uLinkQuality);
@@ -294,6 +339,7 @@ unsafe partial class WlanAdapter
 
     public uint GetRadioStates()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetRadioStates: ");
         void* data;
         uint err = Query(_WLAN_INTF_OPCODE.wlan_intf_opcode_radio_state, out data);
         if (err == 0)
@@ -307,6 +353,7 @@ unsafe partial class WlanAdapter
     // Keeps at most the ten PHY types m_radioTypes holds.
     public uint GetRadioTypes()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetRadioTypes: ");
         void* data;
         uint size;
         Guid g = m_intfGuid;
@@ -322,11 +369,13 @@ unsafe partial class WlanAdapter
 
     public _DOT11_PHY_TYPE GetRadioPhyType(uint i)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetRadioPhyType:  {0} ", i);
         return i < 10 ? m_radioTypes[i] : _DOT11_PHY_TYPE.dot11_phy_type_unknown;
     }
 
     public _DOT11_RADIO_STATE GetSoftwareRadio(uint i)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetSoftwareRadio:  {0} ", i);
         if (i >= m_radios->dwNumberOfPhys)
             return _DOT11_RADIO_STATE.dot11_radio_state_unknown;
         return (_DOT11_RADIO_STATE)m_radios->PhyRadioState[i * 3 + 1];
@@ -334,6 +383,7 @@ unsafe partial class WlanAdapter
 
     public _DOT11_RADIO_STATE GetHardwareRadio()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetHardwareRadio: ");
         if (GetRadioStates() != 0 || m_radios->dwNumberOfPhys == 0)
             return _DOT11_RADIO_STATE.dot11_radio_state_unknown;
         return (_DOT11_RADIO_STATE)m_radios->PhyRadioState[2];
@@ -341,6 +391,7 @@ unsafe partial class WlanAdapter
 
     public uint EnableSoftRadio(uint n, bool on)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::EnableSoftRadio:  {0}  {1} ", n, on);
         uint* state = stackalloc uint[3];
         state[0] = n;
         state[1] = (uint)(on ? _DOT11_RADIO_STATE.dot11_radio_state_on : _DOT11_RADIO_STATE.dot11_radio_state_off);
@@ -351,6 +402,7 @@ unsafe partial class WlanAdapter
 
     public _WLAN_POWER_SETTING GetPowerSetting()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetPowerSetting: ");
         uint value;
         if (QueryDword(_WLAN_INTF_OPCODE.wlan_intf_opcode_ihv_power_setting, out value) != 0)
             return _WLAN_POWER_SETTING.wlan_power_setting_invalid;
@@ -359,23 +411,27 @@ unsafe partial class WlanAdapter
 
     public uint SetPowerSetting(_WLAN_POWER_SETTING setting)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::SetPowerSetting:  {0} ", setting);
         return SetDword(_WLAN_INTF_OPCODE.wlan_intf_opcode_ihv_power_setting, (uint)setting);
     }
 
     public bool IsACMControlOn()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::IsACMControlOn: ");
         uint value;
         return QueryDword(_WLAN_INTF_OPCODE.wlan_intf_opcode_autoconf_enabled, out value) == 0 && value != 0;
     }
 
     public uint EnableACMControl(bool enable)
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::EnableACMControl:  {0} ", enable);
         return SetDword(_WLAN_INTF_OPCODE.wlan_intf_opcode_autoconf_enabled, enable ? 1u : 0u);
     }
 
     // Whether the adapter has the IHV extension that runs Wi-Fi Direct.
     public bool IsIHVExtensionPresent()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::IsIHVExtensionPresent: ");
         uint value;
         return QueryDword(_WLAN_INTF_OPCODE.wlan_intf_opcode_ihv_start, out value) == 0 && value != 0;
     }
@@ -387,25 +443,28 @@ unsafe partial class WlanAdapter
     // Fills m_apConnection and m_devices from the hosted network's status.
     public uint GetHostedNetworkState()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetHostedNetworkState: ");
         _WLAN_HOSTED_NETWORK_STATUS* status;
         uint err = Wlanapi.WlanHostedNetworkQueryStatus(m_hWlanClient, out status, null);
         if (err == 0)
         {
             *m_apConnection = *status;
-            Wlanapi.WlanFreeMemory(status);
-            m_devices = new WlanSta[m_apConnection->dwNumberOfPeers];
+            m_devices = new WlanSta[status->dwNumberOfPeers];
             for (int i = 0; i < m_devices.Length; i++)
             {
+                // Each peer state takes 12 bytes: its MAC, two bytes of padding and its auth state.
                 byte[] mac = new byte[6];
-                Marshal.Copy((IntPtr)m_apConnection->PeerMacAddress, mac, 0, 6);
+                Marshal.Copy((IntPtr)(status->PeerMacAddress + i * 12), mac, 0, 6);
                 m_devices[i] = new WlanSta(mac);
             }
+            Wlanapi.WlanFreeMemory(status);
         }
         return err;
     }
 
     public string GetHostedNetworkSSID()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetHostedNetworkSSID: ");
         uint size, peers;
         string ssid;
         m_dwWlanError = Wlanapi.WlanHostedNetworkQueryProperty(m_hWlanClient, 0, out size, out ssid, out peers, null);
@@ -416,6 +475,7 @@ unsafe partial class WlanAdapter
     // system has none.
     public Guid? GetHostedNetworkInterfaceId()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetHostedNetworkInterfaceId: ");
         if (GetHostedNetworkState() != 0 || m_apConnection->HostedNetworkState == _WLAN_HOSTED_NETWORK_STATE.wlan_hosted_network_unavailable)
             return null;
         m_intfNativeHostedGuid = m_apConnection->IPDeviceID;
@@ -424,6 +484,7 @@ unsafe partial class WlanAdapter
 
     public _DOT11_PHY_TYPE GetHostRadioType()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetHostRadioType: ");
         if (GetHostedNetworkState() != 0)
             return _DOT11_PHY_TYPE.dot11_phy_type_unknown;
         return m_apConnection->dot11PhyType;
@@ -431,6 +492,7 @@ unsafe partial class WlanAdapter
 
     public uint GetHostChannel()
     {
+        NativeWifi.traceSrc.TraceInformation("WlanAdapter::GetHostChannel: ");
         if (GetHostedNetworkState() != 0)
             return 0;
         return ConvertGHztoCh(m_apConnection->ulChannelFrequency, ConvertPhyTypeToBand(m_apConnection->dot11PhyType));
@@ -450,14 +512,43 @@ class WlanXmlProfile : DCProfile
 
     public static DCAuthMethod Auth(string s)
     {
-        int i = Array.FindIndex(auths, a => a.Equals(s ?? "", StringComparison.OrdinalIgnoreCase));
+        int i = IndexOf(auths, s);
         return i < 0 ? DCAuthMethod.DC_Auth_Unknown : (DCAuthMethod)i;
     }
 
     public static DCEncryptionMethod Cipher(string s)
     {
-        int i = Array.FindIndex(ciphers, a => a.Equals(s ?? "", StringComparison.OrdinalIgnoreCase));
+        int i = IndexOf(ciphers, s);
         return i < 0 ? DCEncryptionMethod.DC_Encrypt_Unknown : (DCEncryptionMethod)i;
+    }
+
+    // The index of s in names, whatever its case, or -1.
+    static int IndexOf(string[] names, string s)
+    {
+        for (int i = 0; i < names.Length; i++)
+        {
+            if (names[i].Equals(s ?? "", StringComparison.OrdinalIgnoreCase))
+                return i;
+        }
+        return -1;
+    }
+
+    // The first element of that name, under an element named parent when one is given; null when
+    // there is none.
+    static XElement Find(XDocument x, string name, string parent)
+    {
+        foreach (XElement d in x.Descendants())
+        {
+            if (d.Name.LocalName == name && (parent == null || d.Parent.Name.LocalName == parent))
+                return d;
+        }
+        return null;
+    }
+
+    static string Value(XDocument x, string name)
+    {
+        XElement e = Find(x, name, null);
+        return e == null ? null : e.Value;
     }
 
     // A PSK profile carries its passphrase; a WEP one its key by index, in hex; an open one none.
@@ -481,21 +572,22 @@ class WlanXmlProfile : DCProfile
     public WlanXmlProfile(string xml)
     {
         XDocument x = XDocument.Parse(xml);
-        Func<string, string> v = n => x.Descendants().Where(d => d.Name.LocalName == n).Select(d => d.Value).FirstOrDefault();
-        name = x.Root.Elements().First(e => e.Name.LocalName == "name").Value;
-        _ssid = new DCSsid(x.Descendants().First(d => d.Name.LocalName == "name" && d.Parent.Name.LocalName == "SSID").Value);
-        bBroadcast = v("nonBroadcast") != "true";
-        networkType = v("connectionType") == "IBSS" ? DCNetworkType.DC_Adhoc : DCNetworkType.DC_Infrastructure;
-        autoConnect = v("connectionMode") != "manual";
-        _authentication = Auth(v("authentication"));
-        _encryption = Cipher(v("encryption"));
+        name = Find(x, "name", "WLANProfile").Value;
+        _ssid = new DCSsid(Find(x, "name", "SSID").Value);
+        bBroadcast = Value(x, "nonBroadcast") != "true";
+        networkType = Value(x, "connectionType") == "IBSS" ? DCNetworkType.DC_Adhoc : DCNetworkType.DC_Infrastructure;
+        autoConnect = Value(x, "connectionMode") != "manual";
+        _authentication = Auth(Value(x, "authentication"));
+        _encryption = Cipher(Value(x, "encryption"));
         _psk = "";
-        if (v("keyType") == "passPhrase")
-            _psk = v("keyMaterial");
-        else if (v("keyType") == "networkKey")
+        if (Value(x, "keyType") == "passPhrase")
+            _psk = Value(x, "keyMaterial");
+        else if (Value(x, "keyType") == "networkKey")
         {
-            string hex = v("keyMaterial");
-            keyEncryptions[0].key = Enumerable.Range(0, hex.Length / 2).Select(i => Convert.ToByte(hex.Substring(i * 2, 2), 16)).ToArray();
+            string hex = Value(x, "keyMaterial");
+            keyEncryptions[0].key = new byte[hex.Length / 2];
+            for (int i = 0; i < hex.Length / 2; i++)
+                keyEncryptions[0].key[i] = Convert.ToByte(hex.Substring(i * 2, 2), 16);
             if (hex.Length == 10 || hex.Length == 26)
                 keyEncryptions[0].len = (uint)hex.Length / 2;
         }

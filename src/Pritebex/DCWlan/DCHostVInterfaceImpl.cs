@@ -1483,6 +1483,7 @@ namespace Pritebex.DCWlan
         /// </summary>
         internal void OnServerIpFound(IPAddress ip)
         {
+            NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::OnServerIpFound:  {0} ", new object[] { ip });
             this._networkDhcpServerIp = ip;
             if (this._p2pMode == DCMode.DC_P2P_Client && this._ds.Count > 0)
             {
