@@ -11,25 +11,22 @@ unsafe partial class WlanAdapter
 {
     public WlanAdapter()
     {
-        NativeWifi.traceSrc.TraceInformation("WlanAdapter::WlanAdapter: ");
         Open(null, Guid.Empty);
     }
 
     public WlanAdapter(string name)
     {
-        NativeWifi.traceSrc.TraceInformation("WlanAdapter::WlanAdapter:  {0} ", name);
         Open(name, Guid.Empty);
     }
 
     public WlanAdapter(Guid id)
     {
-        NativeWifi.traceSrc.TraceInformation("WlanAdapter::WlanAdapter:  {0} ", id);
         Open(null, id);
     }
 
     // Opens the client, takes the first interface with that description or GUID (with neither,
-    // the first interface) and allocates the native buffers as the copy constructor does. The
-    // error, ERROR_NOT_FOUND when nothing matches, stays in m_dwWlanError.
+    // the first) and allocates the native buffers as the copy constructor does. The error,
+    // ERROR_NOT_FOUND when nothing matches, stays in m_dwWlanError.
     void Open(string name, Guid id)
     {
         m_connection = (_WLAN_CONNECTION_ATTRIBUTES*)Module1.@new(604);

@@ -100,9 +100,9 @@ namespace DCWlan.Tests
         [Fact]
         public void SessionRunsOnADisplayNeighbour()
         {
-            Enable();
+            Enable(air => AddDisplay(air, "KitchenTV", 0x41));
             p2p.ConnectPeer(Discover(), false);
-            DCDisplayDevice tv = (DCDisplayDevice)wlan.hostInterface.neighbors.Single();
+            DCDisplayDevice tv = Neighbour("LivingRoomTV");
             DCDisplayConfig config = Config(tv);
 
             Assert.Equal(DDStatus.DD_Success, tv.StartSession(config, e => seen.Add(e.Type)));
@@ -112,6 +112,9 @@ namespace DCWlan.Tests
             Assert.Equal(DDStatus.DD_ConnectWithOtherDevice, other.StartSession(config, e => { }));
             Assert.Equal(DDState.NotInited, other.CurrentState);
 
+            // Another station joins: the neighbour in the session keeps its object.
+            p2p.InvitePeer(p2p.peers.Single(p => p.name == "KitchenTV"));
+            Assert.Same(tv, Neighbour("LivingRoomTV"));
             Assert.Equal(DDStatus.DD_Success, tv.StartStream());
             Assert.Equal(DDEventType.DD_Event_Play_Complete, Next());
             Assert.Equal(DDState.StreamStared, tv.CurrentState);
@@ -122,24 +125,6 @@ namespace DCWlan.Tests
             Assert.Equal(DDEventType.DD_Event_Close_Complete, Next());
             Assert.Equal(DDState.NotInited, tv.CurrentState);
             Assert.Equal(DDStatus.DD_Error, tv.StartStream());
-        }
-
-        [Fact]
-        public void SessionGoesOnWhenAnotherStationJoins()
-        {
-            Enable(air => AddDisplay(air, "KitchenTV", 0x41));
-            p2p.ConnectPeer(Discover(), false);
-            DCDisplayDevice tv = Neighbour("LivingRoomTV");
-            Assert.Equal(DDStatus.DD_Success, tv.StartSession(Config(tv), e => seen.Add(e.Type)));
-            Assert.Equal(DDEventType.DD_Event_Open_Complete, Next());
-
-            p2p.InvitePeer(p2p.peers.Single(p => p.name == "KitchenTV"));
-            Assert.Same(tv, Neighbour("LivingRoomTV"));
-            Assert.Equal(DDStatus.DD_Success, tv.StartStream());
-            Assert.Equal(DDEventType.DD_Event_Play_Complete, Next());
-            Assert.Equal(DDState.StreamStared, Neighbour("LivingRoomTV").CurrentState);
-            Assert.Equal(DDStatus.DD_Success, tv.StopSession());
-            Assert.Equal(DDEventType.DD_Event_Close_Complete, Next());
         }
 
         [Fact]
