@@ -634,7 +634,8 @@ namespace DCWpaSupplicantLib
             s.net0psk = psk;
         }
 
-        // Associates with network 0 when its SSID is in the air and its passphrase matches.
+        // Associates with network 0 when its SSID is in the air and its passphrase matches; a wrong
+        // passphrase disables it, an SSID that is not in the air is not tried.
         public void ConnectNetwork(int id)
         {
             if (id != 0 || s.net0ssid == null)
@@ -649,7 +650,8 @@ namespace DCWpaSupplicantLib
             else
             {
                 s.state = tag_wpa_states.WPA_DISCONNECTED;
-                s.Ctl("CTRL-EVENT-SSID-TEMP-DISABLED id=0 ssid=\"" + s.net0ssid + "\" reason=WRONG_KEY");
+                if (n != null)
+                    s.Ctl("CTRL-EVENT-SSID-TEMP-DISABLED id=0 ssid=\"" + s.net0ssid + "\" reason=WRONG_KEY");
             }
         }
 
