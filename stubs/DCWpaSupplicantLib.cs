@@ -635,7 +635,7 @@ namespace DCWpaSupplicantLib
         }
 
         // Associates with network 0 when its SSID is in the air and its passphrase matches; a wrong
-        // passphrase disables it, an SSID that is not in the air is not tried.
+        // passphrase disables it, an SSID that is not in the air is not tried; either way no BSS is left.
         public void ConnectNetwork(int id)
         {
             if (id != 0 || s.net0ssid == null)
@@ -650,6 +650,7 @@ namespace DCWpaSupplicantLib
             else
             {
                 s.state = tag_wpa_states.WPA_DISCONNECTED;
+                s.bss = default(tag_WPA_BSS);
                 if (n != null)
                     s.Ctl("CTRL-EVENT-SSID-TEMP-DISABLED id=0 ssid=\"" + s.net0ssid + "\" reason=WRONG_KEY");
             }
