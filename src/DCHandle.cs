@@ -140,10 +140,10 @@ unsafe partial class WlanAdapter : PritebexDevice
              System.IO.FileAccess.Read,System.IO.FileShare.ReadWrite);
 
             
-            // At most 5000 bytes are read, and only the bytes read are passed to Unprotect.
-            byte[] encryptedBlob = new byte[5000];
+            // The whole file is read, and only the bytes read are passed to Unprotect.
+            byte[] encryptedBlob = new byte[fileStream.Length];
             
-            Int32 dwBytesRead=fileStream.Read(encryptedBlob, 0, 5000);
+            Int32 dwBytesRead=fileStream.Read(encryptedBlob, 0, encryptedBlob.Length);
             Array.Resize(ref encryptedBlob, dwBytesRead);
             // The adapter GUID is the DPAPI entropy, so a blob only decrypts for the same adapter
             // and user.
@@ -207,9 +207,9 @@ unsafe partial class WlanAdapter : PritebexDevice
         {
             adapter = nics[i];
             // Matches on description or on the GUID in braces, which is the form
-            // NetworkInterface.Id uses.
+            // NetworkInterface.Id uses, in either case.
             if ((adapter.Description == m_intfDesc) ||
-            (adapter.Id == m_intfGuid.ToString("B")))
+            String.Equals(adapter.Id, m_intfGuid.ToString("B"), StringComparison.OrdinalIgnoreCase))
             {
                 m_mac = adapter.GetPhysicalAddress();
                 break;
@@ -411,12 +411,16 @@ unsafe partial class WlanAdapter : PritebexDevice
 
     void freeDynamicMemory()
     {
-        // These must come from Module1.@new and must be freed exactly once. A second Dispose would
-        // free them again.
+        // These must come from Module1.@new and must be freed exactly once, so each is cleared and
+        // a second Dispose frees nothing.
         Module1.delete(m_connection);
+        m_connection = null;
         Module1.delete(m_radios);
+        m_radios = null;
         Module1.delete(m_radioTypes);
+        m_radioTypes = null;
         Module1.delete(m_apConnection);
+        m_apConnection = null;
     }
 
     public uint GetWlanErrorCode()

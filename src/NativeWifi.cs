@@ -152,13 +152,14 @@ partial class NativeWifi : IDisposable
     //     call this whenever it creates a wifi instance form dot net
     public static unsafe void* GetWlanHandle()
     {
-        // The null test is outside the lock and not repeated inside, so two threads can both
-        // create an instance.
+        // The null test is repeated inside the lock, so two threads cannot both create an
+        // instance.
         if (_instance == null)
         {
             lock (_syncObject)
             {
-                _instance = new NativeWifi();
+                if (_instance == null)
+                    _instance = new NativeWifi();
             }
         }
 
@@ -261,21 +262,27 @@ partial class NativeWifi : IDisposable
         DCEventArgs args = new DCEventArgs(e, desc);
 
         m_mut.WaitOne();
-        // An empty interface guid stands for the hosted network, so events are routed to the
-        // adapter registered for it; with none registered, g.Value throws.
-        Guid? g = (intf.ToString("N") == Guid.Empty.ToString("N")) ? m_hostedNetworkPhyId : intf;
-        // Auto-scan failures go to no adapter; the manager gets only arrival, removal and
-        // connection events.
-        foreach (DCWlanVInterface d in m_interfaces)
-            if (d.dcAdapterGuid == g.Value && e != DCEventType.DC_Event_Auto_Scan_Fail)
-                d.RaiseDCEvent(e, desc);
+        try
+        {
+            // An empty interface guid stands for the hosted network, so events are routed to the
+            // adapter registered for it; with none registered, they go to no adapter.
+            Guid? g = (intf.ToString("N") == Guid.Empty.ToString("N")) ? m_hostedNetworkPhyId : intf;
+            // Auto-scan failures go to no adapter; the manager gets only arrival, removal and
+            // connection events.
+            foreach (DCWlanVInterface d in m_interfaces)
+                if (d.dcAdapterGuid == g && e != DCEventType.DC_Event_Auto_Scan_Fail)
+                    d.RaiseDCEvent(e, desc);
 
-        if (m_manager != null && (e == DCEventType.DC_Event_AdapterArrival || e == DCEventType.DC_Event_AdapterRemove ||
-            e == DCEventType.DC_Event_ConnectionStart || e == DCEventType.DC_Event_ConnectionComplete || e == DCEventType.DC_Event_ConnectionAttemptFail
-             ))
-            m_manager.RaiseDCEvent(intf, e, desc);
-        // The mutex is released only on normal exit; an exception in a handler leaves it held.
-        m_mut.ReleaseMutex();
+            if (m_manager != null && (e == DCEventType.DC_Event_AdapterArrival || e == DCEventType.DC_Event_AdapterRemove ||
+                e == DCEventType.DC_Event_ConnectionStart || e == DCEventType.DC_Event_ConnectionComplete || e == DCEventType.DC_Event_ConnectionAttemptFail
+                 ))
+                m_manager.RaiseDCEvent(intf, e, desc);
+        }
+        finally
+        {
+            // Released however the handlers end, so an exception in one does not leave it held.
+            m_mut.ReleaseMutex();
+        }
     }
 
 

@@ -378,9 +378,8 @@ internal class WpaWlanAdapter : WlanAdapter, Pritebex.DCWlan.DCP2PVInterface, Pr
 		new_config.devName = devName;
 
 		String wps_method = null;
-		// This reads the caller's config rather than new_config, so config must not be null here.
 		// Unknown methods leave wps_method null.
-		switch (config.wps_method)
+		switch (new_config.wps_method)
 		{
 		    case Pritebex.DCWlan.WPSMethod.WPS_PIN_DISPLAY:
 			wps_method = "display";
@@ -1167,9 +1166,8 @@ internal class WpaWlanAdapter : WlanAdapter, Pritebex.DCWlan.DCP2PVInterface, Pr
 
     public virtual	bool	InvitePeer(Pritebex.DCWlan.DCP2PDevice peer)
     {
-	// Always reports true. Invite errors are only logged.
-	InvitePeerToGroup("wi1", peer.p2pDeviceAddress, PhysicalAddress.None);
-	return true;
+	// False when the supplicant refused the invitation; the error is logged.
+	return InvitePeerToGroup("wi1", peer.p2pDeviceAddress, PhysicalAddress.None);
     }
 
     public virtual	void	SendP2PDiscProvRequest(PhysicalAddress peerAddr, Pritebex.DCWlan.WPSMethod method)
@@ -1898,7 +1896,7 @@ internal class WpaWlanAdapter : WlanAdapter, Pritebex.DCWlan.DCP2PVInterface, Pr
 	return returnPin;
     }
 
-    void InvitePeerToGroup(String groupIntfName, PhysicalAddress peerAddr, PhysicalAddress goAddr)
+    bool InvitePeerToGroup(String groupIntfName, PhysicalAddress peerAddr, PhysicalAddress goAddr)
     {
 	Exception _lastException = null;
 	NativeWifi.traceSrc.TraceInformation("WpaWlanAdapter::InvitePeerToGroup:  {0}  {1}  {2} ", groupIntfName, peerAddr, goAddr);
@@ -1912,6 +1910,7 @@ internal class WpaWlanAdapter : WlanAdapter, Pritebex.DCWlan.DCP2PVInterface, Pr
 	    _lastException = exp;
 	    NativeWifi.traceSrc.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, _lastException.Message);
 	}
+	return _lastException == null;
     }
 
     #endregion

@@ -67,6 +67,11 @@ namespace DCWlan.Tests
             manager.Dispose();
             manager = new DCAdaptersManager();
             Assert.Single(manager.wlanAdapters);
+
+            // A manager made through a designer's container lists them as well.
+            manager.Dispose();
+            manager = new DCAdaptersManager(new System.ComponentModel.Container());
+            Assert.Single(manager.wlanAdapters);
         }
 
         [Fact]
@@ -143,6 +148,11 @@ namespace DCWlan.Tests
             // The hosted network has its own virtual adapter.
             Assert.NotEqual(Guid.Empty, wlan.dcHostedAdapterGuid);
             Assert.NotEqual(g, wlan.dcHostedAdapterGuid);
+
+            // An adapter disposed twice frees its buffers once.
+            WlanAdapter adapter = new WlanAdapter(g);
+            adapter.Dispose();
+            adapter.Dispose();
         }
 
         [Fact]
@@ -235,6 +245,15 @@ namespace DCWlan.Tests
             wlan.Disconnect();
             Assert.Equal(DCConnectionStatus.DC_Disconnected, wlan.connectionStatus);
             Assert.Equal(1168, Assert.Throws<DCException>(() => wlan.ApplyProfile("Nothing")).GetErrorCode());
+
+            // A caller's handler that throws keeps no events from another thread.
+            DCEventHandler fault = (s, e) => { throw new InvalidOperationException(); };
+            wlan.ProcessEvent += fault;
+            Assert.Throws<InvalidOperationException>(() => wlan.ApplyProfile("Home"));
+            wlan.ProcessEvent -= fault;
+            Thread other = new Thread(() => wlan.ApplyProfile("Home")) { IsBackground = true };
+            other.Start();
+            Assert.True(other.Join(5000));
         }
 
         [Fact]
@@ -272,18 +291,29 @@ namespace DCWlan.Tests
             DCWlanVInterface wlan = Open(g);
             Assert.Null(wlan.GetFirstHostProfile());
 
-            DCHostProfile saved = new DCHostProfile();
-            saved.ssid = "MyGroup";
+            // A host profile's own key is no fixed default, and one is made from a client profile.
+            Assert.NotEqual(new DCHostProfile().wpapsk, new DCHostProfile().wpapsk);
+            DCHostProfile saved = new DCHostProfile(Profile("MyGroup", "secret123"));
             saved.wpapsk = "grouppass";
-            MemoryStream plain = new MemoryStream();
-            new BinaryFormatter().Serialize(plain, saved);
             string dir = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\Pritebex\DirectConnect\Profiles";
             Directory.CreateDirectory(dir);
-            File.WriteAllBytes(dir + @"\P2P" + g, ProtectedData.Protect(plain.ToArray(), g.ToByteArray(), DataProtectionScope.CurrentUser));
+            Action save = () =>
+            {
+                MemoryStream plain = new MemoryStream();
+                new BinaryFormatter().Serialize(plain, saved);
+                File.WriteAllBytes(dir + @"\P2P" + g, ProtectedData.Protect(plain.ToArray(), g.ToByteArray(), DataProtectionScope.CurrentUser));
+            };
+            save();
 
             DCHostProfile p = wlan.GetFirstHostProfile();
-            Assert.Equal("MyGroup", p.ssid);
+            Assert.Equal("MyGroup", p.profileName);
+            Assert.Equal("HomeNet", p.ssid);
             Assert.Equal("grouppass", p.wpapsk);
+
+            // A file over 5000 bytes is read whole.
+            saved.profileName = new string('n', 6000);
+            save();
+            Assert.Equal(saved.profileName, wlan.GetFirstHostProfile().profileName);
         }
     }
 }

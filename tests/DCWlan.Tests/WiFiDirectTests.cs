@@ -67,6 +67,8 @@ namespace DCWlan.Tests
             Assert.Equal(DCMode.DC_P2P_InActive, wlan.hostInterface.p2pMode);
             Assert.Empty(wlan.hostInterface.neighbors);
             Assert.Equal(DHCPServerState.Stopped, wlan.hostInterface.DhcpState());
+            // Without a configuration P2P takes the default one.
+            Assert.NotNull(wlan.EnableP2PMode(true, null));
             manager.Dispose();
 
             Assert.Null(Enable(air => air.Root.Element("adapter").SetAttributeValue("p2p", "false")));

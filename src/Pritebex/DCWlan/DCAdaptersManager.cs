@@ -31,14 +31,14 @@ namespace Pritebex.DCWlan
         //   container:
         //     The container object for this DCAdaptersManager object.
         public DCAdaptersManager(IContainer container)
+            : this()
         {
-            // The flag is set only after every step succeeds, so the finally block disposes the
-            // half-built component whenever Add or InitializeComponent throws.
+            // The manager is built as by the constructor without arguments; the flag is set only
+            // after Add succeeds, so the finally block disposes the component whenever it throws.
             bool flag = false;
             try
             {
                 container.Add(this);
-                InitializeComponent();
                 flag = true;
             }
             finally

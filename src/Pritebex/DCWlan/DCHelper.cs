@@ -493,8 +493,8 @@ namespace Pritebex.DCWlan
 
 
         /// <summary>
-        /// The 4 key slots match the 4 WEP key indexes. The default passphrase satisfies the 8 to
-        /// 64 length rule of wpapsk.
+        /// The 4 key slots match the 4 WEP key indexes. The default passphrase is 16 random hex
+        /// digits, different for every profile, and satisfies the 8 to 64 length rule of wpapsk.
         /// </summary>
         public DCProfile()
         {
@@ -513,7 +513,10 @@ namespace Pritebex.DCWlan
             keyEncryptions[2] = new DCEncryptionKey();
             keyEncryptions[3] = new DCEncryptionKey();
             keyindex = 0;
-            _psk = "1234567890";
+            byte[] rnd = new byte[8];
+            using (RandomNumberGenerator rng = RandomNumberGenerator.Create())
+                rng.GetBytes(rnd);
+            _psk = BitConverter.ToString(rnd).Replace("-", "");
             _bssidStr = "";
             bHostProfile = false;
         }
@@ -895,8 +898,7 @@ namespace Pritebex.DCWlan
                 ics = new DCICSConfig();
                 p2p = new DCP2PConfig();
 
-                // This cast throws InvalidCastException unless p is a DCHostProfile.
-                DCHostProfile hp = (DCHostProfile)p;
+                DCHostProfile hp = p as DCHostProfile;
             }
         }
 

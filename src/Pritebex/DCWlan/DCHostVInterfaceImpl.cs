@@ -72,10 +72,11 @@ namespace Pritebex.DCWlan
                 NativeWifi.traceSrc.TraceEvent(TraceEventType.Warning, 0, "Failed to stop host services {0}", new object[] { ex});
             }
             // pSavedWindowsIEs is native memory, so it must go back through Module1.delete. The
-            // pointer is not set to null here, so this method must not free it twice.
+            // pointer is cleared, so a second call does not free it again.
             if (this.pSavedWindowsIEs != null)
             {
                 Module1.delete((void*)this.pSavedWindowsIEs);
+                this.pSavedWindowsIEs = null;
             }
             // The handler is read into a local first, and the unsubscribe is skipped if it was
             // never assigned.
@@ -244,9 +245,9 @@ namespace Pritebex.DCWlan
                     else
                     {
                         ics_state = this.sDHCP.EnableMyICS(hostProfile.icsSettings.wanInterfaceId, this.myId, true);
-                        // When enabling, DISABLED or DISABLING counts as failure; ENABLING is
-                        // accepted as progress.
-                        if (ics_state == ics_state.DCICS_DISABLED || ics_state == ics_state.DCICS_DISABLING)
+                        // When enabling, FAILED, DISABLED or DISABLING counts as failure;
+                        // ENABLING is accepted as progress.
+                        if (ics_state == ics_state.DCICS_FAILED || ics_state == ics_state.DCICS_DISABLED || ics_state == ics_state.DCICS_DISABLING)
                         {
                             flag = false;
                             NativeWifi.traceSrc.TraceInformation("EnableMyICS failed ICS State is {0}", new object[] { ics_state });
@@ -616,8 +617,8 @@ namespace Pritebex.DCWlan
             }
         }
         /// <summary>
-        /// Saves the P2P network for the device only when it is currently in neighbors. Always
-        /// returns false, even after saving.
+        /// Saves the P2P network for the device only when it is currently in neighbors; true when
+        /// it was saved.
         /// </summary>
         [return: MarshalAs(UnmanagedType.U1)]
         public virtual bool SaveDeviceNetworkInfo(DCDevice d)
@@ -629,6 +630,7 @@ namespace Pritebex.DCWlan
                 List<DCDevice> list = new List<DCDevice>();
                 list.Add(d);
                 wpaWlanAdapter.SaveP2pNetwork(this.p2pProfile, list);
+                return true;
             }
             return false;
         }

@@ -49,13 +49,14 @@ namespace Pritebex.DCWlan
         		try
         		{
                 		// The colon-separated text is converted to upper-case, hyphen-separated
-                		// form before PhysicalAddress.Parse. If parsing fails, the address stays
-                		// null and the exception is only kept in a local.
+                		// form before PhysicalAddress.Parse. If parsing fails, the address is
+                		// None and the exception is only kept in a local.
                 		_p2pDevAddr = PhysicalAddress.Parse(macStr.ToUpper().Replace(':', '-'));
         		}
         		catch(Exception e1)
         		{
                 		e = e1;
+                		_p2pDevAddr = PhysicalAddress.None;
         		}
 			_name = Utils.SubStringNameValuePair(description, "name", '=');
 			string tridString = Utils.SubStringNameValuePair(description, "pri_dev_type", '=');
@@ -626,8 +627,8 @@ namespace Pritebex.DCWlan
                                         		e = e1;
                                         		Debug.WriteLine("Unknown device type string:" + e.Message + " + " + _props[0].category);
                                 		}
-                                		friendlyName = _props[0].friendlyName;
                         		}
+                        		friendlyName = _props[0].friendlyName;
                 		}
                 		else
                 		{
@@ -903,7 +904,7 @@ namespace Pritebex.DCWlan
                         	len = i - k;
                         	char[] charNull = {'"'};
                         	value = src.Substring(k, len);
-                        	value.Trim(charNull);
+                        	value = value.Trim(charNull);
                 	}
                 	return value;
         	}
