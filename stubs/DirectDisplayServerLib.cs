@@ -1,9 +1,9 @@
 // Stand-in for the Wi-Fi Display RTSP/encoder source server COM server (DirectDisplayServerLib).
 // No video is captured or sent: it keeps the session settings and walks the session through its
-// states, completing each command asynchronously through DirectDisplayEvent. The sink, the station
-// that the DHCP stand-in leased the destination address to, ends the session from its side
-// (DDS_EVENT_SESSION_TERMINATED_IND, once) when it leaves the air or stops being a Wi-Fi Display
-// peer; the server keeps that session until its caller stops it.
+// states, completing each command asynchronously through DirectDisplayEvent. The sink is the station
+// that the DHCP stand-in leased the destination address to; with none, the open fails. The sink
+// ends the session from its side (DDS_EVENT_SESSION_TERMINATED_IND, once) when it leaves the air or
+// stops being a Wi-Fi Display peer; the server keeps that session until its caller stops it.
 using System;
 using System.Linq;
 using System.Net;
@@ -116,7 +116,10 @@ namespace DirectDisplayServerLib
             session = Guid.NewGuid().ToString();
             sink = DCDhcpServiceLib.DcDhcpServerClass.LeasedTo(dest.ToString());
             closing = false;
-            Complete(tag_dds_event.DDS_EVENT_SESSION_OPEN_COMPLETE, () => { });
+            if (sink == null)
+                Complete(tag_dds_event.DDS_EVENT_SESSION_OPEN_FAILED, () => session = null);
+            else
+                Complete(tag_dds_event.DDS_EVENT_SESSION_OPEN_COMPLETE, () => { });
         }
 
         public void Play()

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net;
+using System.Net.NetworkInformation;
 using Pritebex.DCWiFiDisplay;
 using Xunit;
 
@@ -51,7 +52,7 @@ namespace DCWlan.Tests
             {
                 new byte[] { 0x01, 0x93, 0x1C, 0x44, 0x00, 0x32 },
                 new byte[] { 0x00, 0x1A, 0x2B, 0x3C, 0x4D, 0x5E },
-                new byte[] { 0, 0, 0, 1, 5, 0, 0, 0, 0x0F, 7, 0, 0, 0, 0x07, 9 },
+                new byte[] { 0, 0, 0, 3, 5, 0, 0, 0, 0x0F, 7, 0, 0, 0, 0x07, 9 },
                 new byte[] { 0x00, 0x01, 0x00, 0x21, 0x00, 0x00, 0x00, 0x03, 0x00, 0x00, 0x0F, 0xFF, 0x01, 0x03, 0x1F, 0x40, 0x01, 0x2C, 0x0C, 0x05, 0x1B },
                 new byte[] { 0x00, 0x00, 0x40, 0x01, 0x02, 0x03, 0x11, 0x10, 0x00, 0x64, 0x08, 0x03, 0x13 },
                 new byte[] { 0x03 },
@@ -81,6 +82,9 @@ namespace DCWlan.Tests
             e = new DCWFDInfoElements(SubElement(5, 0x01).Concat(new byte[] { 8, 0 }).ToArray());
             Assert.True(e.DCWFDContentProtectionSub.contentProtectionHDCP20Supported);
             Assert.Null(e.DCWFDLocalIPAddressSub);
+            Assert.Null(new DCWFDInfoElements(new byte[] { 0, 0 }).DCWFDDeviceInfoSub);
+            // An address shorter than six bytes is none.
+            Assert.Equal(PhysicalAddress.None, new DCWFDInfoElements(SubElement(1, 1, 2, 3)).DCWFDAssociatedBSSIDSub.associatedBSSID);
         }
 
         [Fact]
@@ -90,9 +94,12 @@ namespace DCWlan.Tests
             byte[] second = { 4, 0, 0, 0, 0, 1, 4, 0, 0, 0, 0, 2, 0x00, 0x10, 0x01, 0x2C, 0x00, 0, 0, 0, 0, 0, 0 };
             byte[] body = new byte[] { 23 }.Concat(first).Concat(new byte[] { 23 }).Concat(second).ToArray();
 
-            DCWFDSessionInfo s = new DCWFDInfoElements(SubElement(9, body)).DCWFDSessionInfoSub;
+            DCWFDInfoElements e = new DCWFDInfoElements(SubElement(9, body).Concat(SubElement(1, 1, 2, 3, 4, 5, 6)).ToArray());
+            DCWFDSessionInfo s = e.DCWFDSessionInfoSub;
 
+            // The descriptors end with the sub-element; the next one is read as itself.
             Assert.Equal(2, s.descriptorSet.Count);
+            Assert.Equal("010203040506", e.DCWFDAssociatedBSSIDSub.associatedBSSID.ToString());
             Assert.Equal("020000000001", s.descriptorSet[0].deviceAddress.ToString());
             Assert.Equal("020000000002", s.descriptorSet[0].associatedBSSID.ToString());
             Assert.Equal(DCDisplayType.PrimarySink, s.descriptorSet[0].deviceInfo.type);

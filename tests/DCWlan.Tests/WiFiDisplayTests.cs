@@ -21,9 +21,9 @@ namespace DCWlan.Tests
             return t;
         }
 
-        static DCDisplayConfig Config(DCDevice sink)
+        static DCDisplayConfig Config(IPAddress sink)
         {
-            return new DCDisplayConfig("", sink.ipAddress, IPAddress.Parse("192.168.13.1"), null, 7236,
+            return new DCDisplayConfig("", sink, IPAddress.Parse("192.168.13.1"), null, 7236,
                 DDSessionMgmtType.DD_SessionMgmt_RTSP, DDVideoEncoderType.DD_VideoEncoder_MPEG2, false, false,
                 DDAudioEncoderType.DD_AudioEncoder_AC3, DDTransportType.DD_Transport_UDP, new DCDisplayCapRect(0, 1920, 0, 1080));
         }
@@ -103,7 +103,7 @@ namespace DCWlan.Tests
             Enable(air => AddDisplay(air, "KitchenTV", 0x41));
             p2p.ConnectPeer(Discover(), false);
             DCDisplayDevice tv = Neighbour("LivingRoomTV");
-            DCDisplayConfig config = Config(tv);
+            DCDisplayConfig config = Config(tv.ipAddress);
 
             Assert.Equal(DDStatus.DD_Success, tv.StartSession(config, e => seen.Add(e.Type)));
             Assert.Equal(DDEventType.DD_Event_Open_Complete, Next());
@@ -125,6 +125,11 @@ namespace DCWlan.Tests
             Assert.Equal(DDEventType.DD_Event_Close_Complete, Next());
             Assert.Equal(DDState.NotInited, tv.CurrentState);
             Assert.Equal(DDStatus.DD_Error, tv.StartStream());
+
+            // A session that no sink answers fails to open and binds no device.
+            Assert.Equal(DDStatus.DD_Success, tv.StartSession(Config(IPAddress.Parse("192.168.13.99")), e => seen.Add(e.Type)));
+            Assert.Equal(DDEventType.DD_Event_Invalid, Next());
+            Assert.Equal(DDState.NotInited, tv.CurrentState);
         }
 
         [Fact]
@@ -134,13 +139,11 @@ namespace DCWlan.Tests
             p2p.ConnectPeer(Discover(), false);
             p2p.InvitePeer(p2p.peers.Single(p => p.name == "KitchenTV"));
             DDEventType t;
-            // The display server keeps each session's handler: the first one serves both.
-            DDEventHandler handler = e => seen.Add(e.Type);
+            // Each session's events reach its own handler, once.
             foreach (string name in new[] { "LivingRoomTV", "KitchenTV" })
             {
                 DCDisplayDevice sink = Neighbour(name);
-                Assert.Equal(DDStatus.DD_Success, sink.StartSession(Config(sink), handler));
-                handler = e => { };
+                Assert.Equal(DDStatus.DD_Success, sink.StartSession(Config(sink.ipAddress), e => seen.Add(e.Type)));
                 Assert.Equal(DDEventType.DD_Event_Open_Complete, Next());
                 if (name == "LivingRoomTV")
                 {

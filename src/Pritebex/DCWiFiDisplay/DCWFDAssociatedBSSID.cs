@@ -27,14 +27,13 @@ namespace Pritebex.DCWiFiDisplay
                 return false;
             }
             
-            if ((displayIEs.Length - start) < len)
+            // Exactly six bytes are copied from start, so a shorter len fails as well.
+            if ((displayIEs.Length - start) < len || len < 6)
             {
                 Reset();
                 return false;
             }
             
-            // Exactly six bytes are copied from start, so six bytes must exist past start even
-            // when len is smaller.
             byte[] temp = new byte[6];
             
             for (int i = 0; i < 6; i ++)

@@ -43,9 +43,9 @@ namespace Pritebex.DCWiFiDisplay
         		}
 		        descriptorSet.Clear();
     
-		        // fieldByteLen stays the full buffer length, not start + len. Descriptors are
-		        // bounded only by the end of the array.
-		        int end = 0;int tmpStart = 0;int tmpLen = 0;int fieldByteLen = displayIEs.Length;
+		        // fieldByteLen is the end of this sub-element, start + len, so descriptors never
+		        // run into the sub-elements that follow.
+		        int end = 0;int tmpStart = 0;int tmpLen = 0;int fieldByteLen = start + len;
 		        tmpStart = start + 1;
 		        if (fieldByteLen >= tmpStart)
 		        {
@@ -56,7 +56,7 @@ namespace Pritebex.DCWiFiDisplay
 		                start = tmpStart;
 		                end = start + tmpLen;
 		
-		                // If the first declared length runs past the buffer, no descriptor is
+		                // If the first declared length runs past the sub-element, no descriptor is
 		                // built, but the method still returns true with an empty list.
 		                if (end <= fieldByteLen)
 		                {
@@ -65,10 +65,9 @@ namespace Pritebex.DCWiFiDisplay
 		                                DCWFDDeviceInfoDescriptor descriptor = new DCWFDDeviceInfoDescriptor(displayIEs, start, tmpLen );
 		                                descriptorSet.Add(descriptor);
 		        
-		                                fieldByteLen = displayIEs.Length;
 		                                // A further length byte is needed to go on. The loop ends
 		                                // when the last descriptor finishes exactly at the end of
-		                                // the buffer.
+		                                // the sub-element.
 		                                if((end + 1) > fieldByteLen)
 		                                {
 		                                	break;
@@ -78,7 +77,7 @@ namespace Pritebex.DCWiFiDisplay
 						start = start + 1;
 						end = start + tmpLen;
 		
-						// A following descriptor that would run past the buffer is not built, and
+						// A following descriptor that would run past the sub-element is not built, and
 						// parsing stops after the ones already read.
 						if (end > fieldByteLen) break;
 		                        }
@@ -200,7 +199,7 @@ namespace Pritebex.DCWiFiDisplay
 		                int fieldByteLen = displayIEs.Length;
 				// Each sub-element header is three bytes: an ID byte, then a big-endian 16-bit
 				// body length. For example, 00 00 06 means ID 0 with a 6-byte body.
-				if((2 <= fieldByteLen) || ( 3 <= fieldByteLen ))
+				if(3 <= fieldByteLen)
 				{
 					int offset;
 					DCWFDSubElementID fieldId = (DCWFDSubElementID)displayIEs[0];

@@ -416,7 +416,7 @@ namespace Pritebex.DCWiFiDisplay
         private enum LPCMModesBitMaps
         {
             LPCMModesSupport2ChannelLPCMAudio = (int)(0x1 << 0),
-            LPCMModesSupportOtherAudioFormat = (int)(0x1 << 0),
+            LPCMModesSupportOtherAudioFormat = (int)(0x1 << 1),
         }
 
         private enum ACCModesBitMaps
@@ -456,10 +456,8 @@ namespace Pritebex.DCWiFiDisplay
             uiD = (UInt32)(displayIEs[offset++] | (uiD << 8));
             uiD = (UInt32)(displayIEs[offset++] | (uiD << 8));
 
-            uiD &= (UInt32)LPCMModesBitMaps.LPCMModesSupport2ChannelLPCMAudio;
-            LPCMModesSupport2ChannelLPCMAudio = uiD == 0 ? false : true;
-            uiD &= (UInt32)LPCMModesBitMaps.LPCMModesSupportOtherAudioFormat;
-            LPCMModesSupportOtherAudioFormat = uiD == 0 ? false : true;
+            LPCMModesSupport2ChannelLPCMAudio = (uiD & (UInt32)LPCMModesBitMaps.LPCMModesSupport2ChannelLPCMAudio) == 0 ? false : true;
+            LPCMModesSupportOtherAudioFormat = (uiD & (UInt32)LPCMModesBitMaps.LPCMModesSupportOtherAudioFormat) == 0 ? false : true;
 
             // The latency bytes are copied as-is, giving a range of 0 to 255.
             LPCMDecoderLatency = displayIEs[offset++];

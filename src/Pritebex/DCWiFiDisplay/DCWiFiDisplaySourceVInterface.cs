@@ -87,7 +87,7 @@ namespace Pritebex.DCWiFiDisplay
 
                     // A second sink is enabled only for a real address; null or IPAddress.None
                     // turns it off.
-                    if ((config.SecDestinationIp != null) && (config.SecDestinationIp != System.Net.IPAddress.None))
+                    if ((config.SecDestinationIp != null) && (!config.SecDestinationIp.Equals(System.Net.IPAddress.None)))
                     {
                         _displayServer.CoupledSinkEnable = 1;
                         _displayServer.DestIpAddress2 = config.SecDestinationIp.ToString();
@@ -142,9 +142,9 @@ namespace Pritebex.DCWiFiDisplay
                     var prevState = _state;
                     try
                     {
-                        // The handler is added on every call and never removed here, so repeated
-                        // starts deliver each event once per added handler.
-                        ProcessDDEvent += hdl;
+                        // Each start hands the events to its own handler alone, so handlers of
+                        // earlier starts get no more events.
+                        ProcessDDEvent = hdl;
                         // CommandPending holds until the completion event sets the real state; on
                         // failure the earlier state and no bound device are restored.
                         _state = DDState.CommandPending;
@@ -198,6 +198,8 @@ namespace Pritebex.DCWiFiDisplay
                     {
                         exception = exp;
                         _state = prevState;
+                        _currentDevice = currentDevice;
+                        _closePending = false;
                         ret = DDStatus.DD_Error;
                         NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exception.Message);
                     }
@@ -419,11 +421,17 @@ namespace Pritebex.DCWiFiDisplay
                     break;
                 case DirectDisplayServerLib.tag_dds_event.DDS_EVENT_SESSION_FINALIZE_COMPLETE:
                     break;
+                // A failed command leaves the state it was given in; a session that did not open
+                // binds no device.
                 case DirectDisplayServerLib.tag_dds_event.DDS_EVENT_SESSION_OPEN_FAILED:
+                    _state = DDState.NotInited;
+                    _currentDevice = null;
                     break;
                 case DirectDisplayServerLib.tag_dds_event.DDS_EVENT_SESSION_PLAY_FAILED:
+                    _state = DDState.SessionStarted;
                     break;
                 case DirectDisplayServerLib.tag_dds_event.DDS_EVENT_SESSION_STOP_FAILED:
+                    _state = DDState.StreamStared;
                     break;
                 case DirectDisplayServerLib.tag_dds_event.DDS_EVENT_SESSION_FINALIZE_FAILED:
                     break;
