@@ -95,12 +95,12 @@ unsafe partial class WlanAdapter : PritebexDevice
         // Each native buffer gets its own allocation. Ownership lies with this instance, and
         // freeDynamicMemory releases them on Dispose. The handle and client handle are copied but
         // not duplicated.
-        m_connection = (_WLAN_CONNECTION_ATTRIBUTES *)Module1.@new(604);
-        m_radios = (_WLAN_RADIO_STATE *)Module1.@new(772);
+        m_connection = (_WLAN_CONNECTION_ATTRIBUTES *)NativeRuntime.@new(604);
+        m_radios = (_WLAN_RADIO_STATE *)NativeRuntime.@new(772);
         // Zero radios until the radio state is filled in, so GetRadioNumber reads 0.
         m_radios->dwNumberOfPhys = 0;
-        m_radioTypes = (_DOT11_PHY_TYPE *)Module1.@new(40);
-        m_apConnection = (_WLAN_HOSTED_NETWORK_STATUS *)Module1.@new(52);
+        m_radioTypes = (_DOT11_PHY_TYPE *)NativeRuntime.@new(40);
+        m_apConnection = (_WLAN_HOSTED_NETWORK_STATUS *)NativeRuntime.@new(52);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -411,15 +411,15 @@ unsafe partial class WlanAdapter : PritebexDevice
 
     void freeDynamicMemory()
     {
-        // These must come from Module1.@new and must be freed exactly once, so each is cleared and
+        // These must come from NativeRuntime.@new and must be freed exactly once, so each is cleared and
         // a second Dispose frees nothing.
-        Module1.delete(m_connection);
+        NativeRuntime.delete(m_connection);
         m_connection = null;
-        Module1.delete(m_radios);
+        NativeRuntime.delete(m_radios);
         m_radios = null;
-        Module1.delete(m_radioTypes);
+        NativeRuntime.delete(m_radioTypes);
         m_radioTypes = null;
-        Module1.delete(m_apConnection);
+        NativeRuntime.delete(m_apConnection);
         m_apConnection = null;
     }
 

@@ -29,10 +29,10 @@ unsafe partial class WlanAdapter
     // ERROR_NOT_FOUND when nothing matches, stays in m_dwWlanError.
     void Open(string name, Guid id)
     {
-        m_connection = (_WLAN_CONNECTION_ATTRIBUTES*)Module1.@new(604);
-        m_radios = (_WLAN_RADIO_STATE*)Module1.@new(772);
-        m_radioTypes = (_DOT11_PHY_TYPE*)Module1.@new(40);
-        m_apConnection = (_WLAN_HOSTED_NETWORK_STATUS*)Module1.@new(52);
+        m_connection = (_WLAN_CONNECTION_ATTRIBUTES*)NativeRuntime.@new(604);
+        m_radios = (_WLAN_RADIO_STATE*)NativeRuntime.@new(772);
+        m_radioTypes = (_DOT11_PHY_TYPE*)NativeRuntime.@new(40);
+        m_apConnection = (_WLAN_HOSTED_NETWORK_STATUS*)NativeRuntime.@new(52);
         m_state = _WLAN_INTERFACE_STATE.wlan_interface_state_not_ready;
         m_hWlanClient = NativeWifi.GetWlanHandle();
 

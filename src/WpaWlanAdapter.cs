@@ -495,7 +495,7 @@ internal class WpaWlanAdapter : WlanAdapter, Pritebex.DCWlan.DCP2PVInterface, Pr
 		m_state = _WLAN_INTERFACE_STATE.wlan_interface_state_disconnected;
 	} catch (Exception exp)
 	{
-	    retval = Module1.GetLastError();
+	    retval = NativeRuntime.GetLastError();
 	    NativeWifi.traceSrc.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, exp.Message);
 	}
 	return retval;

@@ -266,12 +266,12 @@ namespace Native
 
         static void* WlanAllocateMemory(uint dwMemorySize)
         {
-            return Module1.@new(dwMemorySize);
+            return NativeRuntime.@new(dwMemorySize);
         }
 
         public static void WlanFreeMemory(void* pMemory)
         {
-            Module1.delete(pMemory);
+            NativeRuntime.delete(pMemory);
         }
 
         public static uint WlanQueryInterface(void* hClientHandle, ref Guid pInterfaceGuid, _WLAN_INTF_OPCODE OpCode, void* pReserved, out uint pdwDataSize, out void* ppData, void* pWlanOpcodeValueType)

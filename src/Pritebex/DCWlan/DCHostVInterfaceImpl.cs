@@ -71,11 +71,11 @@ namespace Pritebex.DCWlan
             {
                 NativeWifi.traceSrc.TraceEvent(TraceEventType.Warning, 0, "Failed to stop host services {0}", new object[] { ex});
             }
-            // pSavedWindowsIEs is native memory, so it must go back through Module1.delete. The
+            // pSavedWindowsIEs is native memory, so it must go back through NativeRuntime.delete. The
             // pointer is cleared, so a second call does not free it again.
             if (this.pSavedWindowsIEs != null)
             {
-                Module1.delete((void*)this.pSavedWindowsIEs);
+                NativeRuntime.delete((void*)this.pSavedWindowsIEs);
                 this.pSavedWindowsIEs = null;
             }
             // The handler is read into a local first, and the unsubscribe is skipped if it was
@@ -1234,7 +1234,7 @@ namespace Pritebex.DCWlan
                     if (this.wcnAdapter.AthQueryDeviceOid(235077895u, this.pSavedWindowsIEs, 256u, true) == 0u)
                     {
                         NativeWifi.traceSrc.TraceInformation("UnModified Windows WPS IEs");
-                        Module1.uw((void*)this.pSavedWindowsIEs);
+                        NativeRuntime.deleteArray((void*)this.pSavedWindowsIEs);
                         this.pSavedWindowsIEs = null;
                         this.wcnAdapter = null;
                     }

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 /// <summary>
 /// The native allocator and last error of the C++ layer the adapter classes came from.
 /// </summary>
-static unsafe class Module1
+static unsafe class NativeRuntime
 {
     // Native buffers start zeroed, as the structures read from them expect.
     public static void* @new(uint size)
@@ -23,7 +23,7 @@ static unsafe class Module1
     }
 
     // The array form of delete.
-    public static void uw(void* p)
+    public static void deleteArray(void* p)
     {
         delete(p);
     }
