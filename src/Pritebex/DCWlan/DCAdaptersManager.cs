@@ -181,13 +181,13 @@ namespace Pritebex.DCWlan
                 _broadcastEvent = (DCEventHandler)Delegate.Remove(_broadcastEvent, value);
             }
         }
-        protected void raise_BroadcastEvent(object value0, DCEventArgs value1)
+        protected void raise_BroadcastEvent(object sender, DCEventArgs args)
         {
             // Copying to a local first means a handler removed on another thread between the null
             // test and the call cannot cause a null reference.
             DCEventHandler temp = _broadcastEvent;
             if (temp != null)
-                temp(value0, value1);
+                temp(sender, args);
         }
 
 

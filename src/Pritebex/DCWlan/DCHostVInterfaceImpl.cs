@@ -1110,12 +1110,12 @@ namespace Pritebex.DCWlan
             }
         }
         [SpecialName]
-        protected virtual void raise_PropertyChanged(object value0, PropertyChangedEventArgs value1)
+        protected virtual void raise_PropertyChanged(object sender, PropertyChangedEventArgs args)
         {
             PropertyChangedEventHandler propertyChanged = this.propertyChangedHandler;
             if (propertyChanged != null)
             {
-                propertyChanged(value0, value1);
+                propertyChanged(sender, args);
             }
         }
         /// <summary>

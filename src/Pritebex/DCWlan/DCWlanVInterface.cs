@@ -986,23 +986,23 @@ namespace Pritebex.DCWlan
         /// <summary>
         /// Handlers are invoked on the calling thread.
         /// </summary>
-        protected virtual void raise_PropertyChanged(Object value0, System.ComponentModel.PropertyChangedEventArgs value1)
+        protected virtual void raise_PropertyChanged(Object sender, System.ComponentModel.PropertyChangedEventArgs args)
         {
 
             if ((PropertyChanged != null))
             {
-                PropertyChanged(value0, value1);
+                PropertyChanged(sender, args);
             }
 
         }
 
         // custom events
         public event DCEventHandler ProcessEvent;
-        protected void raise_ProcessEvent(Object value0, DCEventArgs value1)
+        protected void raise_ProcessEvent(Object sender, DCEventArgs args)
         {
             if ((ProcessEvent != null))
             {
-                ProcessEvent(value0, value1);
+                ProcessEvent(sender, args);
             }
         }
 
