@@ -202,16 +202,14 @@ namespace Pritebex.DCWiFiDisplay
         protected override bool InitObjectFromByteArray(byte[] displayIEs, int start, int len)
         {
             uint ceaTemp;
-            int temp11;
             uint vesaTemp;
             uint HHTemp;
-            int temp;
 
             byte baseAttribute;
             byte videoFormatMap,level;
-            UInt16 latencyAndSize;
-            UInt16 temp1;
-            byte byte9;
+            UInt16 sliceEncoding;
+            UInt16 minSliceSize;
+            byte frameRateControl;
             int i;
             int arrayLength;
             if (displayIEs == null)
@@ -239,146 +237,87 @@ namespace Pritebex.DCWiFiDisplay
             ceaTemp = (uint)displayIEs[i++] | (ceaTemp << 8);
             ceaTemp = (uint)displayIEs[i++] | (ceaTemp << 8);
             ceaTemp = (uint)displayIEs[i++] | (ceaTemp << 8);
-            temp11 = (int)(ceaTemp & (1 << 0));
-            this.CEAResolutionRefreshRate640x480P60 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 1) & (1 << 0));
-            this.CEAResolutionRefreshRate720x480P60 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 2) & (1 << 0));
-            this.CEAResolutionRefreshRate720x480I60 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 3) & (1 << 0));
-            this.CEAResolutionRefreshRate720x576P50 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 4) & (1 << 0));
-            this.CEAResolutionRefreshRate720x576I50 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 5) & (1 << 0));
-            this.CEAResolutionRefreshRate1280x720P30 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 6) & (1 << 0));
-            this.CEAResolutionRefreshRate1280x720P60 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 7) & (1 << 0));
-            this.CEAResolutionRefreshRate1920x1080P30 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 8) & (1 << 0));
-            this.CEAResolutionRefreshRate1920x1080P60 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 9) & (1 << 0));
-            this.CEAResolutionRefreshRate1920x1080I60 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 10) & (1 << 0));
-            this.CEAResolutionRefreshRate1280x720P25 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 11) & (1 << 0));
-            this.CEAResolutionRefreshRate1280x720P50 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 12) & (1 << 0));
-            this.CEAResolutionRefreshRate1920x1080P25 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 13) & (1 << 0));
-            this.CEAResolutionRefreshRate1920x1080P50 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 14) & (1 << 0));
-            this.CEAResolutionRefreshRate1920x1080I50 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 15) & (1 << 0));
-            this.CEAResolutionRefreshRate1280x720P24 = (temp11 != 0);
-            temp11 = (int)((int)(ceaTemp >> 16) & (1 << 0));
-            this.CEAResolutionRefreshRate1920x1080P24 = (temp11 != 0);
+            this.CEAResolutionRefreshRate640x480P60 = (ceaTemp & 1) != 0;
+            this.CEAResolutionRefreshRate720x480P60 = ((ceaTemp >> 1) & 1) != 0;
+            this.CEAResolutionRefreshRate720x480I60 = ((ceaTemp >> 2) & 1) != 0;
+            this.CEAResolutionRefreshRate720x576P50 = ((ceaTemp >> 3) & 1) != 0;
+            this.CEAResolutionRefreshRate720x576I50 = ((ceaTemp >> 4) & 1) != 0;
+            this.CEAResolutionRefreshRate1280x720P30 = ((ceaTemp >> 5) & 1) != 0;
+            this.CEAResolutionRefreshRate1280x720P60 = ((ceaTemp >> 6) & 1) != 0;
+            this.CEAResolutionRefreshRate1920x1080P30 = ((ceaTemp >> 7) & 1) != 0;
+            this.CEAResolutionRefreshRate1920x1080P60 = ((ceaTemp >> 8) & 1) != 0;
+            this.CEAResolutionRefreshRate1920x1080I60 = ((ceaTemp >> 9) & 1) != 0;
+            this.CEAResolutionRefreshRate1280x720P25 = ((ceaTemp >> 10) & 1) != 0;
+            this.CEAResolutionRefreshRate1280x720P50 = ((ceaTemp >> 11) & 1) != 0;
+            this.CEAResolutionRefreshRate1920x1080P25 = ((ceaTemp >> 12) & 1) != 0;
+            this.CEAResolutionRefreshRate1920x1080P50 = ((ceaTemp >> 13) & 1) != 0;
+            this.CEAResolutionRefreshRate1920x1080I50 = ((ceaTemp >> 14) & 1) != 0;
+            this.CEAResolutionRefreshRate1280x720P24 = ((ceaTemp >> 15) & 1) != 0;
+            this.CEAResolutionRefreshRate1920x1080P24 = ((ceaTemp >> 16) & 1) != 0;
 
             // Same big-endian assembly as the CEA mask, using bytes 4-7 of the block.
             vesaTemp = (uint)displayIEs[i++];
             vesaTemp = (uint)displayIEs[i++] | (vesaTemp << 8);
             vesaTemp = (uint)displayIEs[i++] | (vesaTemp << 8);
             vesaTemp = (uint)displayIEs[i++] | (vesaTemp << 8);
-            temp11 = (int)((int)vesaTemp & (1 << 0));
-            this.VESAResolutionRefreshRate800x600P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 1) & (1 << 0));
-            this.VESAResolutionRefreshRate800x600P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 2) & (1 << 0));
-            this.VESAResolutionRefreshRate1024x768P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 3) & (1 << 0));
-            this.VESAResolutionRefreshRate1024x768P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 4) & (1 << 0));
-            this.VESAResolutionRefreshRate1152x864P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 5) & (1 << 0));
-            this.VESAResolutionRefreshRate1152x864P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 6) & (1 << 0));
-            this.VESAResolutionRefreshRate1280x768P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 7) & (1 << 0));
-            this.VESAResolutionRefreshRate1280x768P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 8) & (1 << 0));
-            this.VESAResolutionRefreshRate1280x800P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 9) & (1 << 0));
-            this.VESAResolutionRefreshRate1280x800P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 10) & (1 << 0));
-            this.VESAResolutionRefreshRate1360x768P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 11) & (1 << 0));
-            this.VESAResolutionRefreshRate1360x768P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 12) & (1 << 0));
-            this.VESAResolutionRefreshRate1366x768P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 13) & (1 << 0));
-            this.VESAResolutionRefreshRate1366x768P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 14) & (1 << 0));
-            this.VESAResolutionRefreshRate1280x1024P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 15) & (1 << 0));
-            this.VESAResolutionRefreshRate1280x1024P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 16) & (1 << 0));
-            this.VESAResolutionRefreshRate1400x1050P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 17) & (1 << 0));
-            this.VESAResolutionRefreshRate1400x1050P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 18) & (1 << 0));
-            this.VESAResolutionRefreshRate1440x900P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 19) & (1 << 0));
-            this.VESAResolutionRefreshRate1440x900P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 20) & (1 << 0));
-            this.VESAResolutionRefreshRate1600x900P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 21) & (1 << 0));
-            this.VESAResolutionRefreshRate1600x900P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 22) & (1 << 0));
-            this.VESAResolutionRefreshRate1600x1200P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 23) & (1 << 0));
-            this.VESAResolutionRefreshRate1600x1200P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 24) & (1 << 0));
-            this.VESAResolutionRefreshRate1680x1024P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 25) & (1 << 0));
-            this.VESAResolutionRefreshRate1680x1024P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 26) & (1 << 0));
-            this.VESAResolutionRefreshRate1680x1050P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 27) & (1 << 0));
-            this.VESAResolutionRefreshRate1680x1050P60 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 28) & (1 << 0));
-            this.VESAResolutionRefreshRate1920x1200P30 = (temp11 != 0);
-            temp11 = (int)((int)(vesaTemp >> 29) & (1 << 0));
-            this.VESAResolutionRefreshRate1920x1200P60 = (temp11 != 0);
+            this.VESAResolutionRefreshRate800x600P30 = (vesaTemp & 1) != 0;
+            this.VESAResolutionRefreshRate800x600P60 = ((vesaTemp >> 1) & 1) != 0;
+            this.VESAResolutionRefreshRate1024x768P30 = ((vesaTemp >> 2) & 1) != 0;
+            this.VESAResolutionRefreshRate1024x768P60 = ((vesaTemp >> 3) & 1) != 0;
+            this.VESAResolutionRefreshRate1152x864P30 = ((vesaTemp >> 4) & 1) != 0;
+            this.VESAResolutionRefreshRate1152x864P60 = ((vesaTemp >> 5) & 1) != 0;
+            this.VESAResolutionRefreshRate1280x768P30 = ((vesaTemp >> 6) & 1) != 0;
+            this.VESAResolutionRefreshRate1280x768P60 = ((vesaTemp >> 7) & 1) != 0;
+            this.VESAResolutionRefreshRate1280x800P30 = ((vesaTemp >> 8) & 1) != 0;
+            this.VESAResolutionRefreshRate1280x800P60 = ((vesaTemp >> 9) & 1) != 0;
+            this.VESAResolutionRefreshRate1360x768P30 = ((vesaTemp >> 10) & 1) != 0;
+            this.VESAResolutionRefreshRate1360x768P60 = ((vesaTemp >> 11) & 1) != 0;
+            this.VESAResolutionRefreshRate1366x768P30 = ((vesaTemp >> 12) & 1) != 0;
+            this.VESAResolutionRefreshRate1366x768P60 = ((vesaTemp >> 13) & 1) != 0;
+            this.VESAResolutionRefreshRate1280x1024P30 = ((vesaTemp >> 14) & 1) != 0;
+            this.VESAResolutionRefreshRate1280x1024P60 = ((vesaTemp >> 15) & 1) != 0;
+            this.VESAResolutionRefreshRate1400x1050P30 = ((vesaTemp >> 16) & 1) != 0;
+            this.VESAResolutionRefreshRate1400x1050P60 = ((vesaTemp >> 17) & 1) != 0;
+            this.VESAResolutionRefreshRate1440x900P30 = ((vesaTemp >> 18) & 1) != 0;
+            this.VESAResolutionRefreshRate1440x900P60 = ((vesaTemp >> 19) & 1) != 0;
+            this.VESAResolutionRefreshRate1600x900P30 = ((vesaTemp >> 20) & 1) != 0;
+            this.VESAResolutionRefreshRate1600x900P60 = ((vesaTemp >> 21) & 1) != 0;
+            this.VESAResolutionRefreshRate1600x1200P30 = ((vesaTemp >> 22) & 1) != 0;
+            this.VESAResolutionRefreshRate1600x1200P60 = ((vesaTemp >> 23) & 1) != 0;
+            this.VESAResolutionRefreshRate1680x1024P30 = ((vesaTemp >> 24) & 1) != 0;
+            this.VESAResolutionRefreshRate1680x1024P60 = ((vesaTemp >> 25) & 1) != 0;
+            this.VESAResolutionRefreshRate1680x1050P30 = ((vesaTemp >> 26) & 1) != 0;
+            this.VESAResolutionRefreshRate1680x1050P60 = ((vesaTemp >> 27) & 1) != 0;
+            this.VESAResolutionRefreshRate1920x1200P30 = ((vesaTemp >> 28) & 1) != 0;
+            this.VESAResolutionRefreshRate1920x1200P60 = ((vesaTemp >> 29) & 1) != 0;
 
             // Same big-endian assembly, using bytes 8-11 of the block.
             HHTemp = (uint)displayIEs[i++];
             HHTemp = (uint)displayIEs[i++] | (HHTemp << 8);
             HHTemp = (uint)displayIEs[i++] | (HHTemp << 8);
             HHTemp = (uint)displayIEs[i++] | (HHTemp << 8);
-            temp11 = (int)((int)HHTemp & (1 << 0));
-            this.HHResolutionRefreshRate800x480P30 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 1) & (1 << 0));
-            this.HHResolutionRefreshRate800x480P60 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 2) & (1 << 0));
-            this.HHResolutionRefreshRate854x480P30 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 3) & (1 << 0));
-            this.HHResolutionRefreshRate854x480P60 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 4) & (1 << 0));
-            this.HHResolutionRefreshRate864x480P30 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 5) & (1 << 0));
-            this.HHResolutionRefreshRate864x480P60 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 6) & (1 << 0));
-            this.HHResolutionRefreshRate640x360P30 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 7) & (1 << 0));
-            this.HHResolutionRefreshRate640x360P60 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 8) & (1 << 0));
-            this.HHResolutionRefreshRate960x540P30 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 9) & (1 << 0));
-            this.HHResolutionRefreshRate960x540P60 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 10) & (1 << 0));
-            this.HHResolutionRefreshRate848x480P30 = (temp11 != 0);
-            temp11 = (int)((int)(HHTemp >> 11) & (1 << 0));
-            this.HHResolutionRefreshRate848x480P60 = (temp11 != 0);
+            this.HHResolutionRefreshRate800x480P30 = (HHTemp & 1) != 0;
+            this.HHResolutionRefreshRate800x480P60 = ((HHTemp >> 1) & 1) != 0;
+            this.HHResolutionRefreshRate854x480P30 = ((HHTemp >> 2) & 1) != 0;
+            this.HHResolutionRefreshRate854x480P60 = ((HHTemp >> 3) & 1) != 0;
+            this.HHResolutionRefreshRate864x480P30 = ((HHTemp >> 4) & 1) != 0;
+            this.HHResolutionRefreshRate864x480P60 = ((HHTemp >> 5) & 1) != 0;
+            this.HHResolutionRefreshRate640x360P30 = ((HHTemp >> 6) & 1) != 0;
+            this.HHResolutionRefreshRate640x360P60 = ((HHTemp >> 7) & 1) != 0;
+            this.HHResolutionRefreshRate960x540P30 = ((HHTemp >> 8) & 1) != 0;
+            this.HHResolutionRefreshRate960x540P60 = ((HHTemp >> 9) & 1) != 0;
+            this.HHResolutionRefreshRate848x480P30 = ((HHTemp >> 10) & 1) != 0;
+            this.HHResolutionRefreshRate848x480P60 = ((HHTemp >> 11) & 1) != 0;
 
             //Start native resoluton and refresh rate use IE
             baseAttribute = displayIEs[i++];
             // Bit 0 is tested before bit 1, so a byte with both bits set is read as VESA. Higher
             // bits are ignored.
-            if (((byte)(baseAttribute & ((1 << 0)))) != 0)
+            if ((baseAttribute & (1 << 0)) != 0)
             {
                 this.nativeResolutionRefreshRateIndex = NativeResolutionRefreshRateIndexes.IndexToVESA;
             }
-            else if (((byte)(baseAttribute & ((1 << 1)))) != 0)
+            else if ((baseAttribute & (1 << 1)) != 0)
             {
                 this.nativeResolutionRefreshRateIndex = NativeResolutionRefreshRateIndexes.IndexToHH;
             }
@@ -389,46 +328,36 @@ namespace Pritebex.DCWiFiDisplay
                 this.nativeResolutionRefreshRateIndex = NativeResolutionRefreshRateIndexes.IndexToCEA;
             }
             videoFormatMap = displayIEs[i++];
-            temp = videoFormatMap & (0x01);
-            this.profileCBP = (temp != 0);
-            temp = (videoFormatMap >> 1) & (0x01);
-            this.profileCHP = (temp != 0);
+            this.profileCBP = (videoFormatMap & 0x01) != 0;
+            this.profileCHP = ((videoFormatMap >> 1) & 0x01) != 0;
 
             level = displayIEs[i++];
-            temp11 = (int)(level & (0x01));
-            this.LevelsH264L3_1 = (temp11 != 0);
-            temp11 = (int)((level >> 1) & (0x01));
-            this.LevelsH264L3_2 = (temp11 != 0);
-            temp11 = (int)((level >> 2) & (0x01));
-            this.LevelsH264L4 = (temp11 != 0);
-            temp11 = (int)((level >> 3) & (0x01));
-            this.LevelsH264L4_1 = (temp11 != 0);
-            temp11 = (int)((level >> 4) & (0x01));
-            this.LevelsH264L4_2 = (temp11 != 0);
+            this.LevelsH264L3_1 = (level & 0x01) != 0;
+            this.LevelsH264L3_2 = ((level >> 1) & 0x01) != 0;
+            this.LevelsH264L4 = ((level >> 2) & 0x01) != 0;
+            this.LevelsH264L4_1 = ((level >> 3) & 0x01) != 0;
+            this.LevelsH264L4_2 = ((level >> 4) & 0x01) != 0;
             // Latency is a single byte, so it is always 0..255 after parsing.
             this.latencyField = displayIEs[i++];
 
             // The byte order is high then low. For example, 0x01 0x2C gives 300.
-            temp1 = (UInt16)displayIEs[i++];
-            temp1 = (UInt16)((UInt32)displayIEs[i++] | temp1 << 8); 
-            this.minSliceSizeField = temp1;
+            minSliceSize = displayIEs[i++];
+            minSliceSize = (UInt16)(displayIEs[i++] | minSliceSize << 8);
+            this.minSliceSizeField = minSliceSize;
 
-            // Despite its name, this word holds the slice-encoding parameters. For example, 0x0C05
-            // gives a ratio of (0x0C05 >> 10) & 7 = 3 and a slice count minus one of 0x0C05 &
-            // 0x3FF = 5.
-            latencyAndSize = (UInt16)displayIEs[i++];
-            latencyAndSize = (UInt16)((UInt32)displayIEs[i++] | latencyAndSize << 8);
-            this.sliceEncodingParAllowedNumberSlicesPerPictureMinus1 = latencyAndSize & (0x3ff);
-            this.sliceEncodingParRatioOfMaxMinSliceSize = (latencyAndSize >> 10) & (0x7);
+            // For example, 0x0C05 gives a ratio of (0x0C05 >> 10) & 7 = 3 and a slice count minus
+            // one of 0x0C05 & 0x3FF = 5.
+            sliceEncoding = displayIEs[i++];
+            sliceEncoding = (UInt16)(displayIEs[i++] | sliceEncoding << 8);
+            this.sliceEncodingParAllowedNumberSlicesPerPictureMinus1 = sliceEncoding & (0x3ff);
+            this.sliceEncodingParRatioOfMaxMinSliceSize = (sliceEncoding >> 10) & (0x7);
 
             // The final byte is read without advancing i, because nothing follows it. For example,
             // 0x1B gives supported = 1, interval = (0x1B >> 1) & 7 = 5, and change supported = 1.
-            byte9 = displayIEs[i];
-            int x11 = (int)(byte9 & (0x01));
-            this.videoFrameRateControlSupported = (x11 != 0);
-            this.videoFrameRateControlAllowedTimeInterval = (byte9 >> 1) & (0x7);
-            x11 = (int)((byte9 >> 4) & (0x01));
-            this.videoFrameRateControlChangeSupported = (x11 != 0);
+            frameRateControl = displayIEs[i];
+            this.videoFrameRateControlSupported = (frameRateControl & 0x01) != 0;
+            this.videoFrameRateControlAllowedTimeInterval = (frameRateControl >> 1) & (0x7);
+            this.videoFrameRateControlChangeSupported = ((frameRateControl >> 4) & 0x01) != 0;
             return true;
         }
 
@@ -534,9 +463,9 @@ namespace Pritebex.DCWiFiDisplay
         {
             uint temp;    
             byte baseAttribute;
-            byte vdeoCapbilityInfo;
+            byte videoCapabilityInfo;
             byte level;
-            UInt16 latencyAndSliceEncodingPara;
+            UInt16 sliceEncodingParameters;
             byte videoFrameRateControl;
    
             byte[] subElementByteArray = new byte[this.FieldSize()];
@@ -650,10 +579,10 @@ namespace Pritebex.DCWiFiDisplay
                     break;
             }
             subElementByteArray[12] = baseAttribute;
-            vdeoCapbilityInfo = 0;
-            vdeoCapbilityInfo |= (profileCBP == true)? (byte)(1 << 0) : (byte)0;
-            vdeoCapbilityInfo |= (profileCHP == true)? (byte)(1 << 1) : (byte)0;
-            subElementByteArray[13] = vdeoCapbilityInfo;
+            videoCapabilityInfo = 0;
+            videoCapabilityInfo |= (profileCBP == true)? (byte)(1 << 0) : (byte)0;
+            videoCapabilityInfo |= (profileCHP == true)? (byte)(1 << 1) : (byte)0;
+            subElementByteArray[13] = videoCapabilityInfo;
 
             level = 0;
             level |= (LevelsH264L3_1 == true) ? (byte)(1 << 0) : (byte)0;
@@ -671,14 +600,14 @@ namespace Pritebex.DCWiFiDisplay
             subElementByteArray[16] = (byte)((ushort)minSliceSizeField >> 8 );
             subElementByteArray[17] = (byte)((ushort)minSliceSizeField % 256 );
 
-            latencyAndSliceEncodingPara = 0;
+            sliceEncodingParameters = 0;
             // The ratio is shifted into bits 10-12 and masked with 0x1C00, and the slice count is
             // masked with 0x03FF, so neither field can overwrite the other. A ratio of 3 and a
             // count of 5 pack to 0x0C05.
-            latencyAndSliceEncodingPara |= (ushort)((((ushort)sliceEncodingParRatioOfMaxMinSliceSize << 10) & (ushort)(SliceEncodingBitMaps.RatioMaxMin)) | ((ushort)sliceEncodingParAllowedNumberSlicesPerPictureMinus1 & (ushort)SliceEncodingBitMaps.MaxSlicesPerPicture));
+            sliceEncodingParameters |= (ushort)((((ushort)sliceEncodingParRatioOfMaxMinSliceSize << 10) & (ushort)(SliceEncodingBitMaps.RatioMaxMin)) | ((ushort)sliceEncodingParAllowedNumberSlicesPerPictureMinus1 & (ushort)SliceEncodingBitMaps.MaxSlicesPerPicture));
             // High byte first, matching the order the parser reads.
-            subElementByteArray[18] = (byte)((ushort)latencyAndSliceEncodingPara >> 8 );
-            subElementByteArray[19] = (byte)((ushort)latencyAndSliceEncodingPara % 256 );
+            subElementByteArray[18] = (byte)(sliceEncodingParameters >> 8 );
+            subElementByteArray[19] = (byte)(sliceEncodingParameters % 256 );
 
             videoFrameRateControl = 0;
             videoFrameRateControl |= (videoFrameRateControlSupported == true)? (byte)(1 << 0) : (byte)0;
