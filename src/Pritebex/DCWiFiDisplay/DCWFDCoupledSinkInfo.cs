@@ -76,11 +76,10 @@ namespace Pritebex.DCWiFiDisplay
         
         internal byte GetCoupledSinkStatus()
         {
-            bool trueFlag = true;
             // Same bit layout as the parse: bit 0 is coupled and bit 1 is teardown.
-            byte info = (byte)(coupled == trueFlag ? 1 : 0);
+            byte info = (byte)(coupled ? 1 : 0);
             
-            if (teardownCoupling == trueFlag)
+            if (teardownCoupling)
                 info |= (byte)WFDSinkStatusBitMaps.TeardownCoupling;
             
             return info;

@@ -122,9 +122,9 @@ namespace Pritebex.DCWiFiDisplay
             primarySinkNoAudioSupport = (informationBytes >> 0x0A & 0x1) != 0;
             sourceAudioOnlySupport = (informationBytes >> 0x0B & 0x1) != 0;
             // Both TDLS flags are read from the same 4096 bit, so they always come out equal.
-            ushort a = (ushort)(informationBytes & (ushort)WFDInfoBitMaps.TDLSPersistentGroupIntended);
-            TDLSPersistentGroupIntended = (a == 0 ? 0: 1) != 0;
-            TDLSPersistentGroupRevoke = (a == 0 ? 0 : 1) != 0;
+            ushort tdlsPersistentGroup = (ushort)(informationBytes & (ushort)WFDInfoBitMaps.TDLSPersistentGroupIntended);
+            TDLSPersistentGroupIntended = tdlsPersistentGroup != 0;
+            TDLSPersistentGroupRevoke = tdlsPersistentGroup != 0;
 
             return true;
         }
@@ -169,12 +169,12 @@ namespace Pritebex.DCWiFiDisplay
             ushort informationBytes = GetWFDInformation();
             returnValue[0] = (byte)(informationBytes >> 0x08);
             returnValue[1] = (byte)(informationBytes % 256);
-            ushort a = (ushort)tcpPortNumber;
-            returnValue[2] = (byte)(a >> 8);
-            returnValue[3] = (byte)(a % 256);
-            ushort b = (ushort)maxAverageThroughput;
-            returnValue[4] = (byte)(b >> 8);
-            returnValue[5] = (byte)(b % 256);
+            ushort port = (ushort)tcpPortNumber;
+            returnValue[2] = (byte)(port >> 8);
+            returnValue[3] = (byte)(port % 256);
+            ushort throughput = (ushort)maxAverageThroughput;
+            returnValue[4] = (byte)(throughput >> 8);
+            returnValue[5] = (byte)(throughput % 256);
 
             return returnValue;
         }
@@ -198,35 +198,33 @@ namespace Pritebex.DCWiFiDisplay
         /// <returns></returns>
         internal ushort GetWFDInformation()
         {
-            bool trueFlag = true;
-
             // The type fills bits 0 and 1. An enum value above 3 would spill into the flag bits.
             ushort infoField = (ushort)type;
 
-            if (coupledSinkByWFDSource == trueFlag)
+            if (coupledSinkByWFDSource)
                 infoField |= (ushort)WFDInfoBitMaps.CoupledSourceSupport;
-            if (coupledSinkByWFDSink == trueFlag)
+            if (coupledSinkByWFDSink)
                 infoField |= (ushort)WFDInfoBitMaps.CoupledSinkSupport;
-            if (sessionAvailable == trueFlag)
+            if (sessionAvailable)
                 infoField |= (ushort)WFDInfoBitMaps.AvailableForWFDSession;
-            if (supportWSD == trueFlag)
+            if (supportWSD)
                 infoField |= (ushort)WFDInfoBitMaps.WSDSupporte;
             // This is inverted: the bit is set only when preferP2P is false, which matches how the
             // parse reads it.
             if (preferP2P == false)
                 infoField |= (ushort)WFDInfoBitMaps.PreferConnTDLS;
-            if (supportHDCP == trueFlag)
+            if (supportHDCP)
                 infoField |= (ushort)WFDInfoBitMaps.HDCPSupport;
-            if (supportSync == trueFlag)
+            if (supportSync)
                 infoField |= (ushort)WFDInfoBitMaps.SyncSupport;
-            if (primarySinkNoAudioSupport == trueFlag)
+            if (primarySinkNoAudioSupport)
                 infoField |= (ushort)WFDInfoBitMaps.PrimarySinkNoAudioSupport;
-            if (sourceAudioOnlySupport == trueFlag)
+            if (sourceAudioOnlySupport)
                 infoField |= (ushort)WFDInfoBitMaps.SourceAudioOnlySupport;
-            if (TDLSPersistentGroupIntended == trueFlag)
+            if (TDLSPersistentGroupIntended)
                 infoField |= (ushort)WFDInfoBitMaps.TDLSPersistentGroupIntended;
             // The revoke flag sets the same 4096 bit as the intended flag.
-            if (TDLSPersistentGroupRevoke == trueFlag)
+            if (TDLSPersistentGroupRevoke)
                 infoField |= (ushort)WFDInfoBitMaps.TDLSPersistentGroupIntended;
             return infoField;
         }
