@@ -78,49 +78,49 @@ namespace Pritebex.DCWiFiDisplay
 
         private enum D3VideoCapabilityBitMaps
         {
-            D3Cap1920x540p540p24TopBottom = (int)(1 << 0),
-            D3Cap1280x360p360p60TopBottom = (int)(1 << 1),
-            D3Cap1280x360p360p50TopBottom = (int)(1 << 2),
-            D3Cap1920x1080p24x2FrameSeq = (int)(1 << 3),
-            D3Cap1280x720p60x2FrameSeq = (int)(1 << 4),
-            D3Cap1280x720p30x2FrameSeq = (int)(1 << 5),
-            D3Cap1280x720p50x2FrameSeq = (int)(1 << 6),
-            D3Cap1280x720p25x2FrameSeq = (int)(1 << 7),
-            D3Cap1920x1080p45p1080p24FrameParking = (int)(1 << 8),
-            D3Cap1280x720p30p720p60FrameParking = (int)(1 << 9),
-            D3Cap1280x720p30p720p30FrameParking = (int)(1 << 10),
-            D3Cap1280x720p30p720p50FrameParking = (int)(1 << 11),
-            D3Cap1280x720p30p720p25FrameParking = (int)(1 << 12),
-            D3Cap960p960x1080i60SideBySide = (int)(1 << 13),
-            D3Cap960p960x1080i50SideBySide = (int)(1 << 14),
+            D3Cap1920x540p540p24TopBottom = 1 << 0,
+            D3Cap1280x360p360p60TopBottom = 1 << 1,
+            D3Cap1280x360p360p50TopBottom = 1 << 2,
+            D3Cap1920x1080p24x2FrameSeq = 1 << 3,
+            D3Cap1280x720p60x2FrameSeq = 1 << 4,
+            D3Cap1280x720p30x2FrameSeq = 1 << 5,
+            D3Cap1280x720p50x2FrameSeq = 1 << 6,
+            D3Cap1280x720p25x2FrameSeq = 1 << 7,
+            D3Cap1920x1080p45p1080p24FrameParking = 1 << 8,
+            D3Cap1280x720p30p720p60FrameParking = 1 << 9,
+            D3Cap1280x720p30p720p30FrameParking = 1 << 10,
+            D3Cap1280x720p30p720p50FrameParking = 1 << 11,
+            D3Cap1280x720p30p720p25FrameParking = 1 << 12,
+            D3Cap960p960x1080i60SideBySide = 1 << 13,
+            D3Cap960p960x1080i50SideBySide = 1 << 14,
         }
 
         private enum ProfileBitMaps
         {
-            ProfileCBP = (int)(1 << 0),
-            ProfileCHP = (int)(1 << 1),
+            ProfileCBP = 1 << 0,
+            ProfileCHP = 1 << 1,
         }
 
         private enum LevelBitMaps
         {
-            Level3_1 = (int)(1 << 0),
-            level3_2 = (int)(1 << 1),
-            Level4 = (int)(1 << 2),
-            Level4_1 = (int)(1 << 3),
-            Level4_2 = (int)(1 << 4),
+            Level3_1 = 1 << 0,
+            level3_2 = 1 << 1,
+            Level4 = 1 << 2,
+            Level4_1 = 1 << 3,
+            Level4_2 = 1 << 4,
         }
 
         private enum SliceEncodingBitMaps
         {
-            MaxSlicesPerPicture = (int)(0x3ff << 0),
-            RatioMaxMin = (int)(0x7 << 10),
+            MaxSlicesPerPicture = 0x3ff << 0,
+            RatioMaxMin = 0x7 << 10,
         }
 
         private enum VideoFrameControlBitMaps
         {
-            VideoFrameSupporte = (int)(0x1 << 0),
-            AllowedTimeInterval = (int)(0x7 << 1),
-            SupportFrameRateChange = (int)(0x1 << 4),
+            VideoFrameSupporte = 0x1 << 0,
+            AllowedTimeInterval = 0x7 << 1,
+            SupportFrameRateChange = 0x1 << 4,
         }
         #endregion
 
@@ -151,21 +151,21 @@ namespace Pritebex.DCWiFiDisplay
 
             // Only bits 0 to 14 carry 3D modes; higher bits of the 32-bit value are read but
             // ignored.
-            D3Cap1920x540p540p24TopBottom = (int)(uiD >> 0 & 0x1) != 0;
-            D3Cap1280x360p360p60TopBottom = (int)(uiD >> 1 & 0x1) != 0;
-            D3Cap1280x360p360p50TopBottom = (int)(uiD >> 2 & 0x1) != 0;
-            D3Cap1920x1080p24x2FrameSeq = (int)(uiD >> 3 & 0x1) != 0;
-            D3Cap1280x720p60x2FrameSeq = (int)(uiD >> 4 & 0x1) != 0;
-            D3Cap1280x720p30x2FrameSeq = (int)(uiD >> 5 & 0x1) != 0;
-            D3Cap1280x720p50x2FrameSeq = (int)(uiD >> 6 & 0x1) != 0;
-            D3Cap1280x720p25x2FrameSeq = (int)(uiD >> 7 & 0x1) != 0;
-            D3Cap1920x1080p45p1080p24FrameParking = (int)(uiD >> 8 & 0x1) != 0;
-            D3Cap1280x720p30p720p60FrameParking = (int)(uiD >> 9 & 0x1) != 0;
-            D3Cap1280x720p30p720p30FrameParking = (int)(uiD >> 10 & 0x1) != 0;
-            D3Cap1280x720p30p720p50FrameParking = (int)(uiD >> 11 & 0x1) != 0;
-            D3Cap1280x720p30p720p25FrameParking = (int)(uiD >> 12 & 0x1) != 0;
-            D3Cap960p960x1080i60SideBySide = (int)(uiD >> 13 & 0x1) != 0;
-            D3Cap960p960x1080i50SideBySide = (int)(uiD >> 14 & 0x1) != 0;
+            D3Cap1920x540p540p24TopBottom = (uiD >> 0 & 0x1) != 0;
+            D3Cap1280x360p360p60TopBottom = (uiD >> 1 & 0x1) != 0;
+            D3Cap1280x360p360p50TopBottom = (uiD >> 2 & 0x1) != 0;
+            D3Cap1920x1080p24x2FrameSeq = (uiD >> 3 & 0x1) != 0;
+            D3Cap1280x720p60x2FrameSeq = (uiD >> 4 & 0x1) != 0;
+            D3Cap1280x720p30x2FrameSeq = (uiD >> 5 & 0x1) != 0;
+            D3Cap1280x720p50x2FrameSeq = (uiD >> 6 & 0x1) != 0;
+            D3Cap1280x720p25x2FrameSeq = (uiD >> 7 & 0x1) != 0;
+            D3Cap1920x1080p45p1080p24FrameParking = (uiD >> 8 & 0x1) != 0;
+            D3Cap1280x720p30p720p60FrameParking = (uiD >> 9 & 0x1) != 0;
+            D3Cap1280x720p30p720p30FrameParking = (uiD >> 10 & 0x1) != 0;
+            D3Cap1280x720p30p720p50FrameParking = (uiD >> 11 & 0x1) != 0;
+            D3Cap1280x720p30p720p25FrameParking = (uiD >> 12 & 0x1) != 0;
+            D3Cap960p960x1080i60SideBySide = (uiD >> 13 & 0x1) != 0;
+            D3Cap960p960x1080i50SideBySide = (uiD >> 14 & 0x1) != 0;
 
             // 1 Byte Native Resolution with Native Refresh Rate and CEA/VESA/HH Mode
 
@@ -189,15 +189,15 @@ namespace Pritebex.DCWiFiDisplay
             }
 
             ucD = displayIEs[offset++];
-            profileCBP = (int)(ucD >> 0 & 0x1) != 0;
-            profileCHP = (int)(ucD >> 1 & 0x1) != 0;
+            profileCBP = (ucD >> 0 & 0x1) != 0;
+            profileCHP = (ucD >> 1 & 0x1) != 0;
 
             ucD = displayIEs[offset++];
-            LevelsH264L3_1 = (int)(ucD >> 0 & 0x1) != 0;
-            LevelsH264L3_2 = (int)(ucD >> 1 & 0x1) != 0;
-            LevelsH264L4 = (int)(ucD >> 2 & 0x1) != 0;
-            LevelsH264L4_1 = (int)(ucD >> 3 & 0x1) != 0;
-            LevelsH264L4_2 = (int)(ucD >> 4 & 0x1) != 0;
+            LevelsH264L3_1 = (ucD >> 0 & 0x1) != 0;
+            LevelsH264L3_2 = (ucD >> 1 & 0x1) != 0;
+            LevelsH264L4 = (ucD >> 2 & 0x1) != 0;
+            LevelsH264L4_1 = (ucD >> 3 & 0x1) != 0;
+            LevelsH264L4_2 = (ucD >> 4 & 0x1) != 0;
 
             // 1 Byte latency
             ucD = displayIEs[offset++];
@@ -211,14 +211,14 @@ namespace Pritebex.DCWiFiDisplay
             // 2Byte slice_enc_par
             ucSliceEncodingPar = displayIEs[offset++];
             ucSliceEncodingPar = (UInt16)(displayIEs[offset++] | (ucSliceEncodingPar << 8));
-            sliceEncodingParAllowedNumberSlicesPerPictureMinus1 = (int)(ucSliceEncodingPar >> 0 & 0x3ff);
-            sliceEncodingParRatioOfMaxMinSliceSize = (int)(ucSliceEncodingPar >> 10 & 0x7);
+            sliceEncodingParAllowedNumberSlicesPerPictureMinus1 = ucSliceEncodingPar >> 0 & 0x3ff;
+            sliceEncodingParRatioOfMaxMinSliceSize = ucSliceEncodingPar >> 10 & 0x7;
 
             // 1 Byte Frame Rate Control Support
             ucVideoFrameRateControl = displayIEs[offset];
-            videoFrameRateControlSupported = (int)(ucVideoFrameRateControl >> 0 & 0x1) != 0;
-            videoFrameRateControlAllowedTimeInterval = (int)(ucVideoFrameRateControl >> 1 & 0x7);
-            videoFrameRateControlChangeSupported = (int)(ucVideoFrameRateControl >> 4 & 0x1) != 0;
+            videoFrameRateControlSupported = (ucVideoFrameRateControl >> 0 & 0x1) != 0;
+            videoFrameRateControlAllowedTimeInterval = ucVideoFrameRateControl >> 1 & 0x7;
+            videoFrameRateControlChangeSupported = (ucVideoFrameRateControl >> 4 & 0x1) != 0;
 
             return true;
         }
@@ -280,8 +280,6 @@ namespace Pritebex.DCWiFiDisplay
         // Fill the subunit to Byte Array per Byte of WFD defined, this will be used by Information Descripter Fill
         internal override Byte[] ToByteArray()
         {
-            // Fields are compared with this flag, so a bit is set only when its field is true.
-            Boolean pos = true;
             UInt32 uiD;
             Byte ucD;
             Byte[] D3videoFormatUnitField;
@@ -290,28 +288,28 @@ namespace Pritebex.DCWiFiDisplay
 
             // WFD Defined Formats for 3D Support
             uiD = 0;
-            uiD = D3Cap1920x540p540p24TopBottom != pos ? uiD : (uiD | 0x1);
-            uiD = D3Cap1280x360p360p60TopBottom != pos ? uiD : (uiD | 0x2);
-            uiD = D3Cap1280x360p360p50TopBottom != pos ? uiD : (uiD | 0x4);
-            uiD = D3Cap1920x1080p24x2FrameSeq != pos ? uiD : (uiD | 0x8);
-            uiD = D3Cap1280x720p60x2FrameSeq != pos ? uiD : (uiD | 0x10);
-            uiD = D3Cap1280x720p30x2FrameSeq != pos ? uiD : (uiD | 0x20);
-            uiD = D3Cap1280x720p50x2FrameSeq != pos ? uiD : (uiD | 0x40);
-            uiD = D3Cap1280x720p25x2FrameSeq != pos ? uiD : (uiD | 0x80);
-            uiD = D3Cap1920x1080p45p1080p24FrameParking != pos ? uiD : (uiD | 0x100);
-            uiD = D3Cap1280x720p30p720p60FrameParking != pos ? uiD : (uiD | 0x200);
-            uiD = D3Cap1280x720p30p720p30FrameParking != pos ? uiD : (uiD | 0x400);
-            uiD = D3Cap1280x720p30p720p50FrameParking != pos ? uiD : (uiD | 0x800);
-            uiD = D3Cap1280x720p30p720p25FrameParking != pos ? uiD : (uiD | 0x1000);
-            uiD = D3Cap960p960x1080i60SideBySide != pos ? uiD : (uiD | 0x2000);
-            uiD = D3Cap960p960x1080i50SideBySide != pos ? uiD : (uiD | 0x4000);
+            uiD = !D3Cap1920x540p540p24TopBottom ? uiD : (uiD | 0x1);
+            uiD = !D3Cap1280x360p360p60TopBottom ? uiD : (uiD | 0x2);
+            uiD = !D3Cap1280x360p360p50TopBottom ? uiD : (uiD | 0x4);
+            uiD = !D3Cap1920x1080p24x2FrameSeq ? uiD : (uiD | 0x8);
+            uiD = !D3Cap1280x720p60x2FrameSeq ? uiD : (uiD | 0x10);
+            uiD = !D3Cap1280x720p30x2FrameSeq ? uiD : (uiD | 0x20);
+            uiD = !D3Cap1280x720p50x2FrameSeq ? uiD : (uiD | 0x40);
+            uiD = !D3Cap1280x720p25x2FrameSeq ? uiD : (uiD | 0x80);
+            uiD = !D3Cap1920x1080p45p1080p24FrameParking ? uiD : (uiD | 0x100);
+            uiD = !D3Cap1280x720p30p720p60FrameParking ? uiD : (uiD | 0x200);
+            uiD = !D3Cap1280x720p30p720p30FrameParking ? uiD : (uiD | 0x400);
+            uiD = !D3Cap1280x720p30p720p50FrameParking ? uiD : (uiD | 0x800);
+            uiD = !D3Cap1280x720p30p720p25FrameParking ? uiD : (uiD | 0x1000);
+            uiD = !D3Cap960p960x1080i60SideBySide ? uiD : (uiD | 0x2000);
+            uiD = !D3Cap960p960x1080i50SideBySide ? uiD : (uiD | 0x4000);
 
             // The 32-bit mode value is split across bytes 0 to 3 with GetByteOf, one byte per
             // call.
-            D3videoFormatUnitField[0] = GetByteOf(uiD, 0); ;
-            D3videoFormatUnitField[1] = GetByteOf(uiD, 1); ;
-            D3videoFormatUnitField[2] = GetByteOf(uiD, 2); ;
-            D3videoFormatUnitField[3] = GetByteOf(uiD, 3); ;
+            D3videoFormatUnitField[0] = GetByteOf(uiD, 0);
+            D3videoFormatUnitField[1] = GetByteOf(uiD, 1);
+            D3videoFormatUnitField[2] = GetByteOf(uiD, 2);
+            D3videoFormatUnitField[3] = GetByteOf(uiD, 3);
 
             ucD = 0x0;
             // Only VESA and HH set a bit; CEA and any other value leave the byte as zero.
@@ -331,16 +329,16 @@ namespace Pritebex.DCWiFiDisplay
 
             
             ucD = 0;
-            ucD = (profileCBP != pos) ? ucD : (Byte)(ucD | (Byte)ProfileBitMaps.ProfileCBP);
-            ucD = (profileCHP != pos) ? ucD : (Byte)(ucD | (Byte)ProfileBitMaps.ProfileCHP);
+            ucD = !profileCBP ? ucD : (Byte)(ucD | (Byte)ProfileBitMaps.ProfileCBP);
+            ucD = !profileCHP ? ucD : (Byte)(ucD | (Byte)ProfileBitMaps.ProfileCHP);
             D3videoFormatUnitField[5] = ucD;
 
             ucD = 0;
-            ucD = LevelsH264L3_1 != pos ? ucD : (Byte)(ucD | (Byte)LevelBitMaps.Level3_1);
-            ucD = LevelsH264L3_2 != pos ? ucD : (Byte)(ucD | (Byte)LevelBitMaps.level3_2);
-            ucD = LevelsH264L4 != pos ? ucD : (Byte)(ucD | (Byte)LevelBitMaps.Level4);
-            ucD = LevelsH264L4_1 != pos ? ucD : (Byte)(ucD | (Byte)LevelBitMaps.Level4_1);
-            ucD = LevelsH264L4_2 != pos ? ucD : (Byte)(ucD | (Byte)LevelBitMaps.Level4_2);
+            ucD = !LevelsH264L3_1 ? ucD : (Byte)(ucD | (Byte)LevelBitMaps.Level3_1);
+            ucD = !LevelsH264L3_2 ? ucD : (Byte)(ucD | (Byte)LevelBitMaps.level3_2);
+            ucD = !LevelsH264L4 ? ucD : (Byte)(ucD | (Byte)LevelBitMaps.Level4);
+            ucD = !LevelsH264L4_1 ? ucD : (Byte)(ucD | (Byte)LevelBitMaps.Level4_1);
+            ucD = !LevelsH264L4_2 ? ucD : (Byte)(ucD | (Byte)LevelBitMaps.Level4_2);
             D3videoFormatUnitField[6] = ucD;
 
             D3videoFormatUnitField[7] = (Byte)latencyField;
@@ -353,7 +351,7 @@ namespace Pritebex.DCWiFiDisplay
             // The slice count is masked to bits 0 to 9, so values above 1023 lose their upper
             // bits.
             uiD = (UInt16)0;
-            uiD = sliceEncodingParRatioOfMaxMinSliceSize == 0 ? uiD : (UInt16)((uiD | (sliceEncodingParRatioOfMaxMinSliceSize << 10)) & (UInt16)((int)SliceEncodingBitMaps.RatioMaxMin));
+            uiD = sliceEncodingParRatioOfMaxMinSliceSize == 0 ? uiD : (UInt16)((uiD | (sliceEncodingParRatioOfMaxMinSliceSize << 10)) & (UInt16)SliceEncodingBitMaps.RatioMaxMin);
             uiD = sliceEncodingParAllowedNumberSlicesPerPictureMinus1 == 0 ? uiD : (UInt16)(uiD | ((sliceEncodingParAllowedNumberSlicesPerPictureMinus1 << 0) & (int)SliceEncodingBitMaps.MaxSlicesPerPicture));
             D3videoFormatUnitField[10] = (Byte)((uiD >> 8) & 0xff);
             D3videoFormatUnitField[11] = (Byte)((uiD >> 0) & 0xff);
@@ -361,9 +359,9 @@ namespace Pritebex.DCWiFiDisplay
             // The interval is shifted into bits 1 to 3 and masked, so only its low 3 bits survive.
             // The two flags land in bits 0 and 4.
             ucD = 0;
-            ucD = videoFrameRateControlSupported != pos ? ucD : (Byte)((ucD | (0x1 << 0)) & (Byte)VideoFrameControlBitMaps.VideoFrameSupporte);
+            ucD = !videoFrameRateControlSupported ? ucD : (Byte)((ucD | (0x1 << 0)) & (Byte)VideoFrameControlBitMaps.VideoFrameSupporte);
             ucD = videoFrameRateControlAllowedTimeInterval == 0 ? ucD : (Byte)(ucD | ((videoFrameRateControlAllowedTimeInterval << 1) & (Byte)VideoFrameControlBitMaps.AllowedTimeInterval));
-            ucD = videoFrameRateControlChangeSupported != pos ? ucD : (Byte)(ucD | ((1 << 4) & (Byte)VideoFrameControlBitMaps.SupportFrameRateChange));
+            ucD = !videoFrameRateControlChangeSupported ? ucD : (Byte)(ucD | ((1 << 4) & (Byte)VideoFrameControlBitMaps.SupportFrameRateChange));
             D3videoFormatUnitField[12] = ucD;
             
             return D3videoFormatUnitField;
@@ -415,23 +413,23 @@ namespace Pritebex.DCWiFiDisplay
         #region Private Enum
         private enum LPCMModesBitMaps
         {
-            LPCMModesSupport2ChannelLPCMAudio = (int)(0x1 << 0),
-            LPCMModesSupportOtherAudioFormat = (int)(0x1 << 1),
+            LPCMModesSupport2ChannelLPCMAudio = 0x1 << 0,
+            LPCMModesSupportOtherAudioFormat = 0x1 << 1,
         }
 
         private enum ACCModesBitMaps
         {
-            ACCModesSupport2Channel = (int)(0x1 << 0),
-            ACCModesSupport4Channel = (int)(0x1 << 1),
-            ACCModesSupport6Channel = (int)(0x1 << 2),
-            ACCModesSupport8Channel = (int)(0x1 << 3),
+            ACCModesSupport2Channel = 0x1 << 0,
+            ACCModesSupport4Channel = 0x1 << 1,
+            ACCModesSupport6Channel = 0x1 << 2,
+            ACCModesSupport8Channel = 0x1 << 3,
         }
 
         private enum AC3ModesBitMaps
         {
-            AC3ModesSupport2Channel = (int)(0x1 << 0),
-            AC3ModesSupport4Channel = (int)(0x1 << 1),
-            AC3ModesSupport6Channel = (int)(0x1 << 2),
+            AC3ModesSupport2Channel = 0x1 << 0,
+            AC3ModesSupport4Channel = 0x1 << 1,
+            AC3ModesSupport6Channel = 0x1 << 2,
         }
         #endregion
 
@@ -456,8 +454,8 @@ namespace Pritebex.DCWiFiDisplay
             uiD = (UInt32)(displayIEs[offset++] | (uiD << 8));
             uiD = (UInt32)(displayIEs[offset++] | (uiD << 8));
 
-            LPCMModesSupport2ChannelLPCMAudio = (uiD & (UInt32)LPCMModesBitMaps.LPCMModesSupport2ChannelLPCMAudio) == 0 ? false : true;
-            LPCMModesSupportOtherAudioFormat = (uiD & (UInt32)LPCMModesBitMaps.LPCMModesSupportOtherAudioFormat) == 0 ? false : true;
+            LPCMModesSupport2ChannelLPCMAudio = (uiD & (UInt32)LPCMModesBitMaps.LPCMModesSupport2ChannelLPCMAudio) != 0;
+            LPCMModesSupportOtherAudioFormat = (uiD & (UInt32)LPCMModesBitMaps.LPCMModesSupportOtherAudioFormat) != 0;
 
             // The latency bytes are copied as-is, giving a range of 0 to 255.
             LPCMDecoderLatency = displayIEs[offset++];
@@ -469,10 +467,10 @@ namespace Pritebex.DCWiFiDisplay
             uiA = (UInt32)(displayIEs[offset++] | (uiA << 8));
 
             // Only bits 0 to 3 of the AAC mask are kept; higher bits are ignored.
-            ACCModesSupport2Channel = ((int)(uiA >> 0 & 0x1)) != 0;
-            ACCModesSupport4Channel = ((int)(uiA >> 1 & 0x1)) != 0;
-            ACCModesSupport6Channel = ((int)(uiA >> 2 & 0x1)) != 0;
-            ACCModesSupport8Channel = ((int)(uiA >> 3 & 0x1)) != 0;
+            ACCModesSupport2Channel = (uiA >> 0 & 0x1) != 0;
+            ACCModesSupport4Channel = (uiA >> 1 & 0x1) != 0;
+            ACCModesSupport6Channel = (uiA >> 2 & 0x1) != 0;
+            ACCModesSupport8Channel = (uiA >> 3 & 0x1) != 0;
 
             ACCDecoderLatency = displayIEs[offset++];
 
@@ -483,9 +481,9 @@ namespace Pritebex.DCWiFiDisplay
             uiAC3 = (UInt32)(displayIEs[offset++] | (uiAC3 << 8));
 
             // Only bits 0 to 2 of the AC3 mask are kept.
-            AC3ModesSupport2Channel = ((int)(uiAC3 >> 0 & 0x1)) != 0;
-            AC3ModesSupport4Channel = ((int)(uiAC3 >> 1 & 0x1)) != 0;
-            AC3ModesSupport6Channel = ((int)(uiAC3 >> 2 & 0x1)) != 0;
+            AC3ModesSupport2Channel = (uiAC3 >> 0 & 0x1) != 0;
+            AC3ModesSupport4Channel = (uiAC3 >> 1 & 0x1) != 0;
+            AC3ModesSupport6Channel = (uiAC3 >> 2 & 0x1) != 0;
 
             AC3DecoderLatency = displayIEs[offset++];
 
@@ -530,7 +528,6 @@ namespace Pritebex.DCWiFiDisplay
         // Fill the subunit to Byte Array per Byte of WFD defined, this will be used by Information Descripter Fill
         internal override Byte[] ToByteArray()
         {
-            Boolean pos = true;
             Byte[] AudioFormatUnitField;
             UInt32 uiD, uiA, uiC;
 
@@ -538,8 +535,8 @@ namespace Pritebex.DCWiFiDisplay
 
             // Byte 0~3
             uiD = 0;
-            uiD = LPCMModesSupport2ChannelLPCMAudio != pos ? uiD : (uiD | ((UInt32)LPCMModesBitMaps.LPCMModesSupport2ChannelLPCMAudio));
-            uiD = LPCMModesSupportOtherAudioFormat != pos ? uiD : (uiD | ((UInt32)LPCMModesBitMaps.LPCMModesSupportOtherAudioFormat));            
+            uiD = !LPCMModesSupport2ChannelLPCMAudio ? uiD : (uiD | ((UInt32)LPCMModesBitMaps.LPCMModesSupport2ChannelLPCMAudio));
+            uiD = !LPCMModesSupportOtherAudioFormat ? uiD : (uiD | ((UInt32)LPCMModesBitMaps.LPCMModesSupportOtherAudioFormat));            
             AudioFormatUnitField[0] = GetByteOf(uiD, 0);
             AudioFormatUnitField[1] = GetByteOf(uiD, 1);
             AudioFormatUnitField[2] = GetByteOf(uiD, 2);
@@ -550,10 +547,10 @@ namespace Pritebex.DCWiFiDisplay
 
             // Byte 5~8
             uiA = 0;
-            uiA = ACCModesSupport2Channel != pos ? uiA : (uiA | (UInt32)ACCModesBitMaps.ACCModesSupport2Channel);
-            uiA = ACCModesSupport4Channel != pos ? uiA : (uiA | (UInt32)ACCModesBitMaps.ACCModesSupport4Channel);
-            uiA = ACCModesSupport6Channel != pos ? uiA : (uiA | (UInt32)ACCModesBitMaps.ACCModesSupport6Channel);
-            uiA = ACCModesSupport8Channel != pos ? uiA : (uiA | (UInt32)ACCModesBitMaps.ACCModesSupport8Channel);            
+            uiA = !ACCModesSupport2Channel ? uiA : (uiA | (UInt32)ACCModesBitMaps.ACCModesSupport2Channel);
+            uiA = !ACCModesSupport4Channel ? uiA : (uiA | (UInt32)ACCModesBitMaps.ACCModesSupport4Channel);
+            uiA = !ACCModesSupport6Channel ? uiA : (uiA | (UInt32)ACCModesBitMaps.ACCModesSupport6Channel);
+            uiA = !ACCModesSupport8Channel ? uiA : (uiA | (UInt32)ACCModesBitMaps.ACCModesSupport8Channel);            
             AudioFormatUnitField[5] = GetByteOf(uiA, 0);
             AudioFormatUnitField[6] = GetByteOf(uiA, 1);
             AudioFormatUnitField[7] = GetByteOf(uiA, 2);
@@ -564,9 +561,9 @@ namespace Pritebex.DCWiFiDisplay
         
             // Byte 10~13
             uiC = 0;
-            uiC = AC3ModesSupport2Channel != pos ? uiC : (uiC | (UInt32)AC3ModesBitMaps.AC3ModesSupport2Channel);
-            uiC = AC3ModesSupport4Channel != pos ? uiC : (uiC | (UInt32)AC3ModesBitMaps.AC3ModesSupport4Channel);
-            uiC = AC3ModesSupport6Channel != pos ? uiC : (uiC | (UInt32)AC3ModesBitMaps.AC3ModesSupport6Channel);
+            uiC = !AC3ModesSupport2Channel ? uiC : (uiC | (UInt32)AC3ModesBitMaps.AC3ModesSupport2Channel);
+            uiC = !AC3ModesSupport4Channel ? uiC : (uiC | (UInt32)AC3ModesBitMaps.AC3ModesSupport4Channel);
+            uiC = !AC3ModesSupport6Channel ? uiC : (uiC | (UInt32)AC3ModesBitMaps.AC3ModesSupport6Channel);
             AudioFormatUnitField[10] = GetByteOf(uiC, 0);
             AudioFormatUnitField[11] = GetByteOf(uiC, 1);
             AudioFormatUnitField[12] = GetByteOf(uiC, 2);
@@ -604,8 +601,8 @@ namespace Pritebex.DCWiFiDisplay
         #region Private Enum
         private enum ContentProtectionBitMaps
         {
-            ContentProtectionHDCP20Supported = (int)(1 << 0),
-            ContentProtectionHDCP21Supported = (int)(1 << 1),
+            ContentProtectionHDCP20Supported = 1 << 0,
+            ContentProtectionHDCP21Supported = 1 << 1,
         }
         #endregion
 
@@ -622,8 +619,8 @@ namespace Pritebex.DCWiFiDisplay
             }
 
             ucProtection = displayIEs[start];
-            contentProtectionHDCP20Supported = (int)(ucProtection >> 0 & 0x1) != 0;
-            contentProtectionHDCP21Supported = (int)(ucProtection >> 1 & 0x1) != 0;
+            contentProtectionHDCP20Supported = (ucProtection >> 0 & 0x1) != 0;
+            contentProtectionHDCP21Supported = (ucProtection >> 1 & 0x1) != 0;
 
             return true;
         }
@@ -648,15 +645,14 @@ namespace Pritebex.DCWiFiDisplay
         // Generate the WFD define Bytes array by the Class object value
         internal override Byte[] ToByteArray()
         {
-            Boolean POS = true;
             Byte ucC;
             Byte[] protectionField;
 
             protectionField = new Byte[FieldSize()];
 
             ucC = 0x0;
-            ucC = contentProtectionHDCP20Supported == POS ? (Byte)(ucC | (Byte)ContentProtectionBitMaps.ContentProtectionHDCP20Supported) : ucC;
-            ucC = contentProtectionHDCP21Supported == POS ? (Byte)(ucC | (Byte)ContentProtectionBitMaps.ContentProtectionHDCP21Supported) : ucC;
+            ucC = contentProtectionHDCP20Supported ? (Byte)(ucC | (Byte)ContentProtectionBitMaps.ContentProtectionHDCP20Supported) : ucC;
+            ucC = contentProtectionHDCP21Supported ? (Byte)(ucC | (Byte)ContentProtectionBitMaps.ContentProtectionHDCP21Supported) : ucC;
             protectionField[0] = ucC;
 
             return protectionField;
@@ -693,12 +689,12 @@ namespace Pritebex.DCWiFiDisplay
 
         private enum ExtendedCapabilityBitMaps
         {
-            ExtendedCapabilityUIBCSupported = (int)(1 << 0),
-            ExtendedCapabilityI2CReadWriteSupported = (int)(1 << 1),
-            ExtendedCapabilityPreferredDisplayModeSupported = (int)(1 << 2),
-            ExtendedCapabilityStandbyResumeControlSupported = (int)(1 << 3),
-            ExtendedCapabilityTDLSPersistentSupported = (int)(1 << 4),
-            ExtendedCapabilityTDLSPersistentBSSIDSupported = (int)(1 << 5),
+            ExtendedCapabilityUIBCSupported = 1 << 0,
+            ExtendedCapabilityI2CReadWriteSupported = 1 << 1,
+            ExtendedCapabilityPreferredDisplayModeSupported = 1 << 2,
+            ExtendedCapabilityStandbyResumeControlSupported = 1 << 3,
+            ExtendedCapabilityTDLSPersistentSupported = 1 << 4,
+            ExtendedCapabilityTDLSPersistentBSSIDSupported = 1 << 5,
         }
 
         [return: MarshalAs(UnmanagedType.U1)]
@@ -714,12 +710,12 @@ namespace Pritebex.DCWiFiDisplay
 
             usExtendedCapability = (UInt16)((displayIEs[start + 0] << 8) | displayIEs[start + 1]);
 
-            extendedCapabilityUIBCSupported = (int)(usExtendedCapability >> 0 & 0x1) != 0;
-            extendedCapabilityI2CReadWriteSupported = (int)(usExtendedCapability >> 1 & 0x1) != 0;
-            extendedCapabilityPreferredDisplayModeSupported = (int)(usExtendedCapability >> 2 & 0x1) != 0;
-            extendedCapabilityStandbyResumeControlSupported = (int)(usExtendedCapability >> 3 & 0x1) != 0;
-            extendedCapabilityTDLSPersistentSupported = (int)(usExtendedCapability >> 4 & 0x1) != 0;
-            extendedCapabilityTDLSPersistentBSSIDSupported = (int)(usExtendedCapability >> 5 & 0x1) != 0;
+            extendedCapabilityUIBCSupported = (usExtendedCapability >> 0 & 0x1) != 0;
+            extendedCapabilityI2CReadWriteSupported = (usExtendedCapability >> 1 & 0x1) != 0;
+            extendedCapabilityPreferredDisplayModeSupported = (usExtendedCapability >> 2 & 0x1) != 0;
+            extendedCapabilityStandbyResumeControlSupported = (usExtendedCapability >> 3 & 0x1) != 0;
+            extendedCapabilityTDLSPersistentSupported = (usExtendedCapability >> 4 & 0x1) != 0;
+            extendedCapabilityTDLSPersistentBSSIDSupported = (usExtendedCapability >> 5 & 0x1) != 0;
 
             return true;
         }
@@ -745,19 +741,18 @@ namespace Pritebex.DCWiFiDisplay
         // Generate the WFD define Bytes array by the Class object value
         internal override Byte[] ToByteArray()
         {
-            Boolean POS = true;
             UInt16 usC;
             Byte[] extendedCapField;
 
             extendedCapField = new Byte[FieldSize()];
 
             usC = 0x0;
-            usC = extendedCapabilityUIBCSupported == POS ? (UInt16)(usC | (UInt16)ExtendedCapabilityBitMaps.ExtendedCapabilityUIBCSupported) : usC;
-            usC = extendedCapabilityI2CReadWriteSupported == POS ? (UInt16)(usC | (Byte)ExtendedCapabilityBitMaps.ExtendedCapabilityI2CReadWriteSupported) : usC;
-            usC = extendedCapabilityPreferredDisplayModeSupported == POS ? (UInt16)(usC | (Byte)ExtendedCapabilityBitMaps.ExtendedCapabilityPreferredDisplayModeSupported) : usC;
-            usC = extendedCapabilityStandbyResumeControlSupported == POS ? (UInt16)(usC | (Byte)ExtendedCapabilityBitMaps.ExtendedCapabilityStandbyResumeControlSupported) : usC;
-            usC = extendedCapabilityTDLSPersistentSupported == POS ? (UInt16)(usC | (Byte)ExtendedCapabilityBitMaps.ExtendedCapabilityTDLSPersistentSupported) : usC;
-            usC = extendedCapabilityTDLSPersistentBSSIDSupported == POS ? (UInt16)(usC | (Byte)ExtendedCapabilityBitMaps.ExtendedCapabilityTDLSPersistentBSSIDSupported) : usC;
+            usC = extendedCapabilityUIBCSupported ? (UInt16)(usC | (UInt16)ExtendedCapabilityBitMaps.ExtendedCapabilityUIBCSupported) : usC;
+            usC = extendedCapabilityI2CReadWriteSupported ? (UInt16)(usC | (Byte)ExtendedCapabilityBitMaps.ExtendedCapabilityI2CReadWriteSupported) : usC;
+            usC = extendedCapabilityPreferredDisplayModeSupported ? (UInt16)(usC | (Byte)ExtendedCapabilityBitMaps.ExtendedCapabilityPreferredDisplayModeSupported) : usC;
+            usC = extendedCapabilityStandbyResumeControlSupported ? (UInt16)(usC | (Byte)ExtendedCapabilityBitMaps.ExtendedCapabilityStandbyResumeControlSupported) : usC;
+            usC = extendedCapabilityTDLSPersistentSupported ? (UInt16)(usC | (Byte)ExtendedCapabilityBitMaps.ExtendedCapabilityTDLSPersistentSupported) : usC;
+            usC = extendedCapabilityTDLSPersistentBSSIDSupported ? (UInt16)(usC | (Byte)ExtendedCapabilityBitMaps.ExtendedCapabilityTDLSPersistentBSSIDSupported) : usC;
 
             extendedCapField[0] = (Byte)((usC >> 8) & 0xff);
             extendedCapField[1] = (Byte)((usC >> 0) & 0xff);
