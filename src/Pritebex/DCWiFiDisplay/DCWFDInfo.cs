@@ -224,7 +224,7 @@ namespace Pritebex.DCWiFiDisplay
 										{
 											_subElems[(Byte)DCWFDSubElementID.DCWFDDeviceInfo] = new DCWFDDeviceInfo(displayIEs, offset, len);
 										}
-										catch(Exception e)
+										catch(Exception)
 										{
 										}
 										break;
@@ -234,7 +234,7 @@ namespace Pritebex.DCWiFiDisplay
 										{
 											_subElems[(Byte)DCWFDSubElementID.DCWFDAssociatedBSSID] = new DCWFDAssociatedBSSID(displayIEs, offset, len);
 										}
-										catch(Exception e1)
+										catch(Exception)
 										{
 										}
 										break;
@@ -244,7 +244,7 @@ namespace Pritebex.DCWiFiDisplay
 										{
 											_subElems[(Byte)DCWFDSubElementID.DCWFDAudioFormats] = new DCWFDAudioFormats(displayIEs, offset, len);
 										}
-										catch(Exception e2)
+										catch(Exception)
 										{
 										}
 										break;
@@ -254,7 +254,7 @@ namespace Pritebex.DCWiFiDisplay
 										{
 											_subElems[(Byte)DCWFDSubElementID.DCWFDVideoFormats] = new DCWFDVideoFormats(displayIEs, offset, len);
 										}
-										catch(Exception e3)
+										catch(Exception)
 										{
 										}
 										break;
@@ -264,7 +264,7 @@ namespace Pritebex.DCWiFiDisplay
 										{
 											_subElems[(Byte)DCWFDSubElementID.DCWFD3DVideoFormats] = new DCWFD3DVideoFormats(displayIEs, offset, len);
 										}
-										catch(Exception e4)
+										catch(Exception)
 										{
 										}
 										break;
@@ -274,7 +274,7 @@ namespace Pritebex.DCWiFiDisplay
 										{
 											_subElems[(Byte)DCWFDSubElementID.DCWFDContentProtection] = new DCWFDContentProtection(displayIEs, offset, len);
 										}
-										catch(Exception e5)
+										catch(Exception)
 										{
 										}
 										break;
@@ -284,7 +284,7 @@ namespace Pritebex.DCWiFiDisplay
 										{
 											_subElems[(Byte)DCWFDSubElementID.DCWFDCoupledSinkInfo] = new DCWFDCoupledSinkInfo(displayIEs, offset, len);
 										}
-										catch(Exception e6)
+										catch(Exception)
 										{
 										}
 										break;
@@ -294,7 +294,7 @@ namespace Pritebex.DCWiFiDisplay
 										{
 											_subElems[(Byte)DCWFDSubElementID.DCWFDExtendedCapability] = new DCWFDExtendedCapability(displayIEs, offset, len);
 										}
-										catch(Exception e7)
+										catch(Exception)
 										{
 										}
 										break;
@@ -304,7 +304,7 @@ namespace Pritebex.DCWiFiDisplay
 										{
 											_subElems[(Byte)DCWFDSubElementID.DCWFDLocalIPAddress] = new DCWFDLocalIPAddress(displayIEs, offset, len);
 										}
-										catch(Exception e8)
+										catch(Exception)
 										{
 										}
 										break;
@@ -314,7 +314,7 @@ namespace Pritebex.DCWiFiDisplay
 										{
 											_subElems[(Byte)DCWFDSubElementID.DCWFDSessionInfo] = new DCWFDSessionInfo(displayIEs, offset, len);
 										}
-										catch(Exception e9)
+										catch(Exception)
 										{
 										}
 										break;

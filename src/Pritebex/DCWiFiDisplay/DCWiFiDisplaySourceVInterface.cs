@@ -61,10 +61,8 @@ namespace Pritebex.DCWiFiDisplay
 
         public DDStatus StartSession(DCDisplayConfig config, DDEventHandler hdl, DCDisplayDevice dev)
         {
-            bool tempBool = true;
             DCDisplayDevice currentDevice;
             DDStatus ret = DDStatus.DD_Success;
-            Exception exception = null;
 
             NativeWifi.traceSrc.TraceEvent(TraceEventType.Information, 0, "Start session called from API");
             // Every command first needs an initialised server; otherwise the caller gets a status
@@ -115,7 +113,7 @@ namespace Pritebex.DCWiFiDisplay
                     {
                         _displayServer.VideoEncoderType = config.VideoEncoderType;
                     }
-                    if (config.VideoEncoderHwAccelEnable == tempBool)
+                    if (config.VideoEncoderHwAccelEnable)
                     {
                         _displayServer.VideoEncoderHwAccelEnable = 1;
                     }
@@ -152,10 +150,9 @@ namespace Pritebex.DCWiFiDisplay
                     }
                     catch (Exception exp)
                     {
-                        exception = exp;
                         ret = DDStatus.DD_Error;
                         _state = prevState;
-                        NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exception.Message);
+                        NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exp.Message);
                         _currentDevice = null;
                     }
                     return ret;
@@ -168,7 +165,6 @@ namespace Pritebex.DCWiFiDisplay
         {
             DCDisplayDevice currentDevice;
             DDStatus ret = DDStatus.DD_Success;
-            Exception exception = null;
 
             NativeWifi.traceSrc.TraceEvent(TraceEventType.Information, 0, "Stop session called from API");
             var prevState = _state;
@@ -196,12 +192,11 @@ namespace Pritebex.DCWiFiDisplay
                     }
                     catch (Exception exp)
                     {
-                        exception = exp;
                         _state = prevState;
                         _currentDevice = currentDevice;
                         _closePending = false;
                         ret = DDStatus.DD_Error;
-                        NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exception.Message);
+                        NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exp.Message);
                     }
                     return ret;
                 }
@@ -213,7 +208,6 @@ namespace Pritebex.DCWiFiDisplay
         {
             DCDisplayDevice currentDevice;
             DDStatus ret = DDStatus.DD_Success;
-            Exception exception = null;
             var prevState = _state;
 
             NativeWifi.traceSrc.TraceEvent(TraceEventType.Information, 0, "Start stream called from API");
@@ -233,10 +227,9 @@ namespace Pritebex.DCWiFiDisplay
                     }
                     catch (Exception exp)
                     {
-                        exception = exp;
                         ret = DDStatus.DD_Error;
                         _state = prevState;
-                        NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exception.Message);
+                        NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exp.Message);
                     }
                     return ret;
                 }
@@ -250,7 +243,6 @@ namespace Pritebex.DCWiFiDisplay
         {
             DCDisplayDevice currentDevice;
             DDStatus ret = DDStatus.DD_Success;
-            Exception exception = null;
             var prevState = _state;
 
             NativeWifi.traceSrc.TraceEvent(TraceEventType.Information, 0, "Stop stream called from API");
@@ -270,10 +262,9 @@ namespace Pritebex.DCWiFiDisplay
                     }
                     catch (Exception exp)
                     {
-                        exception = exp;
                         ret = DDStatus.DD_Error;
                         _state = prevState;
-                        NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exception.Message);
+                        NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exp.Message);
                     }
                     return ret;
                 }
@@ -285,7 +276,6 @@ namespace Pritebex.DCWiFiDisplay
         {
             DCDisplayDevice currentDevice;
             DDStatus ret = DDStatus.DD_Success;
-            Exception exception = null;
 
             NativeWifi.traceSrc.TraceEvent(TraceEventType.Information, 0, "SetCapRect called from API");
             
@@ -311,9 +301,8 @@ namespace Pritebex.DCWiFiDisplay
                     }
                     catch (Exception exp)
                     {
-                        exception = exp;
                         ret = DDStatus.DD_Error;
-                        NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exception.Message);
+                        NativeWifi.traceSrc.TraceEvent(TraceEventType.Error, 0, exp.Message);
                     }
                     return ret;
                 }
@@ -393,7 +382,6 @@ namespace Pritebex.DCWiFiDisplay
             DirectDisplayServerLib.tag_dds_event evnt,
             UInt32 hresult)
         {
-            bool tempBool = true;
             DDEventType eventType = DDEventType.DD_Event_Invalid;
 
             NativeWifi.traceSrc.TraceEvent(TraceEventType.Information, 0, "DirectDisplayEventHandler:" + evnt.ToString());

@@ -1357,8 +1357,6 @@ namespace Pritebex.DCWlan
         /// </summary>
         private void GetServerObjects()
         {
-            Exception ex = null;
-            Exception ex2 = null;
             NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::GetServerObjects: ");
             try
             {
@@ -1368,9 +1366,8 @@ namespace Pritebex.DCWlan
                 this.sDHCP.OnDhcpMessage += this.myDhcpMessageHandler;
                 this.sDHCP.OnIcsMessage += this.myIcsMessageHandler;
             }
-            catch (Exception ex3)
+            catch (Exception ex)
             {
-                ex = ex3;
                 NativeWifi.traceSrc.TraceInformation(ex.ToString());
                 this.sDHCP = null;
             }
@@ -1378,10 +1375,9 @@ namespace Pritebex.DCWlan
             {
                 this.sHTTP = new DCHttpServerHelper(NativeWifi.traceSrc);
             }
-            catch (Exception ex4)
+            catch (Exception ex)
             {
-                ex2 = ex4;
-                NativeWifi.traceSrc.TraceInformation(ex2.ToString());
+                NativeWifi.traceSrc.TraceInformation(ex.ToString());
                 this.sHTTP = null;
             }
         }

@@ -44,18 +44,16 @@ namespace Pritebex.DCWlan
         	/// </summary>
         	public DCP2PDeviceImpl(string description)
         	{
-        		Exception e = null;
 			string macStr = Utils.SubStringNameValuePair(description, "p2p_dev_addr", '=');
         		try
         		{
                 		// The colon-separated text is converted to upper-case, hyphen-separated
                 		// form before PhysicalAddress.Parse. If parsing fails, the address is
-                		// None and the exception is only kept in a local.
+                		// None.
                 		_p2pDevAddr = PhysicalAddress.Parse(macStr.ToUpper().Replace(':', '-'));
         		}
-        		catch(Exception e1)
+        		catch (Exception)
         		{
-                		e = e1;
                 		_p2pDevAddr = PhysicalAddress.None;
         		}
 			_name = Utils.SubStringNameValuePair(description, "name", '=');
@@ -531,7 +529,6 @@ namespace Pritebex.DCWlan
 
     		public DCDeviceImpl(WlanSta s)
     		{
-        		Exception e = null;
         		mac = s;
         		_name = s._name;
         		try
@@ -540,9 +537,8 @@ namespace Pritebex.DCWlan
                 		// logged and mapped to Unknown.
                 		_type = DCHostVInterfaceImpl.deviceTypeCategory[s._type];
         		}
-        		catch (Exception e1)
+        		catch (Exception e)
         		{
-                		e = e1;
                 		Debug.WriteLine(e.Message);
                 		_type = DCDeviceType.DC_DeviceUnknown;
         		}
@@ -587,7 +583,6 @@ namespace Pritebex.DCWlan
     		public void UpdateMyProperties(DCFDDevice fdDevice)
     		{
         		bool found = false;
-        		Exception e = null;
 
         		foreach (DCDeviceProperties p in (_props))
         		{
@@ -622,9 +617,8 @@ namespace Pritebex.DCWlan
                                 		{
                                         		type = DCHostVInterfaceImpl.deviceTypeCategory[_props[0].category];
                                 		}
-                                		catch (Exception e1)
+                                		catch (Exception e)
                                 		{
-                                        		e = e1;
                                         		Debug.WriteLine("Unknown device type string:" + e.Message + " + " + _props[0].category);
                                 		}
                         		}

@@ -16,7 +16,6 @@ namespace Pritebex.DCWlan
         internal DCP2PConnectionRequest(string desc)
         {
             string[] args, strs;
-            Exception exception;
             string macstr = "";
             args = desc.Split(new char[] { ' ' });
             if (args.Length > 0)
@@ -27,9 +26,8 @@ namespace Pritebex.DCWlan
             {
                  _mac = PhysicalAddress.Parse(macstr);
             }
-            catch (Exception ex )
+            catch (Exception)
             {
-                string msg = ex.Message;
                 // An unparseable address leaves the request with PhysicalAddress.None rather than
                 // throwing.
                 _mac = PhysicalAddress.None;
@@ -46,10 +44,8 @@ namespace Pritebex.DCWlan
                         // exactly, since the parse is case-sensitive; anything else gives Unknown.
                         _method = (DCP2PDevicePasswordType)Enum.Parse(typeof(DCP2PDevicePasswordType), strs[1]);
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
-                        exception = ex;
-                        string msg = exception.Message;
                         _method = DCP2PDevicePasswordType.Unknown;
                     }
                 }
@@ -103,7 +99,6 @@ namespace Pritebex.DCWlan
             string hexAttrLen = null;
             char[] eyeD = null;
             string hexAttrLen2 = null;
-            Exception exception = null;
 
             Object[] args = new Object[1];
 
@@ -190,10 +185,9 @@ namespace Pritebex.DCWlan
                 }
                 catch (Exception ex)
                 {
-                    exception = ex;
                     // Any parse failure is logged and the fields keep whatever values had been set
                     // before the failure.
-                    NativeWifi.traceSrc.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, exception.Message);
+                    NativeWifi.traceSrc.TraceEvent(System.Diagnostics.TraceEventType.Error, 0, ex.Message);
                 }
             }
         }
