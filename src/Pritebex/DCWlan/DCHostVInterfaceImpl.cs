@@ -222,11 +222,11 @@ namespace Pritebex.DCWlan
         public virtual bool EnableHostICSServer([MarshalAs(UnmanagedType.U1)] bool enable, DCHostProfile hostProfile)
         {
             NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::EnableHostICSServer:  {0}  {1} ", new object[] { enable, hostProfile });
-            // ics_state starts as DCICS_UNKNOWN and flag as true. If sDHCP is null or a call
-            // throws, ics_state stays UNKNOWN and the return is false even though flag still logs
-            // as true.
+            // ics_state starts as DCICS_UNKNOWN and succeeded as true. If sDHCP is null or a call
+            // throws, ics_state stays UNKNOWN and the return is false even though succeeded still
+            // logs as true.
             ics_state ics_state = ics_state.DCICS_UNKNOWN;
-            bool flag = true;
+            bool succeeded = true;
             if (this.sDHCP != null)
             {
                 try
@@ -238,7 +238,7 @@ namespace Pritebex.DCWlan
                         // accepted as progress.
                         if (ics_state == ics_state.DCICS_FAILED || ics_state == ics_state.DCICS_ENABLING)
                         {
-                            flag = false;
+                            succeeded = false;
                             NativeWifi.traceSrc.TraceInformation("DisableMyICS failed ICS State is {0}", new object[] { ics_state });
                         }
                     }
@@ -249,7 +249,7 @@ namespace Pritebex.DCWlan
                         // ENABLING is accepted as progress.
                         if (ics_state == ics_state.DCICS_FAILED || ics_state == ics_state.DCICS_DISABLED || ics_state == ics_state.DCICS_DISABLING)
                         {
-                            flag = false;
+                            succeeded = false;
                             NativeWifi.traceSrc.TraceInformation("EnableMyICS failed ICS State is {0}", new object[] { ics_state });
                         }
                     }
@@ -259,26 +259,26 @@ namespace Pritebex.DCWlan
                     NativeWifi.traceSrc.TraceInformation(ex.ToString());
                 }
             }
-            NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::EnableHostICSServer:  result = {0} ", new object[] { flag });
-            return flag && ics_state != ics_state.DCICS_UNKNOWN;
+            NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::EnableHostICSServer:  result = {0} ", new object[] { succeeded });
+            return succeeded && ics_state != ics_state.DCICS_UNKNOWN;
         }
         [return: MarshalAs(UnmanagedType.U1)]
         public virtual bool IsHostHttpServerRunning()
         {
-            bool flag = false;
+            bool running = false;
             if (this.sHTTP != null)
             {
                 try
                 {
-                    flag = this.sHTTP.IsRunning();
+                    running = this.sHTTP.IsRunning();
                 }
                 catch (Exception ex)
                 {
                     NativeWifi.traceSrc.TraceInformation(ex.ToString());
-                    flag = false;
+                    running = false;
                 }
             }
-            return flag;
+            return running;
         }
         /// <summary>
         /// Applies the profile to the chosen service, or to all three with ALL_SERVICE. Each
@@ -288,13 +288,11 @@ namespace Pritebex.DCWlan
         [return: MarshalAs(UnmanagedType.U1)]
         public virtual bool ReconfigHostServices(DCHostProfile p, DCHostServiceType t)
         {
-            // flag is always true, so the first & leaves the DHCP result unchanged.
-            bool flag = true;
             NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::ReconfigHostServices:  {0}  {1} ", new object[] { p, t });
             bool result = true;
             if (t == DCHostServiceType.ALL_SERVICE || t == DCHostServiceType.DHCP_SERVICE)
             {
-                result = EnableHostDhcpServer(p.enableDHCP, p) & flag;
+                result = EnableHostDhcpServer(p.enableDHCP, p);
             }
             if (t == DCHostServiceType.ALL_SERVICE || t == DCHostServiceType.FILESHARING_SERVICE)
             {
@@ -683,11 +681,8 @@ namespace Pritebex.DCWlan
                             WlanSta[] apdeviceList = wpaWlanAdapter.GetAPDeviceList();
                             if (apdeviceList != null)
                             {
-                                WlanSta[] array = apdeviceList;
-                                int num = 0;
-                                while (num < array.Length)
+                                foreach (WlanSta wlanSta in apdeviceList)
                                 {
-                                    WlanSta wlanSta = array[num];
                                     if (dcdeviceImpl.macAddress.Equals(wlanSta))
                                     {
                                         if (wlanSta._name != null && wlanSta._name != "")
@@ -705,7 +700,6 @@ namespace Pritebex.DCWlan
                                             break;
                                         }
                                     }
-                                    num++;
                                 }
                             }
                         }
@@ -713,40 +707,33 @@ namespace Pritebex.DCWlan
                         // then one of the peer's network addresses, then the address text with its
                         // first character skipped.
                         DCP2PDevice dcp2PDevice = null;
-                        using (IEnumerator<DCP2PDevice> enumerator = wpaWlanAdapter.peers.GetEnumerator())
+                        foreach (DCP2PDevice peer in wpaWlanAdapter.peers)
                         {
-                            while (enumerator.MoveNext())
+                            if (peer.Address.Equals(device.Address))
                             {
-                                DCP2PDevice dcp2PDevice2 = enumerator.Current;
-                                if (dcp2PDevice2.Address.Equals(device.Address))
+                                dcp2PDevice = peer;
+                                break;
+                            }
+                            foreach (PhysicalAddress networkAddress in peer.networkAddresses)
+                            {
+                                if (networkAddress.Equals(device.Address))
                                 {
-                                    dcp2PDevice = dcp2PDevice2;
+                                    dcp2PDevice = peer;
                                     break;
                                 }
-                                using (List<PhysicalAddress>.Enumerator enumerator2 = dcp2PDevice2.networkAddresses.GetEnumerator())
-                                {
-                                    while (enumerator2.MoveNext())
-                                    {
-                                        if (enumerator2.Current.Equals(device.Address))
-                                        {
-                                            dcp2PDevice = dcp2PDevice2;
-                                            break;
-                                        }
-                                    }
-                                }
-                                if (dcp2PDevice != null)
-                                {
-                                    break;
-                                }
-                                // The length is taken from the peer's address text minus one, from
-                                // index 1 on both strings. For example, "020A0B0C0D0E" and
-                                // "000A0B0C0D0E" compare equal, while a first character that
-                                // differs is ignored.
-                                if (string.Compare(dcp2PDevice2.Address.ToString(), 1, device.Address.ToString(), 1, dcp2PDevice2.Address.ToString().Length - 1) == 0)
-                                {
-                                    dcp2PDevice = dcp2PDevice2;
-                                    break;
-                                }
+                            }
+                            if (dcp2PDevice != null)
+                            {
+                                break;
+                            }
+                            // The length is taken from the peer's address text minus one, from
+                            // index 1 on both strings. For example, "020A0B0C0D0E" and
+                            // "000A0B0C0D0E" compare equal, while a first character that
+                            // differs is ignored.
+                            if (string.Compare(peer.Address.ToString(), 1, device.Address.ToString(), 1, peer.Address.ToString().Length - 1) == 0)
+                            {
+                                dcp2PDevice = peer;
+                                break;
                             }
                         }
                         // A matched peer overrides the name and type with its description and
@@ -761,17 +748,9 @@ namespace Pritebex.DCWlan
                     List<DCFDDevice> deviceProperties = this.fd.GetDeviceProperties(dcdeviceImpl.macAddress, dcdeviceImpl.ipAddress);
                     if (deviceProperties.Count > 0)
                     {
-                        using (List<DCFDDevice>.Enumerator enumerator3 = deviceProperties.GetEnumerator())
+                        foreach (DCFDDevice properties in deviceProperties)
                         {
-                            if (enumerator3.MoveNext())
-                            {
-                                do
-                                {
-                                    DCFDDevice current2 = enumerator3.Current;
-                                    dcdeviceImpl.UpdateMyProperties(current2);
-                                }
-                                while (enumerator3.MoveNext());
-                            }
+                            dcdeviceImpl.UpdateMyProperties(properties);
                         }
                     }
                     // The WNet lookup is keyed by the current name; only an entry in the
@@ -876,11 +855,11 @@ namespace Pritebex.DCWlan
                         this.m_pAdapter.GetHostedNetworkInterfaceId();
                         NativeWifi.traceSrc.TraceEvent(TraceEventType.Warning, 0, "Native hosted network guid not found");
                     }
-                    string text = networkInterface.Id.ToUpper();
+                    string id = networkInterface.Id.ToUpper();
                     // Format "B" gives the braced GUID, and both sides are upper-cased because
                     // NetworkInterface.Id uses that braced form and the case may differ.
-                    string b = this.m_pAdapter.m_intfNativeHostedGuid.ToString("B").ToUpper();
-                    if (networkInterface.Description.Contains("Microsoft Virtual WiFi Miniport Adapter") && text != b)
+                    string nativeHostedId = this.m_pAdapter.m_intfNativeHostedGuid.ToString("B").ToUpper();
+                    if (networkInterface.Description.Contains("Microsoft Virtual WiFi Miniport Adapter") && id != nativeHostedId)
                     {
                         this.ni = networkInterface;
                         this.pa = networkInterface.GetPhysicalAddress();
@@ -1051,22 +1030,18 @@ namespace Pritebex.DCWlan
                     {
                         // The first IPv4 unicast address is found only for the trace. None is
                         // logged if the adapter has none.
-                        IPAddress none = IPAddress.None;
-                        using (IEnumerator<UnicastIPAddressInformation> enumerator = iPProperties.UnicastAddresses.GetEnumerator())
+                        IPAddress myAddress = IPAddress.None;
+                        foreach (UnicastIPAddressInformation unicastAddress in iPProperties.UnicastAddresses)
                         {
-                            while (enumerator.MoveNext())
+                            if (unicastAddress.Address.AddressFamily == AddressFamily.InterNetwork)
                             {
-                                UnicastIPAddressInformation current = enumerator.Current;
-                                if (current.Address.AddressFamily == AddressFamily.InterNetwork)
-                                {
-                                    none = current.Address;
-                                    break;
-                                }
+                                myAddress = unicastAddress.Address;
+                                break;
                             }
                         }
                         NativeWifi.traceSrc.TraceInformation("OS detected adapter ip address change my addr is {0}, dhcp server is {1}", new object[]
 						{
-							none,
+							myAddress,
 							dhcpServerAddresses[0]
 						});
                         if (dhcpServerAddresses[0].Equals(IPAddress.None) || dhcpServerAddresses[0].Equals(IPAddress.Any))
@@ -1141,9 +1116,9 @@ namespace Pritebex.DCWlan
                         this.m_pAdapter.GetHostedNetworkInterfaceId();
                         NativeWifi.traceSrc.TraceEvent(TraceEventType.Warning, 0, "Native hosted network guid not found");
                     }
-                    string text = networkInterface.Id.ToUpper();
-                    string b = this.m_pAdapter.m_intfNativeHostedGuid.ToString("B").ToUpper();
-                    if (networkInterface.Description.Contains("Microsoft Virtual WiFi Miniport Adapter") && text != b)
+                    string id = networkInterface.Id.ToUpper();
+                    string nativeHostedId = this.m_pAdapter.m_intfNativeHostedGuid.ToString("B").ToUpper();
+                    if (networkInterface.Description.Contains("Microsoft Virtual WiFi Miniport Adapter") && id != nativeHostedId)
                     {
                         this.ni = networkInterface;
                         this.pa = networkInterface.GetPhysicalAddress();
@@ -1166,7 +1141,7 @@ namespace Pritebex.DCWlan
         private DCDevice[] GetRawDeviceList()
         {
             NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::GetRawDeviceList: ");
-            DCDeviceImpl[] array = null;
+            DCDeviceImpl[] devices = null;
             DCMode dcmode = this._p2pMode;
             if (dcmode != DCMode.DC_Host && dcmode != DCMode.DC_P2P_GO)
             {
@@ -1187,7 +1162,7 @@ namespace Pritebex.DCWlan
                         // that case the list stays null.
                         if (!dcdeviceImpl.Address.Equals(PhysicalAddress.None))
                         {
-                            array = new DCDeviceImpl[]
+                            devices = new DCDeviceImpl[]
 							{
 								dcdeviceImpl
 							};
@@ -1200,8 +1175,8 @@ namespace Pritebex.DCWlan
                 WlanSta[] apdeviceList = this.m_pAdapter.GetAPDeviceList();
                 if (apdeviceList != null)
                 {
-                    array = new DCDeviceImpl[apdeviceList.Length];
-                    for (int i = 0; i < array.Length; i++)
+                    devices = new DCDeviceImpl[apdeviceList.Length];
+                    for (int i = 0; i < devices.Length; i++)
                     {
                         DCDeviceImpl dcdeviceImpl = new DCDeviceImpl(apdeviceList[i]);
                         DCP2PDevice p2PDevice = this.GetP2PDevice(dcdeviceImpl.Address);
@@ -1209,11 +1184,11 @@ namespace Pritebex.DCWlan
                         {
                             dcdeviceImpl = new Pritebex.DCWiFiDisplay.DCDisplayDeviceImpl((PhysicalAddress)apdeviceList[i]);
                         }
-                        array[i] = dcdeviceImpl;
+                        devices[i] = dcdeviceImpl;
                     }
                 }
             }
-            return array;
+            return devices;
         }
         /// <summary>
         /// Writes the saved IEs back to the driver and frees them on success. Both the buffer and
@@ -1258,37 +1233,31 @@ namespace Pritebex.DCWlan
         private void UpdateDeviceIPAddress(DCDevice[] devices)
         {
             NativeWifi.traceSrc.TraceInformation("Pritebex::DCWlan::DCHostVInterfaceImpl::UpdateDeviceIPAddress:  {0} ", devices);
-            DcDhcpClientInfo[] array = null;
+            DcDhcpClientInfo[] clients = null;
             if (this.sDHCP != null && this._p2pMode != DCMode.DC_P2P_Client)
             {
                 try
                 {
                     // This MAC text array is filled but not read afterwards.
-                    string[] array2 = new string[devices.Length];
+                    string[] macAddresses = new string[devices.Length];
                     for (int i = 0; i < devices.Length; i++)
                     {
-                        array2[i] = devices[i].macAddress.ToString();
+                        macAddresses[i] = devices[i].macAddress.ToString();
                     }
-                    array = this.sDHCP.GetClientInfoList(0);
-                    if (array != null && array.Length > 0)
+                    clients = this.sDHCP.GetClientInfoList(0);
+                    if (clients != null && clients.Length > 0)
                     {
-                        DCDevice[] array3 = devices;
-                        for (int j = 0; j < array3.Length; j++)
+                        foreach (DCDevice dcdevice in devices)
                         {
-                            DCDevice dcdevice = array3[j];
                             DCDeviceImpl dcdeviceImpl = (DCDeviceImpl)dcdevice;
-                            DcDhcpClientInfo[] array4 = array;
-                            int num = 0;
-                            while (num < array4.Length)
+                            foreach (DcDhcpClientInfo info in clients)
                             {
-                                DcDhcpClientInfo info = array4[num];
                                 if (new PhysicalAddress(info.arrMacAddress).Equals(dcdeviceImpl.macAddress))
                                 {
                                     dcdeviceImpl.ipAddress = IPAddress.Parse(info.bstrIpAddr);
                                     dcdeviceImpl.name = info.bstrHostName;
                                     break;
                                 }
-                                num++;
                             }
                         }
                     }
@@ -1317,36 +1286,29 @@ namespace Pritebex.DCWlan
                 return null;
             }
             DCP2PDevice dcp2PDevice = null;
-            using (IEnumerator<DCP2PDevice> enumerator = wpaWlanAdapter.peers.GetEnumerator())
+            foreach (DCP2PDevice peer in wpaWlanAdapter.peers)
             {
-                while (enumerator.MoveNext())
+                if (peer.Address.Equals(pa))
                 {
-                    DCP2PDevice dcp2PDevice2 = enumerator.Current;
-                    if (dcp2PDevice2.Address.Equals(pa))
+                    dcp2PDevice = peer;
+                    break;
+                }
+                foreach (PhysicalAddress networkAddress in peer.networkAddresses)
+                {
+                    if (networkAddress.Equals(pa))
                     {
-                        dcp2PDevice = dcp2PDevice2;
+                        dcp2PDevice = peer;
                         break;
                     }
-                    using (List<PhysicalAddress>.Enumerator enumerator2 = dcp2PDevice2.networkAddresses.GetEnumerator())
-                    {
-                        while (enumerator2.MoveNext())
-                        {
-                            if (enumerator2.Current.Equals(pa))
-                            {
-                                dcp2PDevice = dcp2PDevice2;
-                                break;
-                            }
-                        }
-                    }
-                    if (dcp2PDevice != null)
-                    {
-                        break;
-                    }
-                    if (string.Compare(dcp2PDevice2.Address.ToString(), 1, pa.ToString(), 1, dcp2PDevice2.Address.ToString().Length - 1) == 0)
-                    {
-                        dcp2PDevice = dcp2PDevice2;
-                        break;
-                    }
+                }
+                if (dcp2PDevice != null)
+                {
+                    break;
+                }
+                if (string.Compare(peer.Address.ToString(), 1, pa.ToString(), 1, peer.Address.ToString().Length - 1) == 0)
+                {
+                    dcp2PDevice = peer;
+                    break;
                 }
             }
             return dcp2PDevice;
