@@ -184,9 +184,9 @@ partial class NativeWifi : IDisposable
             {
                 // The instance is disposed and cleared under the lock; a later GetWlanHandle opens
                 // a new one.
-                IDisposable tmp = _instance;
-                if (tmp != null)
-                    tmp.Dispose();
+                IDisposable instance = _instance;
+                if (instance != null)
+                    instance.Dispose();
                 _instance = null;
             }
         }

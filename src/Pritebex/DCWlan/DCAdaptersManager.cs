@@ -185,9 +185,9 @@ namespace Pritebex.DCWlan
         {
             // Copying to a local first means a handler removed on another thread between the null
             // test and the call cannot cause a null reference.
-            DCEventHandler temp = _broadcastEvent;
-            if (temp != null)
-                temp(sender, args);
+            DCEventHandler handler = _broadcastEvent;
+            if (handler != null)
+                handler(sender, args);
         }
 
 

@@ -352,8 +352,7 @@ namespace Pritebex.DCWlan
             set
             {
                 this._p2pMode = value;
-                string name = "p2pMode";
-                this.raise_PropertyChanged(this, new PropertyChangedEventArgs(name));
+                this.raise_PropertyChanged(this, new PropertyChangedEventArgs("p2pMode"));
             }
         }
         /// <summary>
@@ -918,8 +917,7 @@ namespace Pritebex.DCWlan
                             this._ds.Add(item);
                         }
                     }
-                    string name = "p2pProfile";
-                    this.raise_PropertyChanged(this, new PropertyChangedEventArgs(name));
+                    this.raise_PropertyChanged(this, new PropertyChangedEventArgs("p2pProfile"));
                 }
                 NativeWifi.traceSrc.TraceInformation("DCHostVInterface P2P virtual interface created on {0}, mac is {1}, p2p Mode is {2}", new object[]
 				{

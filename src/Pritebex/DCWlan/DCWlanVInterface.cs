@@ -1019,16 +1019,16 @@ namespace Pritebex.DCWlan
         /// </summary>
         internal void RaiseDCEvent(DCEventType type, Object description)
         {
-            DCEventArgs temp = new DCEventArgs(type, description);
+            DCEventArgs args = new DCEventArgs(type, description);
             if (_dispatcher != null)
             {
                 // BeginInvoke returns before the handler runs, so the event may be handled after
                 // this method returns.
-                _dispatcher.BeginInvoke(DispatcherPriority.Send, (MyWpfEventHandler)this._wlanIntfEventHandler, temp);
+                _dispatcher.BeginInvoke(DispatcherPriority.Send, (MyWpfEventHandler)this._wlanIntfEventHandler, args);
             }
             else
             {
-                _wlanIntfEventHandler(temp);
+                _wlanIntfEventHandler(args);
             }
         }
 
