@@ -252,21 +252,21 @@ namespace Pritebex.DCWlan
                 case DCEventType.DC_Event_AdapterArrival:
                     // Enumerates again instead of building an adapter from the event, and only the
                     // entry whose guid matches the event is added, at most once.
-                    DCAdapter[] tmp = this.FindAllSupportedAdapters();
+                    DCAdapter[] found = this.FindAllSupportedAdapters();
                     
                     i = 0;
-                    if (tmp != null)
+                    if (found != null)
                     {
-                        while (i < tmp.Length)
+                        while (i < found.Length)
                         {
                             // add only if its not already there.
                             // There could be a race condition between FindAllSupportedAdapters()
                             // and the events we registered.
-                            if (_adapters.Contains(tmp[i]) == false)
+                            if (_adapters.Contains(found[i]) == false)
                             {
-                                if (tmp[i].guid == arg.adapterId)
+                                if (found[i].guid == arg.adapterId)
                                 {
-                                    _adapters.Add(tmp[i]);
+                                    _adapters.Add(found[i]);
                                     break;
                                 }
                             }

@@ -533,10 +533,10 @@ namespace Pritebex.DCWlan
                 Guid value = new Guid();
                 if (_win7Support == true)
                 {
-                    Guid? tmp = m_pAdapter.GetHostedNetworkInterfaceId();
+                    Guid? hostedId = m_pAdapter.GetHostedNetworkInterfaceId();
                     // If the hosted network reports no ID, the all-zero GUID is returned.
-                    if (tmp != null)
-                        value = (Guid)tmp;
+                    if (hostedId != null)
+                        value = (Guid)hostedId;
                 }
                 else
                 {
@@ -550,7 +550,7 @@ namespace Pritebex.DCWlan
         {
             get
             {
-                DCConnectionStatus temp = DCConnectionStatus.DC_UnknownStatus;
+                DCConnectionStatus status = DCConnectionStatus.DC_UnknownStatus;
                 // The state is read fresh on each get. A failed read or any state not listed gives
                 // DC_UnknownStatus.
                 if (m_pAdapter.GetState() == 0)
@@ -558,21 +558,21 @@ namespace Pritebex.DCWlan
                     switch (m_pAdapter.m_state)
                     {
                         case Native._WLAN_INTERFACE_STATE.wlan_interface_state_connected:
-                            temp = DCConnectionStatus.DC_Connected;
+                            status = DCConnectionStatus.DC_Connected;
                             break;
                         case Native._WLAN_INTERFACE_STATE.wlan_interface_state_disconnected:
-                            temp = DCConnectionStatus.DC_Disconnected;
+                            status = DCConnectionStatus.DC_Disconnected;
                             break;
                         case Native._WLAN_INTERFACE_STATE.wlan_interface_state_associating:
-                            temp = DCConnectionStatus.DC_Associating;
+                            status = DCConnectionStatus.DC_Associating;
                             break;
                         case Native._WLAN_INTERFACE_STATE.wlan_interface_state_authenticating:
-                            temp = DCConnectionStatus.DC_Authenticating;
+                            status = DCConnectionStatus.DC_Authenticating;
                             break;
                     }
                 }
 
-                return temp;
+                return status;
             }
         }
 
