@@ -345,7 +345,7 @@ namespace Pritebex.DCWiFiDisplay
             {
                 if ((_serverState == DDServerState.DD_ServerState_ServerInited) && (_displayServer != null))
                 {
-                    _displayServer.DeleteFilterGraphView(); ;
+                    _displayServer.DeleteFilterGraphView();
                 }
                 else
                 {

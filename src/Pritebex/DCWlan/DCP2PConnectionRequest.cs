@@ -96,9 +96,9 @@ namespace Pritebex.DCWlan
         public Int16 updated;
         internal DCP2PServiceDiscResp(string desc)
         {
-            string hexAttrLen = null;
-            char[] eyeD = null;
-            string hexAttrLen2 = null;
+            string versionAndTextHex = null;
+            char[] serviceChars = null;
+            string textHex = null;
 
             Object[] args = new Object[1];
 
@@ -108,21 +108,21 @@ namespace Pritebex.DCWlan
             this.peerAddr = PhysicalAddress.None;
             this.serviceDesc = "";
 
-            string[] strs1 = desc.Split(new char[] { ' ' });
+            string[] fields = desc.Split(new char[] { ' ' });
             // Only a line of exactly three space-separated fields (address, update indicator, hex
             // data) is parsed; otherwise peerAddr stays None and serviceDesc stays empty.
-            if (strs1 != null && strs1.Length == 3) {
+            if (fields != null && fields.Length == 3) {
                 try
                 {
-                    PhysicalAddress peerAddr = PhysicalAddress.Parse(strs1[0].ToUpper().Replace(':','-'));
+                    PhysicalAddress peerAddr = PhysicalAddress.Parse(fields[0].ToUpper().Replace(':','-'));
                     this.peerAddr = peerAddr;
                     if (peerAddr != PhysicalAddress.None)
                     {
-                        this.updated = Int16.Parse(strs1[1]);
+                        this.updated = Int16.Parse(fields[1]);
                         // The attribute length is little-endian on the wire, so its two hex byte
                         // pairs are swapped before parsing; e.g. "0a00" becomes "000a", which is
                         // 10.
-                        string attrLen = strs1[2].Substring(2, 2) + strs1[2].Substring(0, 2);
+                        string attrLen = fields[2].Substring(2, 2) + fields[2].Substring(0, 2);
                         UInt16 len = UInt16.Parse(attrLen, NumberStyles.HexNumber);
                         // A length of 3 or less cannot hold the fixed header, so no service fields
                         // are read.
@@ -133,9 +133,9 @@ namespace Pritebex.DCWlan
                         }
                         else
                         {
-                            byte srtype = Byte.Parse(strs1[2].Substring(4, 2), NumberStyles.HexNumber);
-                            byte trans = Byte.Parse(strs1[2].Substring(6, 2), NumberStyles.HexNumber);
-                            byte eyed = Byte.Parse(strs1[2].Substring(8, 2), NumberStyles.HexNumber);
+                            byte srtype = Byte.Parse(fields[2].Substring(4, 2), NumberStyles.HexNumber);
+                            byte trans = Byte.Parse(fields[2].Substring(6, 2), NumberStyles.HexNumber);
+                            byte status = Byte.Parse(fields[2].Substring(8, 2), NumberStyles.HexNumber);
                             if (srtype == 0x02)
                             {
                                 // Four bytes of the length cover the fixed fields before the text
@@ -143,17 +143,17 @@ namespace Pritebex.DCWlan
                                 // only the text bytes; the text starts at hex offset 12, which is
                                 // (0 + 6) * 2.
                                 len -= 4;
-                                byte version = Byte.Parse(strs1[2].Substring(10, 2), NumberStyles.HexNumber);
+                                byte version = Byte.Parse(fields[2].Substring(10, 2), NumberStyles.HexNumber);
                                 this.serviceType = DCP2PVInterface.P2PServiceType.Service_Upnp;
-                                eyeD = new char[len];
+                                serviceChars = new char[len];
                                 for (int i = 0; i < len; i++)
                                 {
                                     // Each pair of hex digits becomes one char, so the text is
                                     // read as single-byte characters and multi-byte UTF-8
                                     // sequences are not joined.
-                                    eyeD[i] = (char)(Byte.Parse(strs1[2].Substring((i + 6) * 2, 2), NumberStyles.HexNumber));
+                                    serviceChars[i] = (char)(Byte.Parse(fields[2].Substring((i + 6) * 2, 2), NumberStyles.HexNumber));
                                 }
-                                this.serviceDesc = new String(eyeD);
+                                this.serviceDesc = new String(serviceChars);
                             }
                             else if (srtype == 0x01)
                             {
@@ -162,18 +162,18 @@ namespace Pritebex.DCWlan
                                 // The DNS-SD text is taken to follow the first "000c" in the hex
                                 // string. If it is absent, IndexOf returns -1 and reading starts
                                 // at offset 3, not at the match.
-                                hexAttrLen = strs1[2].Substring(strs1[2].IndexOf(htype) + 4);
-                                byte version = Byte.Parse(hexAttrLen.Substring(0, 2), NumberStyles.HexNumber);
-                                hexAttrLen2 = hexAttrLen.Substring(2);
+                                versionAndTextHex = fields[2].Substring(fields[2].IndexOf(htype) + 4);
+                                byte version = Byte.Parse(versionAndTextHex.Substring(0, 2), NumberStyles.HexNumber);
+                                textHex = versionAndTextHex.Substring(2);
                                 // Here the length comes from the hex left after the version byte,
                                 // not from the attribute length; an odd final digit is dropped.
-                                len = (UInt16)(hexAttrLen2.Length / 2);
-                                eyeD = new char[len];
+                                len = (UInt16)(textHex.Length / 2);
+                                serviceChars = new char[len];
                                 for (int i = 0; i < len; i++)
                                 {
-                                    eyeD[i] = (char)(Byte.Parse(hexAttrLen2.Substring(i * 2, 2), NumberStyles.HexNumber));
+                                    serviceChars[i] = (char)(Byte.Parse(textHex.Substring(i * 2, 2), NumberStyles.HexNumber));
                                 }
-                                this.serviceDesc = new String(eyeD, 0, len);
+                                this.serviceDesc = new String(serviceChars, 0, len);
                             }
 
                             args = new Object[2];
