@@ -47,10 +47,10 @@ namespace Pritebex.DCWlan
                     sDHCP.OnIcsMessage -= this.myIcsMessageHandler;
                     // The DHCP object is only disposed if it implements IDisposable; the field is
                     // cleared either way so later calls see no server.
-                    var idisposable = sDHCP as IDisposable;
-                    if (idisposable != null)
+                    var disposable = sDHCP as IDisposable;
+                    if (disposable != null)
                     {
-                        idisposable.Dispose();
+                        disposable.Dispose();
                     }
                     this.sDHCP = null;
                 }
@@ -59,10 +59,10 @@ namespace Pritebex.DCWlan
                 if (sHTTP != null && sHTTP.IsRunning())
                 {
                     sHTTP.Stop();
-                    var idisposable = sHTTP as IDisposable;
-                    if (idisposable != null)
+                    var disposable = sHTTP as IDisposable;
+                    if (disposable != null)
                     {
-                        idisposable.Dispose();
+                        disposable.Dispose();
                     }
                     this.sHTTP = null;
                 }

@@ -656,10 +656,8 @@ namespace Pritebex.DCWlan
         		if (!(_sharedResources.Contains(path)))
         		{
                 		_sharedResources.Add(path);
-                		string p = "sharedFolders";
-                		string p1 = "browsable";
-				raise_PropertyChanged(this, new PropertyChangedEventArgs(p));
-				raise_PropertyChanged(this, new PropertyChangedEventArgs(p1));
+				raise_PropertyChanged(this, new PropertyChangedEventArgs("sharedFolders"));
+				raise_PropertyChanged(this, new PropertyChangedEventArgs("browsable"));
         		}
     		}
 #region DCHostDevice Properties
@@ -681,10 +679,8 @@ namespace Pritebex.DCWlan
         		set
         		{
                 		_name = value;
-                		string p = "name";
-                		string p1 = "Description";
-				raise_PropertyChanged(this, new PropertyChangedEventArgs(p));
-				raise_PropertyChanged(this, new PropertyChangedEventArgs(p1));
+				raise_PropertyChanged(this, new PropertyChangedEventArgs("name"));
+				raise_PropertyChanged(this, new PropertyChangedEventArgs("Description"));
         		}
     		}
 
@@ -697,10 +693,8 @@ namespace Pritebex.DCWlan
         		set
         		{
                 		_friendlyName = value;
-                		string p = "friendlyName";
-                		string p1 = "Description";
-				raise_PropertyChanged(this, new PropertyChangedEventArgs(p));
-				raise_PropertyChanged(this, new PropertyChangedEventArgs(p1));
+				raise_PropertyChanged(this, new PropertyChangedEventArgs("friendlyName"));
+				raise_PropertyChanged(this, new PropertyChangedEventArgs("Description"));
         		}
     		}
 
@@ -713,8 +707,7 @@ namespace Pritebex.DCWlan
         		set
         		{
                 		_ipAddress = value;
-                		string p = "ipAddress";
-				raise_PropertyChanged(this, new PropertyChangedEventArgs(p));
+				raise_PropertyChanged(this, new PropertyChangedEventArgs("ipAddress"));
         		}
     		}
 
@@ -727,8 +720,7 @@ namespace Pritebex.DCWlan
         		set
         		{
                 		_ip6 = value;
-                		string p = "ip6Address";
-				raise_PropertyChanged(this, new PropertyChangedEventArgs(p));
+				raise_PropertyChanged(this, new PropertyChangedEventArgs("ip6Address"));
         		}
     		}
 
@@ -742,10 +734,8 @@ namespace Pritebex.DCWlan
         		set
         		{
                 		_type = value;
-                		string p = "type";
-                		string p1 = "Category";
-				raise_PropertyChanged(this, new PropertyChangedEventArgs(p));
-				raise_PropertyChanged(this, new PropertyChangedEventArgs(p1));
+				raise_PropertyChanged(this, new PropertyChangedEventArgs("type"));
+				raise_PropertyChanged(this, new PropertyChangedEventArgs("Category"));
         		}
     		}
 
@@ -896,9 +886,9 @@ namespace Pritebex.DCWlan
                                 	}
                         	}
                         	len = i - k;
-                        	char[] charNull = {'"'};
+                        	char[] quotes = {'"'};
                         	value = src.Substring(k, len);
-                        	value = value.Trim(charNull);
+                        	value = value.Trim(quotes);
                 	}
                 	return value;
         	}
@@ -922,8 +912,8 @@ namespace Pritebex.DCWlan
                 	try
                 	{
                 		string ssidStr = Utils.SubStringNameValuePair(description,"ssid",'=');
-                		char[] charNull = {'"'};
-                        	ssid = ssidStr.TrimStart(charNull).TrimEnd(charNull);
+                		char[] quotes = {'"'};
+                        	ssid = ssidStr.TrimStart(quotes).TrimEnd(quotes);
 				string passphrase = Utils.SubStringNameValuePair(description,"passphrase",'=');
 
 				// A passphrase shorter than 8 characters is not used. The raw psk value is taken
