@@ -870,11 +870,11 @@ namespace Pritebex.DCWlan
                 }
                 // The interface Id becomes myId. It keys function discovery and ICS, and it is
                 // also the lock object in UnModifyWindowsWPS.
-                string text2 = this.ni.Id;
-                this.myId = text2;
+                string interfaceId = this.ni.Id;
+                this.myId = interfaceId;
                 // A new discovery object and event subscription are created on each start; this
                 // method does not detach an earlier one.
-                this.fd = new DCFunctionDiscovery(text2, false);
+                this.fd = new DCFunctionDiscovery(interfaceId, false);
                 this.fd.fdEventHandler += new DCFDEventHandler(this.ProcessFDEvent);
                 if (profile != null)
                 {
@@ -1007,11 +1007,11 @@ namespace Pritebex.DCWlan
             NetworkInterface networkInterface = null;
             for (int i = 0; i < allNetworkInterfaces.Length; i++)
             {
-                NetworkInterface networkInterface2 = allNetworkInterfaces[i];
-                NetworkInterface networkInterface3 = this.ni;
-                if (networkInterface3 != null && networkInterface2 != null && networkInterface2.Id == networkInterface3.Id)
+                NetworkInterface candidate = allNetworkInterfaces[i];
+                NetworkInterface myInterface = this.ni;
+                if (myInterface != null && candidate != null && candidate.Id == myInterface.Id)
                 {
-                    networkInterface = networkInterface2;
+                    networkInterface = candidate;
                     break;
                 }
             }
