@@ -897,8 +897,6 @@ namespace Pritebex.DCWlan
                 fileSharing = new DCFileSharingConfig();
                 ics = new DCICSConfig();
                 p2p = new DCP2PConfig();
-
-                DCHostProfile hp = p as DCHostProfile;
             }
         }
 
