@@ -411,8 +411,8 @@ unsafe partial class WlanAdapter : PritebexDevice
 
     void freeDynamicMemory()
     {
-        // These must come from NativeRuntime.@new and must be freed exactly once, so each is cleared and
-        // a second Dispose frees nothing.
+        // These must come from NativeRuntime.@new and must be freed exactly once, so each is
+        // cleared and a second Dispose frees nothing.
         NativeRuntime.delete(m_connection);
         m_connection = null;
         NativeRuntime.delete(m_radios);

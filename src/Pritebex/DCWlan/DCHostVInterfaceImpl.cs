@@ -71,8 +71,8 @@ namespace Pritebex.DCWlan
             {
                 NativeWifi.traceSrc.TraceEvent(TraceEventType.Warning, 0, "Failed to stop host services {0}", new object[] { ex});
             }
-            // pSavedWindowsIEs is native memory, so it must go back through NativeRuntime.delete. The
-            // pointer is cleared, so a second call does not free it again.
+            // pSavedWindowsIEs is native memory, so it must go back through NativeRuntime.delete.
+            // The pointer is cleared, so a second call does not free it again.
             if (this.pSavedWindowsIEs != null)
             {
                 NativeRuntime.delete((void*)this.pSavedWindowsIEs);
